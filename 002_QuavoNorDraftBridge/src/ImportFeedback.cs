@@ -1,0 +1,3 @@
+namespace QuavoNor.DraftBridge;
+
+internal sealed record ImportFeedback(bool LobbyUpdated, string? Warning);
