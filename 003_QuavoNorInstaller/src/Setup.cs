@@ -120,6 +120,27 @@ namespace QuavoNor.Installer
 
         readonly Color bg = Color.FromArgb(23, 18, 30), gold = Color.FromArgb(204, 146, 59), cream = Color.FromArgb(238, 225, 197);
 
+        public SetupWindow()
+        {
+            SuspendLayout();
+            ClientSize = new Size(560, 330); FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
+            BackColor = bg; ForeColor = cream; Font = new Font("Segoe UI", 9.5F);
+            heading.SetBounds(24, 18, 380, 40); heading.Font = new Font(Font.FontFamily, 18F, FontStyle.Bold); heading.ForeColor = gold; heading.Text = "QuavoNor " + BuildVersion.Value;
+            language.SetBounds(416, 26, 120, 24); language.DropDownStyle = ComboBoxStyle.DropDownList; language.Items.AddRange(new object[] { "Русский", "English" }); language.SelectedIndex = 0;
+            intro.SetBounds(24, 68, 512, 60);
+            folderLabel.SetBounds(24, 136, 512, 20); folderLabel.ForeColor = gold;
+            folder.SetBounds(24, 160, 404, 26); folder.BackColor = Color.FromArgb(38, 31, 48); folder.ForeColor = cream; folder.BorderStyle = BorderStyle.FixedSingle;
+            browse.SetBounds(436, 158, 100, 28);
+            progress.SetBounds(24, 208, 512, 16); progress.Minimum = 0; progress.Maximum = 100;
+            status.SetBounds(24, 232, 512, 44);
+            install.SetBounds(416, 282, 120, 32);
+            foreach (var button in new[] { browse, install }) { button.FlatStyle = FlatStyle.Flat; button.FlatAppearance.BorderColor = gold; button.BackColor = bg; button.ForeColor = gold; }
+            Controls.AddRange(new Control[] { heading, language, intro, folderLabel, folder, browse, progress, status, install });
+            language.SelectedIndexChanged += OnLanguageChanged; browse.Click += OnBrowseClick; install.Click += OnInstallClick; FormClosing += OnWindowClosing; Shown += OnWindowShown;
+            ResumeLayout(false);
+            Translate();
+        }
+
         void OnLanguageChanged(object sender, System.EventArgs e)
         {
             Translate();
