@@ -9,6 +9,9 @@ public sealed record AccountTokens(string AccessToken, string RefreshToken, Date
 /// <summary>Profile of the signed-in account.</summary>
 public sealed record AccountProfile(int Id, string Name, string AvatarUrl, string GameNickname, string? AvatarImageUrl = null);
 
+/// <summary>Where the signed-in account's tokens are kept between sessions.</summary>
+public interface IAccountStore { AccountTokens? Load(); void Save(AccountTokens tokens); void Clear(); }
+
 /// <summary>Current-user token store protected with Windows data protection.</summary>
 public sealed class WindowsAccountStore : IAccountStore
 {

@@ -72,7 +72,8 @@ public static class AvatarImage
     }
 }
 
-public sealed record DraftPlayer(int Owner, string Name, string FactionSid, string HeroSid, int GoldDelta);
+public sealed record DraftPlayer(int Owner, string Name, string FactionSid, string HeroSid, int GoldDelta)
+{ public bool IsGoldOnly => string.IsNullOrEmpty(FactionSid) && string.IsNullOrEmpty(HeroSid); }
 
 public sealed record Draft(
     int SchemaVersion,

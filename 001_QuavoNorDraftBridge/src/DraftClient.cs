@@ -29,12 +29,12 @@ public sealed class DraftClient(HttpClient http) {
 		if (draft.RoomCode != code) throw new ImportException("wrong_room");
 		return draft;
 	}
-	public async Task<DownloadedTemplate> Template(string input, CancellationToken cancellationToken, bool useTournamentSettings = false, string baseId = "Jebus Cross.rmg.json", int settingsPresetId = 1, IReadOnlyCollection<string> artifactBans = null) {
+	public async Task<DownloadedTemplate> Template(string input, CancellationToken cancellationToken, bool useTournamentSettings = false, string baseId = "Jebus Cross.rmg.json", int settingsPresetId = 1, IReadOnlyCollection<string>? artifactBans = null) {
 		var code = DraftFormat.RoomCode(input);
 		// Bans are validated once here and reused, so the query and the check on the returned
 		// template use the same list.
 		var bans = ArtifactSelection.Validate(artifactBans);
-		TournamentSettings preset = null;
+		TournamentSettings? preset = null;
 		if (useTournamentSettings) {
 			if (settingsPresetId <= 0) throw new ImportException("invalid_settings_preset");
 			using var data = await Get("preset=" + settingsPresetId, cancellationToken, "/api/template-importer/settings").ConfigureAwait(false);
@@ -67,7 +67,7 @@ public sealed class DraftClient(HttpClient http) {
 		var settings = TournamentSettings.FromTemplate(template);
 		// Settings must be embedded exactly when a preset was requested, and then with the same
 		// revision and preset id, so an unrequested or stale settings block is refused.
-		if ((preset is null) != (settings is null) || preset is not null && (settings.Revision != preset.Revision || settings.PresetId != preset.PresetId)) throw new ImportException("tournament_settings_mismatch");
+		if ((preset is null) != (settings is null) || preset is not null && (settings?.Revision != preset.Revision || settings?.PresetId != preset.PresetId)) throw new ImportException("tournament_settings_mismatch");
 		return new(draft, template);
 	}
 	public async Task<GeneratorArtifact[]> Artifacts(CancellationToken token) {

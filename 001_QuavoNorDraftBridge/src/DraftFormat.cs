@@ -63,14 +63,16 @@ public static class DraftFormat
         "^(human|necro|unfrozen|nature|demon|dungeon)_hero_([1-9]|1[0-8])$",
         RegexOptions.CultureInvariant);
 
-    public static void Validate(Draft draft)
+    public static bool IsManagedTemplateName(string? name) => name?.StartsWith("QuavoNor - ", StringComparison.Ordinal) == true;
+
+    public static void Validate(Draft draft, bool mapDraft = false)
     {
         if (draft.SchemaVersion != 1 || RoomCode(draft.RoomCode) != draft.RoomCode ||
             draft.Players == null || draft.Players.Length != 2 || draft.HeroBans == null || draft.HeroBans.Length > 108)
             throw new FormatException("invalid_result");
         if (!draft.Players.Select(p => p.Owner).OrderBy(n => n).SequenceEqual(new[] { 1, 2 }))
             throw new FormatException("invalid_player_order");
-        if (draft.Players.Sum(p => p.GoldDelta) != 0) throw new FormatException("invalid_gold");
+        if (!mapDraft && draft.Players.Sum(p => p.GoldDelta) != 0) throw new FormatException("invalid_gold");
         foreach (DraftPlayer p in draft.Players)
         {
             if (p.Name == null || p.Name.Length > 100 || Math.Abs(p.GoldDelta) > 2_000_000_000L)
@@ -99,4 +101,4 @@ public sealed record BaseTemplateList(int SchemaVersion, BaseTemplate[] Template
 public sealed record SettingsChoice(int Id, string Name, string NameEn, int Revision);
 public sealed record SettingsChoiceList(int SchemaVersion, SettingsChoice[] Items);
 public sealed record GameDisplayName(string Sid, string Name, string NameEn);
-public sealed record GameDisplayNames(int SchemaVersion, GameDisplayName[] Factions, GameDisplayName[] Heroes);
+public sealed record GameDisplayNames(int SchemaVersion, GameDisplayName[] Factions, GameDisplayName[] Heroes) { public static readonly GameDisplayNames Empty = new(1, [], []); }

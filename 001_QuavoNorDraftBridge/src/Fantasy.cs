@@ -185,6 +185,23 @@ public sealed class FantasyFeedbackModel
 		delta = now - scalar.ChangedAt < 1 ? scalar.Delta : 0;
 		return value;
 	}
+	/// <summary>
+	/// Feeds a countdown under its key. The first call only records it. While active, crossing 10,
+	/// 5 or 3 seconds left (only those below the total) offers TimerWarning once per threshold; a
+	/// jump over several warns once, at the lowest.
+	/// </summary>
+	public void Timer(string key, int secondsLeft, int total, bool active, double now)
+	{
+		if (!timers.TryGetValue(key, out var old))
+		{
+			if (timers.Count >= 16) timers.Clear();
+			timers[key] = (secondsLeft, int.MaxValue, now);
+			return;
+		}
+		var crossed = LongThresholds.Where(t => t < total && secondsLeft <= t && old.Remaining > t).DefaultIfEmpty(0).Min();
+		timers[key] = (secondsLeft, crossed > 0 ? crossed : old.FedAt, now);
+		if (active && crossed > 0 && crossed < old.FedAt) Emit(FantasyCue.TimerWarning, key + ":" + crossed, now);
+	}
 	/// <summary>Expires only the protected notices.</summary>
 	public void Tick(double now)
 	{
@@ -314,18 +331,18 @@ public sealed class FantasyTradingSidebarLayout
 		// the lists above have taken.
 		PanelRect move(double y, double h)
 		{
-			var r = at(y, h); r.Y += shift; return r;
+			var r = at(y, h); return r with { Y = r.Y + shift };
 		}
 		Nick = at(0, 38);
 		MineTitle = at(48, 24);
 		// Mine takes 25% of the free height and All takes 75%. With free = 100, Mine grows 25,
 		// AllTitle through All move down 25, All grows 75, and Connect through Preset move down
 		// 100.
-		var mine = at(80, 148); mine.Height += free * .25; Mine = mine;
+		var mine = at(80, 148); Mine = mine with { Height = mine.Height + free * .25 };
 		shift = free * .25;
 		AllTitle = move(236, 24);
 		Filters = move(268, 30);
-		var all = move(306, 190); all.Height += free * .75; All = all;
+		var all = move(306, 190); All = all with { Height = all.Height + free * .75 };
 		shift = free;
 		Connect = move(496, 40);
 		CreateTitle = move(550, 24);
@@ -385,13 +402,13 @@ public sealed class FantasyDraftSidebarLayout
 		var shift = 0d;
 		PanelRect move(double y, double h)
 		{
-			var r = at(y, h); r.Y += shift; return r;
+			var r = at(y, h); return r with { Y = r.Y + shift };
 		}
 		JoinTitle = at(0, 26);
 		Search = at(30, 38);
 		// The room list takes 60% of the free height and the bid rows take 40%. Everything between
 		// them moves down 60%, and Trades moves down the full amount.
-		var rooms = at(74, 130); rooms.Height += free * .6; Rooms = rooms;
+		var rooms = at(74, 130); Rooms = rooms with { Height = rooms.Height + free * .6 };
 		shift = free * .6;
 		JoinHelp = move(208, 20);
 		Join = move(234, 34);
@@ -399,7 +416,7 @@ public sealed class FantasyDraftSidebarLayout
 		Nick = move(302, 34);
 		Mode = move(342, 34);
 		BidSearch = move(382, 36);
-		var br = move(422, 76); br.Height += free * .4; BidRooms = br;
+		var br = move(422, 76); BidRooms = br with { Height = br.Height + free * .4 };
 		shift = free;
 		Trades = move(506, 28);
 		Status = sidebar.Status;

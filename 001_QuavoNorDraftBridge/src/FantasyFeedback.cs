@@ -49,6 +49,10 @@ public sealed class FantasyInteraction { private sealed class Entry { public dou
 }
 public sealed class FantasyScalar{private bool ready;private double from,target,at;public double ChangedAt{get;private set;}=double.NegativeInfinity;public double Delta{get;private set;}
 /// <summary>
+/// A scalar made with a value shows it at once, as if it had been given that value first.
+/// </summary>
+public FantasyScalar(){}public FantasyScalar(double value){ready=true;from=target=value;}
+/// <summary>
 /// The first call returns actual at once. A change records Delta against the old target and
 /// restarts easing from the value shown at that moment.
 /// </summary>

@@ -26,10 +26,18 @@ public sealed class MapDraftClient(HttpClient http)
     /// Adds the map-draft prefix to the suffix and passes the body, token, cancellation and
     /// optional access value on unchanged, so Generate and any other map-draft request share one
     /// path.
+    /// With neutralFlip set, a flip action goes through MapDraftNeutralFlip.Send from the room's
+    /// current state, each step with a new requestId and the latest revision.
     /// </summary>
-    public Task<JsonElement> Call(string suffix, object body, string token,
-        CancellationToken ct, string? access = null)
-        => client.Call("/api/map-draft/" + suffix, body, token, ct, access);
+    public async Task<JsonElement> Call(string suffix, object body, string token,
+        CancellationToken ct, string? access = null, bool neutralFlip = false)
+    {
+        var action = neutralFlip ? TradeJson.Get(JsonSerializer.SerializeToElement(body), "action") : default;
+        if (TradeJson.Str(action, "type") != "flip") return await client.Call("/api/map-draft/" + suffix, body, token, ct, access);
+        var initial = await client.Call("/api/map-draft/" + suffix[..suffix.LastIndexOf('/')], null, token, ct, access);
+        return await MapDraftNeutralFlip.Send(initial, action, true, (data, step) => client.Call("/api/map-draft/" + suffix,
+            new { requestId = Guid.NewGuid(), revision = TradeJson.Num(data, "revision"), action = step }, token, ct, access), ct);
+    }
 
     /// <summary>
     /// Accepts two forms and throws FormatException("invalid_invite") for anything else. A bare
@@ -191,7 +199,7 @@ public static class MapDraftHandGrid
     /// Index 5 is past the large slots, so row = 1 + (5-4)/3 = 1, column 5-4 = 1, and the row has 3
     /// columns.
     /// </summary>
-    public static (int Row, int Column, int Columns) Locate(int count, int columns, int index)
+    public static (int Row, int Column, int Visible) Locate(int count, int columns, int index)
     {
         if (index < 0 || index >= count) throw new ArgumentOutOfRangeException(nameof(index));
         var rows = Rows(count, columns);

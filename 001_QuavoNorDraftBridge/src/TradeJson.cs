@@ -24,3 +24,13 @@ public static class TradeJson
     public static JsonElement[] Items(this JsonElement e) =>
         e.ValueKind == JsonValueKind.Array ? [.. e.EnumerateArray()] : [];
 }
+
+public static class FantasyJson
+{
+    /// <summary>Parses text into an element that outlives its document.</summary>
+    public static JsonElement Parse(string json)
+    {
+        using var document = JsonDocument.Parse(json);
+        return document.RootElement.Clone();
+    }
+}

@@ -8,6 +8,9 @@
  */
 using System.Text.Json;
 namespace QuavoNor.DraftBridge;
+public sealed record TradeChoice(string Value,string Kind,string Action,string Field="");
+public sealed record TradeCommand(string Key,Dictionary<string,object?> Body);
+public sealed record TradingPhase(int Index,string Type,string Status,int Free,int Price,int Multi,TradeChoice[] Choices,TradeCommand[] Commands);
 public static class TradingPhases
 {
  /// <summary>

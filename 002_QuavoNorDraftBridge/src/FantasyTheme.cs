@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using UnityEngine;
+using Object = UnityEngine.Object;
 namespace QuavoNor.DraftBridge;
 
 internal sealed class FantasyTheme : System.IDisposable
@@ -228,8 +229,8 @@ internal sealed class FantasyTheme : System.IDisposable
                     // only matter through any exception they raise, which aborts the load.
                     if(s.Width<=0||s.Height<=0||s.X.Last()!=s.Width||s.Y.Last()!=s.Height)
                         throw new System.IO.InvalidDataException("ui_grid_invalid");
-                    FantasySliceAxis.Build(s.Width,s.X,s.FixedX);
-                    FantasySliceAxis.Build(s.Height,s.Y,s.FixedY);
+                    FantasySliceAxis.Build(s.Width,s.X,s.FixedX,1);
+                    FantasySliceAxis.Build(s.Height,s.Y,s.FixedY,1);
                     sprites.Add(s.Name,s);
                     using var resource=typeof(FantasyTheme).Assembly.GetManifestResourceStream("ui-"+s.Name+".png")??
                         throw new System.IO.InvalidDataException("ui_texture_missing");
@@ -350,8 +351,8 @@ internal sealed class FantasyTheme : System.IDisposable
                         sprite.X.Last()!=sprite.Width||sprite.Y.Last()!=sprite.Height||
                         sprite.X.Concat(sprite.Y).Any(v=>v!=System.Math.Truncate(v)))
                         throw new System.IO.InvalidDataException("atlas4_grid_invalid");
-                    FantasySliceAxis.Build(sprite.Width,sprite.X,sprite.FixedX);
-                    FantasySliceAxis.Build(sprite.Height,sprite.Y,sprite.FixedY);
+                    FantasySliceAxis.Build(sprite.Width,sprite.X,sprite.FixedX,1);
+                    FantasySliceAxis.Build(sprite.Height,sprite.Y,sprite.FixedY,1);
                     using var resource=typeof(FantasyTheme).Assembly.GetManifestResourceStream
                         ("ui-"+sprite.Name+".png")??throw new System.IO.InvalidDataException("atlas4_texture_missing");
                     using var copy=new System.IO.MemoryStream();resource.CopyTo(copy);
@@ -394,8 +395,8 @@ internal sealed class FantasyTheme : System.IDisposable
                         sprite.X.Last()!=sprite.Width||sprite.Y.Last()!=sprite.Height||
                         sprite.X.Concat(sprite.Y).Any(v=>v!=System.Math.Truncate(v)))
                         throw new System.IO.InvalidDataException("card_grid_invalid");
-                    FantasySliceAxis.Build(sprite.Width,sprite.X,sprite.FixedX);
-                    FantasySliceAxis.Build(sprite.Height,sprite.Y,sprite.FixedY);
+                    FantasySliceAxis.Build(sprite.Width,sprite.X,sprite.FixedX,1);
+                    FantasySliceAxis.Build(sprite.Height,sprite.Y,sprite.FixedY,1);
                     using var resource=typeof(FantasyTheme).Assembly.GetManifestResourceStream
                         ("ui-"+sprite.Name+".png")??throw new System.IO.InvalidDataException("card_texture_missing");
                     using var copy=new System.IO.MemoryStream();resource.CopyTo(copy);
@@ -489,7 +490,7 @@ internal sealed class FantasyTheme : System.IDisposable
         var face=rect;
         // The glyph moves with press only when motion is Off, the same condition FantasyButton
         // uses for its face, so glyph and base move together.
-        if(Feedback?.Options.Motion==FantasyMotionLevel.Off)face.y+=interaction.Press*1.5f*Density;
+        if(Feedback?.Options.Motion==FantasyMotionLevel.Off)face.y+=(float)interaction.Press*1.5f*Density;
         var inset=System.Math.Min(face.width,face.height)*.23f;
         AtlasGlyph(new(face.x+inset,face.y+inset,face.width-2*inset,face.height-2*inset),icon,
             GUI.enabled?1-(float)interaction.Hover*.12f:.48f);
@@ -972,14 +973,14 @@ internal sealed class FantasyTheme : System.IDisposable
         var amount=System.Math.Max((float)interaction.Hover,focused?.7f:0);
         var face=rect;
         if(Feedback?.Options.Motion==FantasyMotionLevel.Off)
-            face.y+=interaction.Press*1.5f*Density;
+            face.y+=(float)interaction.Press*1.5f*Density;
         var isPrimary=resolved=="button_primary"||resolved=="card_flip_button";
         var control=isPrimary||resolved.StartsWith("icon_",System.StringComparison.Ordinal);
         var baseBrightness=resolved=="tab_inactive"?.68f:resolved=="button_secondary"?.85f:1;
         // Primary and icon controls darken by up to 14% on hover and get no hover overlay; other
         // assets get the overlay through the last Surface argument instead.
         var brightness=baseBrightness*(control?1-amount*.14f:1);
-        brightness*=1-interaction.Press*.09f;
+        brightness*=1-(float)interaction.Press*.09f;
         if(interaction.State==FantasyVisualState.Success)brightness*=1.08f;
         // Disabled primary buttons drop to 23% brightness, all others to 48%.
         if(!GUI.enabled)brightness*=resolved=="button_primary"?.23f:.48f;

@@ -51,7 +51,7 @@ internal sealed class FantasyTypography : IDisposable
 	internal bool NeedsWorkspaceDiagnostic(string scope) =>
 		Event.current.type == EventType.Repaint && !workspaceLogged.Contains(scope);
 
-	internal IDisposable WorkspaceDiagnostic(string scope, (string Label, GUIStyle Style)[] styles)
+	internal IDisposable WorkspaceDiagnostic(string scope, params (string Label, GUIStyle Style)[] styles)
 	{
 		// Marked before anything is drawn, so later repaint frames skip this scope even if no
 		// style matched.
@@ -178,7 +178,7 @@ internal sealed class FantasyTypography : IDisposable
 		return PanelTheme.UseResolvedFont(body);
 	}
 
-	internal void LogOnce(Color inheritedColor, Color inheritedContent, Color inheritedBackground, IEnumerable<(string L, GUIStyle S)> styles)
+	internal void LogOnce(Color inheritedColor, Color inheritedContent, Color inheritedBackground, params (string L, GUIStyle S)[] styles)
 	{
 		// This does not set logged, so each call before FlushDiagnostic replaces the style list
 		// and adds to headingStyles.

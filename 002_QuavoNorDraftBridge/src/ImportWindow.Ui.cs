@@ -173,7 +173,7 @@ internal sealed partial class ImportWindowState
     /// feedbackNumericDelta.
     /// </summary>
     private double FeedbackNumber(string key, double value) => visible && !panelClosing && FantasyWorkspace && fantasyTheme.Feedback is { } feedback
-        ? feedback.Model.Number(key, value, Now, ref feedbackNumericDelta) : value;
+        ? feedback.Model.Number(key, value, Now, out feedbackNumericDelta) : value;
 
     private void FeedbackCopied(string key)
     {

@@ -109,6 +109,35 @@ internal static class InteropCompatibility
         return actual.SequenceEqual(expected);
     }
 
+    private static IntPtr fieldDefaultAddress;
+
+    /// <summary>
+    /// Checks both files' hashes and both native entry points, then makes Il2CppInterop's
+    /// GetFieldDefaultValueHook target the field-default resolver instead of the timer function its
+    /// own lookup finds. Must run before the first type injection, which applies the hooks.
+    /// </summary>
+    internal static void Install()
+    {
+        if (Hash(Path.Combine(Paths.GameRootPath, "GameAssembly.dll")) != GameHash) throw new InvalidOperationException("interop_game_assembly_mismatch");
+        if (Hash(typeof(Il2CppInterop.Runtime.IL2CPP).Assembly.Location) != RuntimeHash) throw new InvalidOperationException("interop_runtime_mismatch");
+        var gameAssembly = Process.GetCurrentProcess().Modules.Cast<ProcessModule>().FirstOrDefault(m => string.Equals(m.ModuleName, "GameAssembly.dll", StringComparison.OrdinalIgnoreCase))
+            ?? throw new InvalidOperationException("interop_game_assembly_not_loaded");
+        timerAddress = gameAssembly.BaseAddress + TimerRva;
+        fieldDefaultAddress = gameAssembly.BaseAddress + FieldDefaultRva;
+        if (!Matches(timerAddress, TimerEntry)) throw new InvalidOperationException("interop_game_timer_entry_modified");
+        if (!Matches(fieldDefaultAddress, FieldDefaultEntry)) throw new InvalidOperationException("interop_field_default_entry_modified");
+        var hook = typeof(Il2CppInterop.Runtime.IL2CPP).Assembly.GetType("Il2CppInterop.Runtime.Injection.InjectorHelpers", true)!.GetField("GetFieldDefaultValueHook", StaticFields)?.GetValue(null);
+        var finder = hook?.GetType().GetMethod("FindTargetMethod", InstanceFields) ?? throw new InvalidOperationException("interop_field_default_hook_missing");
+        new HarmonyLib.Harmony(Plugin.Id + ".interop").Patch(finder, prefix: new HarmonyLib.HarmonyMethod(typeof(InteropCompatibility).GetMethod(nameof(FieldDefaultTarget), StaticFields)));
+    }
+
+    /// <summary>Replaces the hook's own target search with the corrected address.</summary>
+    private static bool FieldDefaultTarget(ref IntPtr __result)
+    {
+        __result = fieldDefaultAddress;
+        return false;
+    }
+
     /// <summary>
     /// Throws before touching the disk when the address is unset or its bytes differ. The report is
     /// therefore written only after a passing check, which is why gameTimerEntryUnchanged is a
@@ -122,7 +151,7 @@ internal static class InteropCompatibility
         // GetType with throwOnError and the null-forgiving GetField calls make a renamed injector
         // type, hook field or base field throw, rather than producing a partial report.
         var injectorHelpers = typeof(Il2CppInterop.Runtime.IL2CPP).Assembly.GetType("Il2CppInterop.Runtime.Injection.InjectorHelpers", true)!;
-        var loaderBase = timerAddress - TimerRva;
+        var loaderBase = (timerAddress - TimerRva).ToInt64();
         var hooks = new List<object>();
         foreach (var name in new[] { "GenericMethodGetMethodHook_Unity6", "GetTypeInfoFromTypeDefinitionIndexHook", "GetFieldDefaultValueHook", "FromIl2CppTypeHook", "FromNameHook" })
         {
@@ -155,6 +184,11 @@ internal static class InteropCompatibility
 /// lobby failure message and is null otherwise.
 /// </summary>
 internal sealed record ImportFeedback(bool LobbyUpdated, string? Warning);
+
+/// <summary>
+/// The lobby GameMode values (read by name as ints) whose start info carries tournament settings.
+/// </summary>
+internal enum PlayMode { OnTeams = 0, AllPick = 2, FreeForAll = 1000 }
 
 /// <summary>
 /// Reflection bridge to the game's file manager, lobby and input types. Every lookup is by name and

@@ -139,11 +139,11 @@ internal sealed partial class ImportWindowState
                         ? T(ready ? "map_draft_not_ready" : "map_draft_ready")
                         : (ready ? "✓ " : "") + T("map_draft_ready");
                     MapDraftPulse(actionRect, stage == MapDraftSetupStage.FinalReadiness && !ready);
-                    if (Click(actionRect, text, button, true, controlKind: "DrawMapDraftSeats", controlId: 88))
+                    if (Click(actionRect, text, button, true, source: "DrawMapDraftSeats", line: 88))
                     {
                         // The ready toggle goes through saving the settings with true. The
                         // returned result is discarded.
-                        _ = SaveMapDraftSettings(true);
+                        SaveMapDraftSettings(true);
                     }
                     GUI.enabled = enabled;
                 }
@@ -151,7 +151,7 @@ internal sealed partial class ImportWindowState
             else if (TradeJson.Yes(player, "solo"))
             {
                 // Only the host, during setup, can turn a solo seat back into an open seat.
-                if (setup && TradeJson.Yes(mapDraftData, "host") && Click(actionRect, FitTwo(T("map_draft_add_player"), actionRect.width - 12f, button), button, false, controlKind: "DrawMapDraftSeats", controlId: 91))
+                if (setup && TradeJson.Yes(mapDraftData, "host") && Click(actionRect, FitTwo(T("map_draft_add_player"), actionRect.width - 12f, button), button, false, source: "DrawMapDraftSeats", line: 91))
                 {
                     MapDraftCommand(new { type = "solo", slotIndex = slot, value = false });
                 }
@@ -163,7 +163,7 @@ internal sealed partial class ImportWindowState
                 bool enabled = GUI.enabled;
                 GUI.enabled = enabled && configured;
                 MapDraftPulse(actionRect, stage is MapDraftSetupStage.SetupReview or MapDraftSetupStage.WaitingForOpponent);
-                if (Click(actionRect, T("map_draft_take_seat"), button, true, controlKind: "DrawMapDraftSeats", controlId: 92))
+                if (Click(actionRect, T("map_draft_take_seat"), button, true, source: "DrawMapDraftSeats", line: 92))
                 {
                     MapDraftCommand(new { type = "seat", slotIndex = slot });
                 }
@@ -175,7 +175,7 @@ internal sealed partial class ImportWindowState
                 // 208 gives two buttons of 100, the second at x + 108.
                 Rect invite = new(actionRect.x, actionRect.y, (actionRect.width - 8f) / 2f, actionRect.height);
                 MapDraftPulse(invite, stage == MapDraftSetupStage.WaitingForOpponent);
-                if (Click(invite, T("map_draft_invite"), button, true, controlKind: "DrawMapDraftSeats", controlId: 96))
+                if (Click(invite, T("map_draft_invite"), button, true, source: "DrawMapDraftSeats", line: 96))
                 {
                     // The invite link is the current endpoint followed by the room's invitePath.
                     GUIUtility.systemCopyBuffer = PluginEndpoint.Current + TradeJson.Str(mapDraftData, "invitePath");
@@ -185,7 +185,7 @@ internal sealed partial class ImportWindowState
                 bool enabled = GUI.enabled;
                 // Only the host may fill the empty seat as a hotseat solo player.
                 GUI.enabled = enabled && TradeJson.Yes(mapDraftData, "host");
-                if (Click(new Rect(actionRect.x + (actionRect.width + 8f) / 2f, actionRect.y, (actionRect.width - 8f) / 2f, actionRect.height), T("map_draft_play_solo"), button, false, controlKind: "DrawMapDraftSeats", controlId: 97))
+                if (Click(new Rect(actionRect.x + (actionRect.width + 8f) / 2f, actionRect.y, (actionRect.width - 8f) / 2f, actionRect.height), T("map_draft_play_solo"), button, false, source: "DrawMapDraftSeats", line: 97))
                 {
                     MapDraftCommand(new { type = "solo", slotIndex = slot, value = true, hotseat = true });
                 }
@@ -197,7 +197,7 @@ internal sealed partial class ImportWindowState
         {
             bool enabled = GUI.enabled;
             GUI.enabled = enabled && configured;
-            if (Click(R(layout.Swap), "↔", button, controlKind: "DrawMapDraftSeats", controlId: 100))
+            if (Click(R(layout.Swap), "↔", button, source: "DrawMapDraftSeats", line: 100))
             {
                 MapDraftCommand(new { type = "swap" });
             }
@@ -239,7 +239,7 @@ internal sealed partial class ImportWindowState
         {
             DrawSingleLine(new Rect(choiceRow.x, y, choiceRow.width, 20f), T("map_draft_choices"), mapDraftSmall);
         }
-        if (Click(R(layout.TimerToggle), (mapDraftTimerEnabled ? "☑ " : "☐ ") + (FantasyWorkspace ? "" : T("map_draft_timer_enabled")), button, controlKind: "DrawMapDraftSettings", controlId: 116))
+        if (Click(R(layout.TimerToggle), (mapDraftTimerEnabled ? "☑ " : "☐ ") + (FantasyWorkspace ? "" : T("map_draft_timer_enabled")), button, source: "DrawMapDraftSettings", line: 116))
         {
             mapDraftTimerEnabled = !mapDraftTimerEnabled;
         }
@@ -261,14 +261,14 @@ internal sealed partial class ImportWindowState
             OpenMapDraftPopup("deck", deckRow);
         }
         Rect hideRow = R(layout.HideResult);
-        if (Click(FantasyWorkspace ? new Rect(hideRow.center.x - 14f, hideRow.y, 28f, hideRow.height) : hideRow, (mapDraftHideResult ? "☑ " : "☐ ") + (FantasyWorkspace ? "" : T("map_draft_hide_result")), button, controlKind: "DrawMapDraftSettings", controlId: 122))
+        if (Click(FantasyWorkspace ? new Rect(hideRow.center.x - 14f, hideRow.y, 28f, hideRow.height) : hideRow, (mapDraftHideResult ? "☑ " : "☐ ") + (FantasyWorkspace ? "" : T("map_draft_hide_result")), button, source: "DrawMapDraftSettings", line: 122))
         {
             mapDraftHideResult = !mapDraftHideResult;
         }
         // In the fantasy workspace the atlas button is tried first. When TryAtlasButton returns
         // false, or outside fantasy, a plain Click is used instead, with an empty label in
         // fantasy.
-        if ((FantasyWorkspace && fantasyTheme.TryAtlasButton(resetRow, "atlas6_reset", button, "draft:reset", out bool reset) ? reset : Click(resetRow, FantasyWorkspace ? "" : "↻", button, controlKind: "DrawMapDraftSettings", controlId: 123)))
+        if ((FantasyWorkspace && fantasyTheme.TryAtlasButton(resetRow, "atlas6_reset", button, "draft:reset", out bool reset) ? reset : Click(resetRow, FantasyWorkspace ? "" : "↻", button, source: "DrawMapDraftSettings", line: 123)))
         {
             // Reset restores dust 100, choices 4, timer 40, the Default deck and a visible result.
             // The timer is switched on unless some seat is solo.
@@ -302,7 +302,7 @@ internal sealed partial class ImportWindowState
         // Both branches place the button 36 pixels above the bottom; only the height differs, 34
         // against 30. Each button takes half the width less an 8-pixel gap.
         Rect browseRule = new(rect.x, FantasyWorkspace ? rect.yMax - 36f : rect.yMax - 36f, (fullWidth - 8f) / 2f, FantasyWorkspace ? 34 : 30);
-        if (Click(browseRule, T("map_draft_view_cards"), button, controlKind: "DrawMapDraftSettings", controlId: 133))
+        if (Click(browseRule, T("map_draft_view_cards"), button, source: "DrawMapDraftSettings", line: 133))
         {
             OpenMapDraftBrowser(-1);
         }
@@ -314,7 +314,7 @@ internal sealed partial class ImportWindowState
             mapDraftHover = T("map_draft_builder_factions");
         }
         GUI.enabled = enabled && mapDraftWork == null && configured && TradeJson.Yes(mapDraftData, "host");
-        if (Click(builderRule, T("map_draft_builder"), button, controlKind: "DrawMapDraftSettings", controlId: 139))
+        if (Click(builderRule, T("map_draft_builder"), button, source: "DrawMapDraftSettings", line: 139))
         {
             // The builder command carries two empty pick lists, one per slot.
             MapDraftCommand(new { type = "builder", picks = new[] { Array.Empty<int>(), Array.Empty<int>() } });

@@ -10,7 +10,6 @@
 using System.Text.Json;
 using Hex.UI;
 using Il2Cpp;
-using QuavoNor.FantasyUi;
 using UnityEngine;
 
 namespace QuavoNor.DraftBridge;
@@ -216,6 +215,7 @@ sealed partial class ImportWindowState
 		// the user's motion level; the plain view is always fully open.
 		var animatedOwned = FantasyWorkspace ? mapDraftPicksExpansion.Value(mapDraftPicksCollapsed ? 0 : 1, Now, fantasyTheme.Feedback?.Options.Motion ?? FantasyMotionLevel.Normal) : 1;
 		var owned = new MapDraftOwnedLayout(layout, animatedOwned);
+		Rect ToolbarRect(PanelRect r) => new(body.x + (float)r.X, body.y + (float)r.Y, (float)r.Width, (float)r.Height);
 		var handRect = ToolbarRect(owned.Hand);
 		if (TradeJson.Yes(mine, "ended"))
 		{
@@ -275,6 +275,7 @@ sealed partial class ImportWindowState
 		// Only pending entries in "pick" mode count toward the confirm cost.
 		var pendingPicks = TradeJson.Items(TradeJson.Get(mapDraftData, "pending")).Where(p => TradeJson.Str(p, "mode") == "pick").ToArray();
 		var hand = TradeJson.Items(TradeJson.Get(mapDraftData, "hand"));
+		int CardCost(JsonElement p) => TradeJson.Num(MapDraftCard(TradeJson.Num(Array.Find(hand, h => TradeJson.Num(h, "order") == TradeJson.Num(p, "order")), "cardId")), "cost");
 		var pendingCost = pendingPicks.Sum(p => CardCost(p));
 		var wasEnabled = GUI.enabled;
 		GUI.enabled = wasEnabled && !TradeJson.Yes(mine, "ended") && !TradeJson.Yes(mine, "confirmed");

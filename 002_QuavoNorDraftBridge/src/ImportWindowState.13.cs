@@ -30,9 +30,9 @@ namespace QuavoNor.DraftBridge {
     {
       // R copies a layout rect unchanged; S treats it as relative to the content window and adds
       // the window origin, which the workspace sections need.
-      Rect R(PanelRect r) => new(r.X, r.Y, r.Width, r.Height);
+      Rect R(PanelRect r) => new((float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
       Rect window = R(geometry.ContentWindow);
-      Rect S(PanelRect r) => new(window.x + r.X, window.y + r.Y, r.Width, r.Height);
+      Rect S(PanelRect r) => new(window.x + (float)r.X, window.y + (float)r.Y, (float)r.Width, (float)r.Height);
       // Font scale follows window width: an 800-wide window gives 0.8, so the small font is max(9,
       // (int)9.6) = 9; scaling stops below 650 or above 1150 pixels.
       float scale = Math.Clamp(window.width / 1000f, 0.65f, 1.15f);

@@ -524,7 +524,7 @@ internal sealed partial class ImportWindowState
         mapDraftSmall.alignment = TextAnchor.MiddleCenter;
         DrawSingleLine(label, text, mapDraftSmall);
         mapDraftSmall.alignment = oldAlignment;
-        if (Hover(label, interactive: true) || Hover(input, interactive: true))
+        if (Hover(label, true) || Hover(input, true))
             mapDraftHover = T(help);
     }
 

@@ -462,7 +462,7 @@ sealed partial class ImportWindowState
         float scale = (float)layout.Density;
         bool enabled = GUI.enabled;
         bool working = tradeWork is not null;
-        Rect Shift(Rect value) => new(value.x + area.x, value.y + area.y, value.width, value.height);
+        Rect Shift(PanelRect value) => new((float)value.X + area.x, (float)value.Y + area.y, (float)value.Width, (float)value.Height);
         Rect presets = Shift(layout.PresetPopup(TradeJson.Items(tradePresets).Length));
         // The menu is at least 180 scaled units wide or as wide as its text plus 16, but never
         // wider than the area. Its position is clamped so it fits: in an area from 0 to 400 with

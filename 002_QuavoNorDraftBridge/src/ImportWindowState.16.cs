@@ -100,7 +100,7 @@ internal sealed partial class ImportWindowState {
             if(role.Length==0&&status=="waiting"){
                 var enabled=GUI.enabled;GUI.enabled=enabled&&!TradingCommandBusy;var labelWidth=Math.Min(90*d,rect.width*.3f);var h=26*d;
                 DrawSingleLine(new(rect.x+5,rect.y+26*d,labelWidth,h),T("trade_nick"),tradeSmallStyle);
-                tradeNick=TradeLobbyInput(new(rect.x+labelWidth+8,rect.y+26*d,rect.width-labelWidth-14,h),"trade_nick",tradeNick);
+                tradeNick=TradeLobbyInput(new(rect.x+labelWidth+8,rect.y+26*d,rect.width-labelWidth-14,h),"trade_nick",tradeNick,50);
                 if(TradeJson.Yes(room,"is_locked")){DrawSingleLine(new(rect.x+5,rect.y+55*d,labelWidth,h),T("trade_password"),tradeSmallStyle);
                     tradePassword=TradeLobbyInput(new(rect.x+labelWidth+8,rect.y+55*d,rect.width-labelWidth-14,h),"trade_password",tradePassword,10);}
                 GUI.enabled=enabled;
@@ -196,7 +196,7 @@ internal sealed partial class ImportWindowState {
             // The hit id includes the phase index and the choice value, so identical values in
             // different phases get different controls.
             if(UiHit(cell,new(""),linkHit,"trade-choice:"+phase.Index+":"+choice.Value,
-                selected?FantasyCue.Deselect:FantasyCue.Select,hoverCue:true)){
+                selected?FantasyCue.Deselect:FantasyCue.Select,highlight:true)){
                 tradeTyping="";typing=false;
                 // In multi-select phases a click toggles the value, and a new value is added only
                 // while fewer than Multi values are selected. Otherwise the click works as a
@@ -290,10 +290,10 @@ internal sealed partial class ImportWindowState {
         "swamp_boots_artifact","pole_star_artifact","holy_sigil_of_the_second_man_artifact"};
     static readonly string[] RuleSlideKeys={"fantasy_rules_prepare","fantasy_rules_choose","fantasy_rules_confirm","fantasy_rules_pass","fantasy_rules_exit","fantasy_rules_results"};
     /// <summary>
-    /// Only the X coordinate is shifted by a.bounds.x; Y and the size are copied unchanged.
+    /// Only the X coordinate is shifted by a.x; Y and the size are copied unchanged.
     /// </summary>
-    private static Rect OffsetRect(PanelRect r, ref bk a) => new(a.bounds.x + (float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
-    internal static Rect AbsoluteRect(PanelRect r) => new((float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
+    private static Rect OffsetRect(PanelRect r, ref Rect a) => new(a.x + (float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
+    internal static Rect jm(PanelRect r) => new((float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
     /// <summary>
     /// Measures pixel width with the card title style, for text-fitting helpers that take a width
     /// function.
@@ -301,13 +301,21 @@ internal sealed partial class ImportWindowState {
     double CardTitleWidth(string t) => mapDraftCardTitle.CalcSize(new(t)).x;
     double CardCaptionWidth(string t) => mapDraftCardTitle.CalcSize(new(t)).x;
     double CardLabelWidth(string t) => mapDraftCardTitle.CalcSize(new(t)).x;
-    double ButtonWidth(string s) => button.CalcSize(new(s)).x;
+    double MeasureButtonText(string s) => button.CalcSize(new(s)).x;
+    /// <summary>
+    /// Selects a search result as a click on its row does; keepScroll leaves the description where it was.
+    /// </summary>
+    void Select(int index, bool keepScroll) { selected = index; if (!keepScroll) descriptionScroll = default; status = T("selected_room", results[index].RoomCode); }
     /// <summary>
     /// These measure with tradeStatusStyle, which DrawTradeStatus creates before handing them to
     /// TextFit.
     /// </summary>
     double StatusLineWidth(string s)=>tradeStatusStyle.CalcSize(new(s)).x;double StatusWrapWidth(string s)=>tradeStatusStyle.CalcSize(new(s)).x;
     sealed record ContactLink(string Id, string Subtitle, string Url);
-    private sealed partial record FantasyRoomEntry(string Code,string Profile,string Owner,string Status="created",
-        FantasyRoomFamily? Family=null);
+}
+
+internal static class PanelRectProjection
+{
+    /// <summary>Places a layout rect given relative to area into area's coordinates.</summary>
+    internal static Rect Project(this Rect area, PanelRect r) => new(area.x + (float)r.X, area.y + (float)r.Y, (float)r.Width, (float)r.Height);
 }

@@ -170,7 +170,7 @@ internal sealed partial class ImportWindowState
                 // The lifetime token passed to Task.Run only governs whether the task starts;
                 // LogoutAsync itself receives no token.
                 var accountCts = lifetime.Token;
-                logoutTask = Task.Run(async () => await contactClient.LogoutAsync(), accountCts);
+                logoutTask = Task.Run(async () => await this.account.Logout(accountCts), accountCts);
             }
         }
         else
@@ -194,7 +194,7 @@ internal sealed partial class ImportWindowState
                     loginCancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                     var token = loginCancellation.Token;
                     var language = Plugin.Language;
-                    accountTask = Task.Run(async () => await contactClient.LoginAsync(language, token), token);
+                    accountTask = Task.Run(async () => await this.account.Login(language, url => Interlocked.Exchange(ref browserUrl, url), token), token);
                     status = T("account_browser");
                 }
             }
@@ -481,12 +481,12 @@ internal sealed partial class ImportWindowState
 
     /// <summary>Keeps a truncated status readable by falling back to two fitting lines.</summary>
     private static string FitTwo(string value, float width, GUIStyle style)
-        => TextFit.TwoLines(value, width, text => TextHeight(text, style));
+        => TextFit.TwoLines(value, width, text => style.CalcSize(new GUIContent(text)).x);
     /// <summary>
     /// Trims the text to what fits on one line of the rect's width, measured with the given style.
     /// </summary>
     private void DrawSingleLine(Rect rect, string text, GUIStyle style)
-        => UiText(rect, new GUIContent(TextFit.SingleLine(text, rect.width, value => TextHeight(value, style))), style);
+        => UiText(rect, new GUIContent(TextFit.SingleLine(text, rect.width, value => style.CalcSize(new GUIContent(value)).x)), style);
 
     /// <summary>
     /// Each contact cell is an invisible hit area that opens its URL, with an icon and two text

@@ -121,7 +121,7 @@ namespace QuavoNor.DraftBridge {
       // Recomputed after the input is drawn, so the button reflects the text typed this frame.
       // When requireText is set, text that is only whitespace disables submitting.
       GUI.enabled = outer && !busy && (!requireText || value.Trim().Length > 0);
-      submit = fantasyTheme.FantasyButton(new Rect(rect.xMax - 40f * density, rect.y, 40f * density, rect.height), busy ? "…" : "", fantasyButton, id + ":search", icon: busy ? "input_field" : "icon_search")
+      submit = fantasyTheme.FantasyButton(new Rect(rect.xMax - 40f * density, rect.y, 40f * density, rect.height), busy ? "…" : "", fantasyButton, id + ":search", asset: busy ? "input_field" : "icon_search")
         || (enter && GUI.enabled);
       GUI.enabled = outer;
       return value;
@@ -155,7 +155,7 @@ namespace QuavoNor.DraftBridge {
 
     void DrawFantasySidebar(Rect bounds) {
       // Only bounds.x is added, so layout Y values are used without shifting.
-      Rect R(PanelRect value) => new Rect(bounds.x + value.X, value.Y, value.Width, value.Height);
+      Rect R(PanelRect value) => new Rect(bounds.x + (float)value.X, (float)value.Y, (float)value.Width, (float)value.Height);
       // The app's GUI colours are captured before the Colors scope changes them, so the diagnostic
       // log can report them.
       Color appTint = GUI.color, appContent = GUI.contentColor, appBackground = GUI.backgroundColor;
@@ -174,17 +174,17 @@ namespace QuavoNor.DraftBridge {
       // This lets a size change take effect and undoes any leftover change from a helper.
       fantasyText ??= PanelTheme.Style(15);
       fantasySmall ??= PanelTheme.Style(15);
-      fantasyTitle ??= PanelTheme.Style(24, bold: true);
-      fantasyHeading ??= PanelTheme.Style(19, bold: true);
-      fantasyButton ??= PanelTheme.Style(17, button: true);
-      fantasyBrand ??= PanelTheme.Style(27, bold: true);
-      fantasyNumber ??= PanelTheme.Style(27, bold: true, button: true);
+      fantasyTitle ??= PanelTheme.Style(24, true);
+      fantasyHeading ??= PanelTheme.Style(19, true);
+      fantasyButton ??= PanelTheme.Style(17, false, true);
+      fantasyBrand ??= PanelTheme.Style(27, true);
+      fantasyNumber ??= PanelTheme.Style(27, true, true);
       fantasyMetadata ??= PanelTheme.Style(15);
-      fantasyNick ??= PanelTheme.Style(17, button: true);
-      fantasyPlayerCaption ??= PanelTheme.Style(14, button: true);
-      fantasyDelta ??= PanelTheme.Style(17, button: true);
-      fantasyPrimary ??= PanelTheme.Style(19, bold: true, button: true);
-      fantasyCount ??= PanelTheme.Style(15, button: true);
+      fantasyNick ??= PanelTheme.Style(17, false, true);
+      fantasyPlayerCaption ??= PanelTheme.Style(14, false, true);
+      fantasyDelta ??= PanelTheme.Style(17, false, true);
+      fantasyPrimary ??= PanelTheme.Style(19, true, true);
+      fantasyCount ??= PanelTheme.Style(15, false, true);
       fantasyText.fontSize = FantasyTheme.Type.Size(17, density);
       fantasySmall.fontSize = FantasyTheme.Type.Size(15, density);
       fantasyTitle.fontSize = FantasyTheme.Type.Size(24, density);

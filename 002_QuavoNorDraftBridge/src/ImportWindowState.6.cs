@@ -116,7 +116,7 @@ internal sealed partial class ImportWindowState
         GUI.enabled = primaryEnabled && !dropdownOpen;
         // The empty-list text is the hint when the query is empty, otherwise the status, otherwise
         // "no results".
-        FantasyRoomList(PageRect(layout.RoomList), layout, rooms, ref scroll, "generator:rooms", selected >= 0 && selected < loaded.Length ? loaded[selected].RoomCode : "", row => Select(row, false), query.Value.Length == 0 ? T("hint") : status.Length > 0 ? status : T("no_results"), request != null, null, (row, point) => ShowRoomContext(loaded, row, point), FantasyError(status) ? FantasyRoomTone.Error : FantasyRoomTone.Normal);
+        FantasyRoomList(PageRect(layout.RoomList), layout, rooms, ref scroll, "generator:rooms", selected >= 0 && selected < loaded.Length ? loaded[selected].RoomCode : "", row => Select(row, false), query.Value.Length == 0 ? T("hint") : status.Length > 0 ? status : T("no_results"), request != null, null, (row, point) => OpenMapDraftContext(loaded[row].RoomCode, point), FantasyError(status) ? FantasyRoomTone.Error : FantasyRoomTone.Normal);
 
         float buttonHeight = 18f * d;
         // An out-of-range index, such as -1 or a shrunk result set, yields no selected room.
@@ -234,7 +234,7 @@ internal sealed partial class ImportWindowState
                 // them.
                 int imported = fantasySmall.fontSize;
                 fantasySmall.fontSize = FantasyTheme.Type.Size(14, d);
-                FantasyLine(Rect(mockup.FactionName), DisplayName(p.FactionSid), fantasySmall);
+                FantasyLine(Rect(mockup.FactionName), DisplayName(p.FactionSid, false), fantasySmall);
                 if (goldOnly) FantasyLine(Rect(mockup.HeroName), DisplayName(p.HeroSid, true), fantasySmall);
                 else fantasyTheme.Typography.Draw(Rect(mockup.HeroName), FantasyFitTwo(DisplayName(p.HeroSid, true), (float)mockup.HeroName.Width, fantasySmall), fantasySmall);
                 fantasySmall.fontSize = imported;
@@ -254,7 +254,7 @@ internal sealed partial class ImportWindowState
                 fantasyNumber.fontSize = balanceSize;
                 fantasyDelta.normal.textColor = p.GoldDelta > 0 ? FantasyTheme.Success : p.GoldDelta < 0 ? FantasyTheme.Error : FantasyTheme.Muted;
                 FantasyLine(Rect(mockup.Delta), delta, fantasyDelta);
-                if (Hover(card)) fantasyHint = p.Name + "\n" + DisplayName(p.FactionSid) + " · " + DisplayName(p.HeroSid, true) + "\n" + T("trade_available") + ": " + amount + " · " + T("detail_gold", delta);
+                if (Hover(card)) fantasyHint = p.Name + "\n" + DisplayName(p.FactionSid, false) + " · " + DisplayName(p.HeroSid, true) + "\n" + T("trade_available") + ": " + amount + " · " + T("detail_gold", delta);
             }
         }
         else FantasyLabel(new(result.x + 8f * d, result.y + 36f * d, result.width - 16f * d, result.height - 44f * d), item == null ? T("fantasy_choose_room") : detail, fantasyText);
@@ -318,7 +318,7 @@ internal sealed partial class ImportWindowState
                 contactIcons[item.Id] = icon;
             }
             // Clicking the icon opens the contact's URL.
-            if (UiHit(r, new GUIContent(""), linkHit, "social:" + item.Id, FantasyCue.Back, true, ui: "DrawFantasyContacts", line: 232)) Application.OpenURL(item.Url);
+            if (UiHit(r, new GUIContent(""), linkHit, "social:" + item.Id, FantasyCue.Back, true, source: "DrawFantasyContacts", line: 232)) Application.OpenURL(item.Url);
             if (icon is not null) GUI.DrawTexture(new(r.x + 3f * d, r.y + 3f * d, r.width - 6f * d, r.height - 6f * d), icon, ScaleMode.ScaleToFit, true);
             if (Hover(r)) fantasyHint = T("contact_" + item.Id) + " · " + item.Subtitle;
         }

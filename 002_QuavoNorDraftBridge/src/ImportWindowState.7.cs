@@ -71,7 +71,7 @@ namespace QuavoNor.DraftBridge
             GUI.enabled = enabled && FantasyLobbyPresentation.CanJoinDraft(
                 mapDraftWork != null, mapDraftSelectedHistory, joinRooms);
             if (fantasyTheme.FantasyButton(Place(layout.Join), T("fantasy_draft_enter_selected"), fantasyButton,
-                    "draft:join", role: "button_secondary"))
+                    "draft:join", asset: "button_secondary"))
             {
                 // Both join paths set mapDraftInvitation before calling JoinMapDraft, which takes
                 // the room from that field.
@@ -290,7 +290,7 @@ namespace QuavoNor.DraftBridge
                 FantasyRoomList(Place(layout.Mine), sidebar, mine.Select(AuctionEntry).ToArray(),
                     ref tradeMineScroll, "trade:mine", tradeKey, i => SelectFantasyAuction(mine[i]),
                     T("trade_rooms_empty"), busy,
-                    openContext: (i, point) => FantasyAuctionContext(mine[i], point, true));
+                    context: (i, point) => FantasyAuctionContext(mine[i], point, true));
             }
             FantasySectionHeader(Place(layout.AllTitle), T("trade_recent_rooms"));
             // Switch indices map onto FantasyRoomFilter in the order All, Active, Completed. A
@@ -304,7 +304,7 @@ namespace QuavoNor.DraftBridge
             FantasyRoomList(Place(layout.All), sidebar, rooms.Select(AuctionEntry).ToArray(),
                 ref tradeRecentScroll, "trade:all", tradeKey, i => SelectFantasyAuction(rooms[i]),
                 T("trade_rooms_empty"), busy,
-                openContext: (i, point) => FantasyAuctionContext(rooms[i], point, false));
+                context: (i, point) => FantasyAuctionContext(rooms[i], point, false));
 
             var cr = Place(layout.Connect);
             float actionWidth = 220 * scale;
@@ -314,7 +314,7 @@ namespace QuavoNor.DraftBridge
             // Connect stays disabled until the code has non-whitespace text.
             GUI.enabled = freeze && tradeKey.Trim().Length > 0;
             if (fantasyTheme.FantasyButton(new Rect(cr.xMax - actionWidth, cr.y, actionWidth, cr.height),
-                    T("trade_connect"), fantasyButton, "trade:connect", role: "button_secondary"))
+                    T("trade_connect"), fantasyButton, "trade:connect", asset: "button_secondary"))
             {
                 tradeTyping = "";
                 typing = false;
@@ -403,7 +403,7 @@ namespace QuavoNor.DraftBridge
                 GUI.enabled = enabled && !busy;
                 fantasyTheme.QuietPanel(ctx);
                 if (fantasyTheme.FantasyButton(ctx, T("trade_clone"), fantasyButton,
-                        "trade:clone", role: "input_field"))
+                        "trade:clone", asset: "input_field"))
                 {
                     // The room is copied and the menu cleared before cloning, so the menu closes
                     // on this click.
@@ -449,10 +449,10 @@ namespace QuavoNor.DraftBridge
             {
                 if (workspaceParagraphs.Count > 256) workspaceParagraphs.Clear();
                 using var writingStyle = fantasyTheme.Typography.Use(style);
-                // Text is wrapped to the width, using MeasureLength as the fit test, while the
+                // Text is wrapped to the width, using the style's width as the fit test, while the
                 // theme typography for this style is active.
                 string wrapped = TextFit.Wrap(text, Math.Max(1, width),
-                    value => MeasureLength(value, width, false));
+                    value => style.CalcSize(new GUIContent(value)).x);
                 // Height has a floor of fontSize+5. For example, a 14-point style is never
                 // reported shorter than 19.
                 value = (wrapped, Math.Max(style.fontSize + 5,
@@ -556,8 +556,8 @@ namespace QuavoNor.DraftBridge
                 // The caption wraps onto two lines only when its box is at least 2.35 font sizes
                 // tall. Otherwise it is fitted to a single line.
                 target = caption.Height >= style.fontSize * 2.35f
-                    ? TextFit.TwoLines(text, Math.Max(1, caption.Width), value => MeasureLength(value, caption.Width, true))
-                    : TextFit.SingleLine(text, Math.Max(1, caption.Width), value => MeasureLength(value, caption.Width, false));
+                    ? TextFit.TwoLines(text, Math.Max(1, caption.Width), value => style.CalcSize(new GUIContent(value)).x)
+                    : TextFit.SingleLine(text, Math.Max(1, caption.Width), value => style.CalcSize(new GUIContent(value)).x);
                 workspaceCaptions[captionKey] = target;
             }
             // Checkbox labels starting with ☑ or ☐ skip fitting and are drawn as given.
@@ -580,7 +580,7 @@ namespace QuavoNor.DraftBridge
             bool clicked = fantasyTheme.FantasyButton(rect,
                 iconOnly ? "" : target, style,
                 WorkspaceStaticId("work:" + id, rect), primary, false,
-                role: text == "×" ? "icon_close" : text == "—" ? "icon_collapse" :
+                asset: text == "×" ? "icon_close" : text == "—" ? "icon_collapse" :
                     text == "↔" ? "card_flip_button" : null,
                 danger ? FantasyTheme.Error : null,
                 !GUI.enabled && (TradingCommandBusy && tradingTab ||

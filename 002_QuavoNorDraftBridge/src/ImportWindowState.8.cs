@@ -31,14 +31,14 @@ internal sealed partial class ImportWindowState
         SidebarBounds sidebar = SidebarBounds.At(Screen.width, Screen.height, motion.Value(Now), Plugin.FantasyUI);
         // Layout rects are relative to the sidebar, so only X is shifted by the sidebar's left
         // edge and Y stays in screen space.
-        Rect R(PanelRect by) => new((float)(sidebar.X + by.X), by.Y, by.Width, by.Height);
+        Rect R(PanelRect by) => new((float)(sidebar.X + by.X), (float)by.Y, (float)by.Width, (float)by.Height);
         GenerationModalLayout layout = new(sidebar.Width, sidebar.Height, FantasyWorkspace);
         float d = (float)layout.Density;
         Color oldColor = GUI.color;
         // A translucent black fill dims the sidebar behind the modal, and the previous GUI color
         // is restored right after.
         GUI.color = new Color(0f, 0f, 0f, 0.78f);
-        GUI.DrawTexture(new Rect(sidebar.X, 0f, sidebar.Width, sidebar.Height), Texture2D.whiteTexture, ScaleMode.StretchToFill, true);
+        GUI.DrawTexture(new Rect((float)sidebar.X, 0f, (float)sidebar.Width, (float)sidebar.Height), Texture2D.whiteTexture, ScaleMode.StretchToFill, true);
         GUI.color = oldColor;
         if (FantasyWorkspace) fantasyTheme.FantasyModal(R(layout.Window));
         else UiPanel(R(layout.Window), PanelTheme.Background, PanelTheme.Gold);
@@ -46,7 +46,7 @@ internal sealed partial class ImportWindowState
         // density with a floor; at density 0.4, 18 × 0.4 = 7.2 becomes 7 and is clamped to 9.
         GUIStyle title = generationTitleStyle ?? (generationTitleStyle = PanelTheme.Style(18, true));
         title.fontSize = Math.Max(9, (int)(18f * d));
-        GUIStyle text = generationTextStyle ?? (generationTextStyle = PanelTheme.Style(13, wrap: true));
+        GUIStyle text = generationTextStyle ?? (generationTextStyle = PanelTheme.Style(13));
         text.fontSize = Math.Max(8, (int)(13f * d));
         GUIStyle actionStyle = generationActionStyle ?? (generationActionStyle = PanelTheme.Style(15, true, true));
         actionStyle.fontSize = Math.Max(9, (int)(15f * d));
@@ -187,9 +187,9 @@ internal sealed partial class ImportWindowState
         var ct = lifetime.Token;
         importSummaryTask = Task.Run(async () =>
         {
-            using HttpResponseMessage response = await Http.GetAsync(
-                "/api/draft/rooms/" + DraftFormat.RoomCode(code), HttpCompletionOption.ResponseHeadersRead, ct);
-            byte[] body = await ReadResponseBody(response, 2097152, ct);
+            using HttpResponseMessage response = await http.GetAsync(
+                PluginEndpoint.Current + "/api/draft/rooms/" + DraftFormat.RoomCode(code), HttpCompletionOption.ResponseHeadersRead, ct);
+            byte[] body = await NetworkBytes.Read(response.Content, 2097152, ct);
             // A non-success status returns a default element whose ValueKind is Undefined, which
             // UpdateImportSummary records as a failure.
             if (!response.IsSuccessStatusCode)
@@ -284,6 +284,8 @@ internal sealed partial class ImportWindowState
         if (clicked && !selecting) { input.SelectAll(); inputCaretId = id; inputCaretAt = Now; active = true; }
         if (active && inputCaretId != id) { inputCaretId = id; inputCaretAt = Now; }
         GUIStyle style = field;
+        float Width(string text) => style.CalcSize(new GUIContent(text)).x;
+        double FitWidth(string text) => Width(text);
         Color oldText = style.normal.textColor;
         TextAnchor oldAnchor = style.alignment;
         style.alignment = TextAnchor.MiddleLeft;
@@ -390,7 +392,7 @@ internal sealed partial class ImportWindowState
         MapDraftFlipFrame projected = visual.Frame(face, Now);
         // Active is copied from the logical frame, so anything that depends on it follows the
         // shared timing, not the shortened visual one.
-        projected.Active = logical.Active;
+        projected = projected with { Active = logical.Active };
         return projected;
     }
 

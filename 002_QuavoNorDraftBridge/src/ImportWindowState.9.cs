@@ -44,12 +44,12 @@ internal sealed partial class ImportWindowState
         if (oldQuery != mapDraftRoomQuery) mapDraftAllScroll = default;
         // The button has no label because the magnifier is painted over it on the next line; Enter
         // in the field searches too.
-        if (Click(Y(L.RoomSearch), "") || enter) SearchMapDraftRoomsFromInput();
+        if (Click(Y(L.RoomSearch), "", button) || enter) SearchMapDraftRoomsFromInput();
         PanelTheme.Magnifier(Y(L.RoomSearch), PanelTheme.Gold);
         // The history is filtered by the query again on every event, and the scroll offset is
         // passed by ref so the list writes it back.
         DrawMapDraftHistory(Y(L.Rooms), (float)L.RowHeight, MapDraftRoomList.Filter(mapDraftHistory, mapDraftLobby, mapDraftRoomQuery), ref mapDraftAllScroll);
-        GUIStyle helpStyle = mapDraftHelp ??= PanelTheme.Style(12, italic: true);
+        GUIStyle helpStyle = mapDraftHelp ??= PanelTheme.Style(12);
         // The help font is clamped between 7 and one below the label size, and otherwise takes 65%
         // of the help row height.
         helpStyle.fontSize = Math.Max(7, Math.Min(label.fontSize - 1, (int)(L.JoinHelp.Height * .65)));
@@ -66,7 +66,7 @@ internal sealed partial class ImportWindowState
         // enabled now holds the state set above; bid search is further disabled while a search is
         // running or the query is blank.
         bool enabled = GUI.enabled; GUI.enabled = enabled && mapDraftBidSearch == null && mapDraftBidQuery.Trim().Length > 0;
-        if (Click(Y(L.BidSearch), "") || enterBid) SearchMapDraftBids();
+        if (Click(Y(L.BidSearch), "", button) || enterBid) SearchMapDraftBids();
         PanelTheme.Magnifier(Y(L.BidSearch), PanelTheme.Gold);
         GUI.enabled = enabled;
         DrawMapDraftBidResults(Y(L.BidRooms), (float)L.RowHeight);
@@ -89,7 +89,7 @@ internal sealed partial class ImportWindowState
         if (Click(Y(L.Create), T("map_draft_create_short"), button, GUI.enabled)) OpenMapDraft(mapDraftSelectedBid);
         GUI.enabled = enabled;
         // A null argument opens a draft that is not tied to any bid result.
-        if (Click(Y(L.Alternative), T("map_draft_without_trades"))) OpenMapDraft(null);
+        if (Click(Y(L.Alternative), T("map_draft_without_trades"), button)) OpenMapDraft(null);
         // The status row shows loading while a bid search runs, and otherwise the last notice.
         DrawSingleLine(Y(L.Status), mapDraftBidSearch != null ? T("loading") : mapDraftNotice, helpStyle);
         GUI.enabled = en;
@@ -104,7 +104,7 @@ internal sealed partial class ImportWindowState
         UiPanel(rect, PanelTheme.Panel, PanelTheme.Border);
         // 20 px are kept free for the vertical scrollbar.
         float width = rect.width - 20;
-        mapDraftRoomsScroll = UiScroll(rect, mapDraftRoomsScroll, new(0, 0, width, Math.Max(rect.height, mapDraftBidResults.Length * row)), scrollbar: scrollbar);
+        mapDraftRoomsScroll = UiScroll(rect, mapDraftRoomsScroll, new(0, 0, width, Math.Max(rect.height, mapDraftBidResults.Length * row)), false, true, GUI.skin.horizontalScrollbar, scrollbar, GUI.skin.scrollView);
         // With row 24, scroll 100 and height 120, first is 4 and end is 4 + 5 + 2 = 11, clamped to
         // the result count; the two extra rows cover rows that are only partly shown.
         int first = Math.Max(0, (int)(mapDraftRoomsScroll.y / row));
@@ -112,14 +112,14 @@ internal sealed partial class ImportWindowState
         {
             var item = mapDraftBidResults[i]; Rect r = new(0, i * row, width, row);
             if (item.RoomCode == mapDraftSelectedBid) PanelTheme.Fill(r, PanelTheme.Border);
-            DrawSingleLine(new(4, r.y, width * .22f - 4, row), item.RoomCode);
+            DrawSingleLine(new(4, r.y, width * .22f - 4, row), item.RoomCode, label);
             // The room code takes the left 22% and the player pair the remaining 78%.
-            DrawSingleLine(new(width * .22f, r.y, width * .78f - 4, row), item.Player1 + " vs " + item.Player2);
+            DrawSingleLine(new(width * .22f, r.y, width * .78f - 4, row), item.Player1 + " vs " + item.Player2, label);
             if (UiHit(r, GUIContent.none, linkHit, "bid-result:" + item.RoomCode, FantasyCue.Action))
             { mapDraftSelectedBid = item.RoomCode; tradeTyping = ""; typing = false; }
         }
         // An empty list shows loading while a search runs, and otherwise the empty-rooms text.
-        if (mapDraftBidResults.Length == 0) DrawSingleLine(new(4, 0, width - 8, row), T(mapDraftBidSearch != null ? "loading" : "trade_rooms_empty"));
+        if (mapDraftBidResults.Length == 0) DrawSingleLine(new(4, 0, width - 8, row), T(mapDraftBidSearch != null ? "loading" : "trade_rooms_empty"), label);
         UiEndScroll(GUI.enabled);
     }
 
@@ -151,24 +151,24 @@ internal sealed partial class ImportWindowState
                 if (join && mapDraftWork == null) { mapDraftInvitation = code; JoinMapDraft(); return; }
             }
         }
-        scroll = UiScroll(rect, scroll, new(0, 0, width, Math.Max(rect.height, rooms.Length * row)), scrollbar: scrollbar);
+        scroll = UiScroll(rect, scroll, new(0, 0, width, Math.Max(rect.height, rooms.Length * row)), false, true, GUI.skin.horizontalScrollbar, scrollbar, GUI.skin.scrollView);
         for (int i = 0; i < rooms.Length; i++)
         {
             // Rows wholly above or below the visible window are skipped.
             var room = rooms[i]; float y = i * row; if (y + row < scroll.y || y > scroll.y + rect.height) continue;
             if (TradeJson.Str(room, "roomCode") == mapDraftSelectedHistory) PanelTheme.Fill(new(0, y, width, row), PanelTheme.Rgb(0x302819));
-            float timeWidth = width * .23f, statusWidth = width * .27f; DrawSingleLine(new(4, y, timeWidth - 6, row), TradeJson.Str(room, "roomCode"));
+            float timeWidth = width * .23f, statusWidth = width * .27f; DrawSingleLine(new(4, y, timeWidth - 6, row), TradeJson.Str(room, "roomCode"), label);
             // The middle column joins the non-empty names with " / ".
-            DrawSingleLine(new(timeWidth, y, width - timeWidth - statusWidth - 4, row), string.Join(" / ", TradeJson.Items(TradeJson.Get(room, "names")).Select(n => TradeJson.Str(n, "")).Where(n => n.Length > 0)));
+            DrawSingleLine(new(timeWidth, y, width - timeWidth - statusWidth - 4, row), string.Join(" / ", TradeJson.Items(TradeJson.Get(room, "names")).Select(n => TradeJson.Str(n, "")).Where(n => n.Length > 0)), label);
             // Finished rooms show their status in green and all others in gold; the shared label
             // colour is restored right after.
             Color old = label.normal.textColor; label.normal.textColor = TradeJson.Str(room, "status") == "finished" ? PanelTheme.CurrentGreen : PanelTheme.Gold;
             // The status text is looked up by a key built from the raw status string.
-            DrawSingleLine(new(width - statusWidth, y, statusWidth - 4, row), T("map_draft_status_" + TradeJson.Str(room, "status"))); label.normal.textColor = old;
+            DrawSingleLine(new(width - statusWidth, y, statusWidth - 4, row), T("map_draft_status_" + TradeJson.Str(room, "status")), label); label.normal.textColor = old;
         }
         // An empty list shows loading while history is being fetched, and otherwise the no-history
         // text.
-        if (rooms.Length == 0) DrawSingleLine(new(4, 0, width - 8, row), T(mapDraftHistoryWork != null ? "loading" : "map_draft_no_history"));
+        if (rooms.Length == 0) DrawSingleLine(new(4, 0, width - 8, row), T(mapDraftHistoryWork != null ? "loading" : "map_draft_no_history"), label);
         UiEndScroll(GUI.enabled);
     }
 
@@ -272,14 +272,14 @@ internal sealed partial class ImportWindowState
         Rect close = R(layout.Minimize);
         // Minimize hides the whole panel but leaves the draft state alone, and marks startup as
         // handled.
-        if (Click(close, "—"))
+        if (Click(close, "—", button))
         {
             startupHandled = true;
             ClosePanel();
             if (Event.current.type != EventType.Used) Event.current.Use();
             return;
         }
-        if (Click(R(layout.Close), "×"))
+        if (Click(R(layout.Close), "×", button))
         {
             // The first close leaves the catalog browser and clears its popup; only a close from
             // the draft view closes the modal.

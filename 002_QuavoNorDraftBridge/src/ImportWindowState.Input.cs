@@ -297,6 +297,7 @@ internal sealed partial class ImportWindowState
         // Layout rects are in layout units and pass through Sc before drawing.
         var layout = WorkspaceTradeLayout(area.width, area.height);
         var density = (float)layout.Density;
+        Rect Sc(PanelRect rect) => new(area.x + (float)rect.X, area.y + (float)rect.Y, (float)rect.Width, (float)rect.Height);
         var room = TradeJson.Get(tradeData, "room");
         var role = TradeJson.Str(tradeData, "myRole");
         var bid = TradeJson.Get(room, "bid_state");
@@ -388,6 +389,7 @@ internal sealed partial class ImportWindowState
         var adjust = Sc(layout.Adjust);
         var actions = Sc(layout.Actions);
         var gap = 5 * density;
+        Rect Uc(Rect r, bool second) => new(r.x + (second ? (r.width + gap) / 2 : 0), r.y, (r.width - gap) / 2, r.height);
         if (status == "bidding")
         {
             // The role must be non-empty, so a viewer without a role never matches a missing

@@ -62,19 +62,19 @@ internal sealed partial class ImportWindowState {
   float workspaceDensity=-1f,workspaceTextScale=-1f;
   /// <summary>
   /// These layout caches use tuple keys, so an entry is reused only when every part matches: text,
-  /// width, scale, alignment, style and the rest.
+  /// width, height, font size, style and the rest.
   /// </summary>
-  readonly Dictionary<(string Text,float Scale,float Width,int Align,FontStyle Style),string> workspaceCaptions=new();
-  readonly Dictionary<(string Text,float Width,int Align,FontStyle Style),(string Text,float Height)> workspaceParagraphs=new();
+  readonly Dictionary<(string Text,float Width,float Height,int Size,FontStyle Style),string> workspaceCaptions=new();
+  readonly Dictionary<(string Text,float Width,int Size,FontStyle Style),(string Text,float Height)> workspaceParagraphs=new();
   MapDraftPlayLayout workspacePlayLayout;
-  (float Width,float Height,bool Opponents) workspacePlaySize=(-1f,-1f,false);
+  (float Width,float Height,bool Fantasy) workspacePlaySize=(-1f,-1f,false);
   TradingRoomLayout workspaceTradeLayout;
-  (float ContentWidth,float Height,bool WideSidebar,bool Narrow) workspaceTradeSize=(-1f,-1f,false,false);
+  (float Width,float Height,bool Fantasy,bool Preparing) workspaceTradeSize=(-1f,-1f,false,false);
   FantasyDraftSections workspaceDraftSections;
-  (float ContentWidth,float Height,bool Wide) workspaceDraftSize=(-1f,-1f,false);
-  readonly Dictionary<(float Width,float MapFraction,float Scale),FantasyCardContentLayout> workspaceCardContent=new();
-  readonly Dictionary<(float Ability,float NumberRight,int Number,float Scale),FantasyTradingPlayerLayout> workspacePlayers=new();
-  readonly Dictionary<(float Width,int Level,int Filter,float Scale,bool Expendable,bool Back,int PopupHash,(bool Hovered,bool Popup)),
+  (float Width,float Height,bool Setup) workspaceDraftSize=(-1f,-1f,false);
+  readonly Dictionary<(float Width,float Height,float PriceWidth),FantasyCardContentLayout> workspaceCardContent=new();
+  readonly Dictionary<(float Width,float Height,int Role,float Density),FantasyTradingPlayerLayout> workspacePlayers=new();
+  readonly Dictionary<(float Width,int Count,int Index,float Height,bool Hand,bool Sale,int Columns,bool Fantasy,bool Browse),
     MapDraftCardLayout> workspaceCards=new();
 
   readonly FantasyTooltipAnchor tooltipAnchor=new();
@@ -103,7 +103,7 @@ internal sealed partial class ImportWindowState {
   CancellationTokenSource generationCancellation;
   readonly Dictionary<string,JsonElement> importSummaries=new();
   readonly Dictionary<string,DateTime> importSummaryErrors=new();
-  Task<(string Code,string Base,JsonElement Artifacts,JsonElement Room)> importSummaryTask;
+  Task<(string Key,string Code,JsonElement Room,JsonElement Assets)> importSummaryTask;
   string importSummaryCode,importSummaryKey;
   JsonElement importSummaryData;
   string inputCaretId,inputDragId; double inputCaretAt;
@@ -206,7 +206,7 @@ internal sealed partial class ImportWindowState {
   Vector2 tradeContextPoint;
   GUIStyle tradeLinkStyle,tradeCaptionStyle,tradeRoomStatusStyle;
   readonly Dictionary<string,double> tradeImageAppeared=[];
-  readonly Dictionary<string,(double Value,double StartedAt,double From)> tradeMoney=[];
+  readonly Dictionary<string,(double From,double Target,double StartedAt)> tradeMoney=[];
   Vector2 tradePoolScroll,tradeLogScroll;
   string tradePoolSignature,tradeBidScope,tradeHover,tradeRenderedCode;
   double tradePoolChanged;
@@ -227,9 +227,9 @@ internal sealed partial class ImportWindowState {
         DecodeSharedImage,
         texture=>{UnityEngine.Object.Destroy(texture);return;},
         lifetime.Token,
-        maximumImages:4,
-        maximumBytes:1024,
-        isValid:texture=>texture);
+        concurrency:4,
+        capacity:1024,
+        isAlive:texture=>texture);
   }
   /// <summary>
   /// Turns downloaded bytes into a texture and records in tradeImageAppeared when this path was
@@ -254,7 +254,7 @@ internal sealed partial class ImportWindowState {
     // duplicates are dropped, so each image is requested once into the shared, non-private cache.
     foreach(var path in assets.Get("factions").Items().Concat(assets.Get("heroes").Items()).Select(v=>v.Str("imageUrl")).Concat(
       ["/system/bid/color/1red.png","/system/bid/color/2blue.png","/system/bid/gold.png"]).Where(p=>p.Length>0).Distinct())
-      SharedImages.Request(path,privateCache:false,trim:true);
+      SharedImages.Request(path);
   }
 
   /// <summary>
@@ -376,6 +376,7 @@ internal sealed partial class ImportWindowState {
     workspaceTooltip.Reset();tooltipAnchor.Reset();
     // motion.SetOpen(false) starts the slide that BlocksGameInput keeps reading. Resetting pointer
     // capture stops a held click from blocking game input after the close.
+    CloseGenerationModal();baseListOpen=settingsListOpen=false;
     tradeTyping="";visible=false;typing=false;motion.SetOpen(false,Now);pointerCapture.Reset();PluginEndpoint.Pause();
     // Any pending sign-in is cancelled, and browserUrl is cleared with an atomic exchange before
     // preferences are saved.

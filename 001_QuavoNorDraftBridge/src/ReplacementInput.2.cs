@@ -1,2 +1,0 @@
-namespace QuavoNor.DraftBridge;
-public sealed class ReplacementInput{public string Value{get;private set;}="";public bool Selected{get;private set;}public void SelectAll()=>Selected=true;public void ClearSelection()=>Selected=false;public void Replace(string value){Value=value.Length<=200?value:value[..200];Selected=false;}public void Insert(char value){if(Selected)Value="";Replace(Value+value);}public void Delete(){if(Selected){Replace("");return;}if(Value.Length>0)Value=Value[..^1];}}

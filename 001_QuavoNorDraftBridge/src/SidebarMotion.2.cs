@@ -1,4 +1,0 @@
-namespace QuavoNor.DraftBridge;
-public sealed class SidebarMotion{const double Duration=0.28;double start;double from;double target;public double Value(double now){var t=Math.Clamp((now-start)/Duration,0,1);return from+(target-from)*(1-Math.Pow(1-t,3));}public void SetOpen(bool open,double now){from=Value(now);target=open?1:0;start=now;}}
-public readonly record struct SidebarBounds(double X,double Width,double Height){public static SidebarBounds At(int screenWidth,int screenHeight,double fraction)=>new(screenWidth-screenWidth*0.30*Math.Clamp(fraction,0,1),screenWidth*0.30,screenHeight);public bool Contains(double x,double y)=>x>=X&&x<X+Width&&y>=0&&y<Height;}
-public sealed class SidebarPointerCapture{bool captured;public bool Blocks(bool inside,bool pressed,int frame){if(inside&&pressed)captured=true;if(captured&&!pressed){captured=false;releaseFrame=frame;}return inside||captured||releaseFrame==frame;}int releaseFrame=-1;}

@@ -1,3 +1,0 @@
-namespace QuavoNor.DraftBridge;
-
-internal sealed record ImportFeedback(bool LobbyUpdated, string? Warning);
