@@ -193,7 +193,7 @@ public sealed class PluginAccount
                 var start = await Call<StartResult>("/api/plugin-auth/start", new { clientId = Client, codeChallenge = Challenge(verifier), codeChallengeMethod = "S256", state, redirectUri = redirect, lang, scopes = new[] { "profile:read", "bid:play" } }, null, token);
                 // The authorization URL is opened only when it is https on the expected host and
                 // path, on the default port and without user info.
-                if (!Uri.TryCreate(start.AuthorizationUrl, UriKind.Absolute, out var authUrl) || authUrl.Scheme != "https" || authUrl.Host != "quavonor.example" || authUrl.AbsolutePath != "/plugin-login" || !authUrl.IsDefaultPort || authUrl.UserInfo.Length > 0)
+                if (!Uri.TryCreate(start.AuthorizationUrl, UriKind.Absolute, out var authUrl) || !PluginEndpoint.OnSite(authUrl, "quavonor.example") || authUrl.AbsolutePath != "/plugin-login" || authUrl.UserInfo.Length > 0)
                     throw new InvalidOperationException("account_response_invalid");
                 openBrowser(authUrl.AbsoluteUri);
                 var code = await Callback(listener, port, state, lang, token);
@@ -299,11 +299,11 @@ public sealed class PluginAccount
             if (hosts.Length is 0) return null;
             value = hosts[0] + value;
         }
-        if (!Uri.TryCreate(value, UriKind.Absolute, out var url) || url.Scheme != "https" || !url.IsDefaultPort || url.UserInfo.Length > 0) return null;
+        if (!Uri.TryCreate(value, UriKind.Absolute, out var url) || (url.Scheme != "https" || !url.IsDefaultPort) && !PluginEndpoint.OnSite(url) || url.UserInfo.Length > 0) return null;
         var host = url.Host;
         // Accepts the two application hosts, any listed domain or its subdomains, and two exact
         // hosts. The "." prefix keeps a name such as "xsteamstatic.com" from matching.
-        if (host is not ("quavonor.example" or "quavonor-alt.example")
+        if (!PluginEndpoint.OnSite(url, "quavonor.example", "quavonor-alt.example")
             && !new[] { "steamstatic.com", "googleusercontent.com", "jtvnw.net", "twitchcdn.net" }.Any(s => host == s || host.EndsWith("." + s, StringComparison.Ordinal))
             && host is not ("steamcdn-a.akamaihd.net" or "avatars.akamai.steamstatic.com")) return null;
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);

@@ -13,7 +13,11 @@ namespace QuavoNor.DraftBridge;
 /// <summary>Account/avatar access is limited to exactly two official application origins.</summary>
 public static class PluginEndpoint
 {
-    static readonly string[] Sites = new[] { "https://quavonor.example", "https://quavonor-alt.example" };
+    /// <summary>QUAVONOR_SERVER (a base address such as http://127.0.0.1:5080), when set, is the only site; read on each use.</summary>
+    static Uri? Server => Uri.TryCreate(Environment.GetEnvironmentVariable("QUAVONOR_SERVER"), UriKind.Absolute, out var server) ? server : null;
+    static string[] Sites => Server is { } server ? new[] { server.GetLeftPart(UriPartial.Authority) } : new[] { "https://quavonor.example", "https://quavonor-alt.example" };
+    /// <summary>Whether url is on a site: https on the default port of one of hosts, or QUAVONOR_SERVER's scheme, host and port when set.</summary>
+    public static bool OnSite(Uri url, params string[] hosts) => Server is { } server ? url.Scheme == server.Scheme && url.Host == server.Host && url.Port == server.Port : url.Scheme == "https" && url.IsDefaultPort && hosts.Contains(url.Host);
     static Task? firstProbe;
     static CancellationTokenSource? probing;
     static string[] selected = Sites;

@@ -2,6 +2,7 @@
 // runs patchers from BepInEx/patchers, loads plug-ins from BepInEx/plugins, then drives Update/OnGUI of the components they add.
 using System.Reflection;
 using System.Runtime.Loader;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Preloader.Core.Patching;
 using BepInEx.Unity.IL2CPP;
@@ -33,7 +34,7 @@ public static class Runner
         File.WriteAllText(Path.Combine(folder, "MapTemplates/Two Players.rmg.json"), "{\"name\":\"Two Players\"}\n");
     }
 
-    /// <summary>Does BepInEx's start in the game folder: paths, fresh LogOutput.log, the game, patchers (Initialize, then Finalizer), then each
+    /// <summary>Does BepInEx's start in the game folder: paths, fresh LogOutput.log, the core config's Unity log listening (on by default), the game, patchers (Initialize, then Finalizer), then each
     /// [BepInPlugin] BasePlugin's Load. Plug-in dependencies resolve from the plug-in and patcher folders; the host's own assemblies win.</summary>
     public static void Start(string gameFolder)
     {
@@ -41,6 +42,7 @@ public static class Runner
         Directory.CreateDirectory(Paths.BepInExRootPath);
         File.WriteAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"), "");
         Log.LogMessage("BepInEx stand-in host - " + Paths.GameRootPath);
+        ConfigFile.CoreConfig.Bind("Logging", "UnityLogListening", true, "Enables showing unity log messages in the BepInEx logging system.");
         GameRuntime.Start(Paths.GameRootPath);
         Candidates.Clear();
         if (!resolving)
