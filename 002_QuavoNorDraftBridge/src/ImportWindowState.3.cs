@@ -167,8 +167,8 @@ internal sealed partial class ImportWindowState
             if (Click(new Rect(account.xMax - 82, account.y + 4 * density, 82, 32 * density), T("account_logout"), button))
             {
                 avatarTask = null;
-                // The lifetime token passed to Task.Run only governs whether the task starts;
-                // LogoutAsync itself receives no token.
+                // The lifetime token governs whether the task starts and cancels the logout
+                // request itself.
                 var accountCts = lifetime.Token;
                 logoutTask = Task.Run(async () => await this.account.Logout(accountCts), accountCts);
             }
