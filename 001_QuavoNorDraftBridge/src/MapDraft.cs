@@ -42,8 +42,9 @@ public sealed class MapDraftClient(HttpClient http)
     /// <summary>
     /// Accepts two forms and throws FormatException("invalid_invite") for anything else. A bare
     /// six-digit hex code is upper-cased and returned with an empty invite. Otherwise the input
-    /// must be an absolute https link on the default port 443, with no user info, on one of the two
-    /// allowed hosts. Its path must be /map-draft/ plus a six-digit hex code, and its fragment must
+    /// must be an absolute link with no user info, either https on the default port 443 on one of the
+    /// two allowed hosts, or on the plug-in's own site (PluginEndpoint.OnSite), where the panel's
+    /// copied invite points. Its path must be /map-draft/ plus a six-digit hex code, and its fragment must
     /// carry a 48-character lowercase hex invite.
     /// </summary>
     public static MapDraftInvitation ParseInvitation(string input)
@@ -52,9 +53,9 @@ public sealed class MapDraftClient(HttpClient http)
         // Input is trimmed first, so a code with pasted spaces still matches. The code's case is
         // ignored here and normalised to upper case.
         if (Regex.IsMatch(input, "^[A-Fa-f0-9]{6}$")) return new(input.ToUpperInvariant(), "");
-        if (!Uri.TryCreate(input, UriKind.Absolute, out var uri) || uri.Scheme != "https" ||
-            uri.Port != 443 || uri.UserInfo.Length > 0 || uri.Host is not
-            ("draft-host.example" or "draft-mirror.example")) throw new FormatException("invalid_invite");
+        if (!Uri.TryCreate(input, UriKind.Absolute, out var uri) || uri.UserInfo.Length > 0 || (uri.Scheme != "https" ||
+            uri.Port != 443 || uri.Host is not ("draft-host.example" or "draft-mirror.example")) &&
+            !PluginEndpoint.OnSite(uri, "quavonor.example", "quavonor-alt.example")) throw new FormatException("invalid_invite");
         var match = Regex.Match(uri.AbsolutePath, "^/map-draft/([A-Fa-f0-9]{6})/?$");
         // The fragment is split on '&' and only the first "invite=" entry counts; [7..] drops the
         // seven characters of "invite=". A missing entry gives an empty string, which then fails

@@ -16,7 +16,7 @@ namespace QuavoNor.Installer
     {
         public const string SteamAppId = "3105440";
         public const string GameExe = "HeroesOldenEra.exe";
-        static readonly string[] PluginFiles = { "BepInEx/plugins/QuavoNor/QuavoNor.dll", "BepInEx/plugins/QuavoNor/QuavoNor.Core.dll", "BepInEx/patchers/QuavoNorUpdater/QuavoNor.Updater.dll" };
+        static readonly string[] PluginFiles = { "BepInEx/plugins/QuavoNor/QuavoNor.dll", "BepInEx/plugins/QuavoNor/QuavoNor.Core.dll", "BepInEx/plugins/QuavoNor/QuavoNor.DataProtection.dll", "BepInEx/plugins/QuavoNor/System.Security.Cryptography.ProtectedData.dll", "BepInEx/patchers/QuavoNorUpdater/QuavoNor.Updater.dll" };
         public static string RuntimeResource(bool windows64) { return windows64 ? "BepInEx.x64.zip" : "BepInEx.x86.zip"; }
         public static string Hex(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
         public static bool IsGameDirectory(string path)

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using QuavoNor.Installer;
 using Xunit;
 
@@ -25,7 +26,7 @@ public sealed class InstallTests : InstallerTestFiles
     {
         var wrong = Assert.Throws<InvalidDataException>(() => InstallerEngine.Extract(Plugin(hashes: m => { m[PluginEntries[0]] = new string('0', 64); return m; }), NewDir(), true));
         Assert.Equal("Plugin checksum mismatch", wrong.Message);
-        var unlisted = Assert.Throws<InvalidDataException>(() => InstallerEngine.Extract(Plugin(hashes: m => { m.Remove(PluginEntries[2]); return m; }), NewDir(), true));
+        var unlisted = Assert.Throws<InvalidDataException>(() => InstallerEngine.Extract(Plugin(hashes: m => { m.Remove(PluginEntries[4]); return m; }), NewDir(), true));
         Assert.Equal("Plugin checksum mismatch", unlisted.Message);
         var incomplete = Assert.Throws<InvalidDataException>(() => InstallerEngine.Extract(Plugin(PluginEntries.Take(2)), NewDir(), true));
         Assert.Equal("Incomplete plugin package", incomplete.Message);
@@ -60,9 +61,22 @@ public sealed class InstallTests : InstallerTestFiles
         Assert.Equal("old plug-in", File.ReadAllText(Path.Combine(transaction, "moved/BepInEx/plugins/QuavoNorDraftBridge/Old.dll")));
         Assert.Equal("pending", File.ReadAllText(Path.Combine(transaction, "moved/BepInEx/QuavoNorUpdates/pending/Update.zip")));
         var installed = File.ReadAllText(Path.Combine(transaction, "installed-files.txt")).Split('\n');
-        Assert.Equal(6, installed.Length);
+        Assert.Equal(8, installed.Length);
         Assert.Contains("winhttp.dll", installed);
         Assert.Equal(new[] { 20, 100 }, new[] { progress.First(), progress.Last() });
+    }
+
+    [Fact]
+    public void TheBuiltPackageInstallsTheAssembliesTheCoreLoads()
+    {
+        string game = NewGame();
+        string exe = Path.Combine(QuavoNor.Tests.Online.LeagueServerFixture.Repo, "003_QuavoNorInstaller", "bin", "Debug", "net48", "QuavoNor.Installer.exe");
+        using (var plugin = Assembly.LoadFile(exe).GetManifestResourceStream("Plugin.zip")) InstallerEngine.Install(game, Runtime(), plugin, p => { });
+        // Every assembly the installed core references that the runtime lacks stands beside it.
+        string folder = Path.Combine(game, "BepInEx", "plugins", "QuavoNor"), runtime = Path.GetDirectoryName(typeof(object).Assembly.Location);
+        var outside = Assembly.LoadFile(Path.Combine(folder, "QuavoNor.Core.dll")).GetReferencedAssemblies().Select(a => a.Name + ".dll").Where(n => !File.Exists(Path.Combine(runtime, n))).ToArray();
+        Assert.Contains("System.Security.Cryptography.ProtectedData.dll", outside);
+        Assert.All(outside, n => Assert.True(File.Exists(Path.Combine(folder, n)), n));
     }
 
     [Fact]

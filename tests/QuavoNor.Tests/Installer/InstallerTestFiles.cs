@@ -12,7 +12,7 @@ namespace QuavoNor.Tests.Installer;
 public abstract class InstallerTestFiles : IDisposable
 {
     readonly List<string> dirs = new();
-    public static readonly string[] PluginEntries = { "BepInEx/plugins/QuavoNor/QuavoNor.dll", "BepInEx/plugins/QuavoNor/QuavoNor.Core.dll", "BepInEx/patchers/QuavoNorUpdater/QuavoNor.Updater.dll" };
+    public static readonly string[] PluginEntries = { "BepInEx/plugins/QuavoNor/QuavoNor.dll", "BepInEx/plugins/QuavoNor/QuavoNor.Core.dll", "BepInEx/plugins/QuavoNor/QuavoNor.DataProtection.dll", "BepInEx/plugins/QuavoNor/System.Security.Cryptography.ProtectedData.dll", "BepInEx/patchers/QuavoNorUpdater/QuavoNor.Updater.dll" };
     protected string NewDir() { var d = Directory.CreateTempSubdirectory("qn-installer-").FullName; dirs.Add(d); return d; }
     public void Dispose() { foreach (var d in dirs) try { Directory.Delete(d, true); } catch (IOException) { } }
     protected static string Write(string root, string relative, string text)
