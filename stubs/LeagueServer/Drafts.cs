@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace LeagueServer;
 
@@ -23,6 +24,8 @@ static class Drafts {
 		if (q["code"].FirstOrDefault() is not { } code) {
 			var text = (q["q"].FirstOrDefault() ?? "").Trim();
 			if (text.Length is < 1 or > 200) return Store.E(400, "invalid_search_query");
+			// A room link (…/bid/<CODE>) searches its code.
+			if (Regex.Match(text, "/bid/([A-Fa-f0-9]{6})(?![A-Fa-f0-9])") is { Success: true } link) text = link.Groups[1].Value;
 			var before = long.TryParse(q["before"], out var b) ? b : long.MaxValue;
 			var hits = drafts.Select((d, i) => (Draft: d, Cursor: i + 1L)).Where(x => x.Cursor < before && (((string?)x.Draft["roomCode"] ?? "").Contains(text, StringComparison.OrdinalIgnoreCase)
 				|| x.Draft["players"]!.AsArray().Any(p => ((string?)p?["name"] ?? "").Contains(text, StringComparison.OrdinalIgnoreCase)))).Reverse().ToArray();

@@ -9,12 +9,12 @@ namespace QuavoNor.Tests.Online;
 public class DraftTests(LeagueServerFixture server)
 {
     [Fact]
-    public async Task SearchesByNicknameAndCodeAcrossCursorPages()
+    public async Task SearchesByNicknameAndRoomLinkAcrossCursorPages()
     {
         // The server sends one item a page, so a nickname in two drafts takes two pages.
         var client = new DraftClient(server.Http);
         Assert.Equal(["D4E5F6", "A1B2C3"], (await client.Search("aster", default)).Select(i => i.RoomCode));
-        var hit = Assert.Single(await client.Search("a1b2c3", default));
+        var hit = Assert.Single(await client.Search("https://quavonor.example/bid/a1b2c3", default));
         Assert.Equal(("Aster", "Borin", "human_hero_3"), (hit.Player1, hit.Player2, hit.Draft!.Players[0].HeroSid));
         Assert.Empty(await client.Search("nobody", default));
     }

@@ -22,6 +22,8 @@ public class UpdateAndImageTests(LeagueServerFixture server)
         File.WriteAllBytes(Path.Combine(plugins, "QuavoNor.Core.dll"), core);
         File.WriteAllText(Path.Combine(plugins, "QuavoNor.dll"), "the plug-in at 0.5.20");
         File.Copy(typeof(UpdatePatcher).Assembly.Location, Path.Combine(patcher, "QuavoNor.Updater.dll"));
+        // The example release is the installed version: up to date.
+        Assert.Null(await new UpdateClient(server.Http).Check("0.5.20", default));
         var release = Path.Combine(server.Data, "release");
         File.WriteAllBytes(Path.Combine(release, "QuavoNor.Core.dll"), core);
         File.WriteAllBytes(Path.Combine(release, "QuavoNor.dll"), plugin);
