@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Text.Json;
 using QuavoNor.DraftBridge;
+using QuavoNor.Tests.Plugin;
 
 namespace QuavoNor.Tests.Online;
 
@@ -18,18 +19,41 @@ public class RoomTests(LeagueServerFixture server)
         var preset = (await trader.Call("/api/bid/presets", null, null, default)).Items()[0];
         var settings = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(preset.Get("params").GetRawText())!;
         settings["presetName"] = JsonSerializer.SerializeToElement(preset.Str("nameEn"));
-        var created = await trader.Call("/api/bid/rooms", new { playerName = "Aster", settings }, null, default);
+        var created = await trader.Call("/api/bid/rooms", new { playerName = "Dara", settings }, null, default);
         string code = created.Get("room").Str("room_code"), host = created.Str("token");
         Assert.True(Guid.TryParse(host, out _));
         // As ConnectTrade: a viewer of a waiting room joins.
         Assert.Equal("", (await trader.Call(TradingClient.RoomPath(code), null, null, default)).Str("myRole"));
         var guest = (await trader.Call(TradingClient.RoomPath(code, "/join"), new { playerName = "Borin" }, null, default)).Str("token");
         foreach (var seat in new[] { host, guest }) await trader.Call(TradingClient.RoomPath(code, "/ready"), new { }, seat, default);
-        await trader.Call(TradingClient.RoomPath(code, "/action"), new { action = "raise", amount = 100, slotIndex = 0 }, host, default);
         var room = await trader.Call(TradingClient.RoomPath(code), null, guest, default);
-        Assert.Equal(("player2", "full", "Classic"), (room.Str("myRole"), room.Get("room").Str("status"), room.Get("room").Get("settings").Str("presetName")));
+        Assert.Equal(("player2", "bidding", "Classic"), (room.Str("myRole"), room.Get("room").Str("status"), room.Get("room").Get("settings").Str("presetName")));
         Assert.True(room.Get("room").Yes("player1_ready") && room.Get("room").Yes("player2_ready"));
         Assert.Equal("room_full", (await Assert.ThrowsAsync<InvalidOperationException>(() => trader.Call(TradingClient.RoomPath(code, "/join"), new { playerName = "Cyra" }, null, default))).Message);
+        // As the panel in the room: each seat in turn reads the room and sends what TradingPhases offers it, the first choices (as many as
+        // it asks for), else a raise (200 for Dara, 100 for Borin) when nobody has raised in the slot and a pass after.
+        var assets = await trader.Call("/api/bid/assets", null, null, default);
+        for (var turn = 0; turn < 40 && room.Get("room").Str("status") != "completed"; turn++)
+        {
+            var seat = turn % 2 == 0 ? host : guest;
+            var phase = TradingPhases.Build(room = await trader.Call(TradingClient.RoomPath(code), null, seat, default), assets);
+            var raised = room.Get("room").Get("bid_state").Get("slots").Items().ElementAtOrDefault(phase.Index).Get("lastRaiser").ValueKind == JsonValueKind.String;
+            var body = phase.Choices.FirstOrDefault() is { } choice ? new() { ["action"] = choice.Action, ["slotIndex"] = phase.Index,
+                [choice.Field] = phase.Multi > 0 ? phase.Choices.Take(phase.Multi).Select(c => c.Value).ToArray() : choice.Value }
+                : phase.Commands.FirstOrDefault(c => c.Key == (raised ? "trade_pass" : "trade_raise"))?.Body;
+            if (body?["action"] is "raise") body["amount"] = seat == host ? 200 : 100;
+            if (body is not null) await trader.Call(TradingClient.RoomPath(code, "/action"), body, seat, default);
+        }
+        // The panel's Import of the completed room: its draft is what the room showed each player, and it is saved through the game.
+        var players = TradingParticipants.Build(room, assets);
+        Assert.Equal(("completed", "red", -100), (room.Get("room").Str("status"), players[0].Color, players[0].Net));
+        var download = await new DraftClient(server.Http).Template(code, default);
+        Assert.Equal(players.Select(p => (p.Name, p.Hero, p.Net)), download.Draft.Players.OrderBy(p => p.Owner).Select(p => (p.Name, p.HeroSid, p.GoldDelta)));
+        using (var game = new StandInGame())
+        {
+            game.Start().Import(download);
+            Assert.Equal(download.Json, game.Text($"MapTemplates/user/QuavoNor - Jebus Cross - {code}.rmg.json"));
+        }
         // The seat proof is saved as the panel saves it, and a new panel reads it back when trading opens.
         var panel = new ImportWindowState();
         ((Dictionary<string, string>)typeof(ImportWindowState).GetField("tradeSeats", Any)!.GetValue(panel)!)[code] = host;
