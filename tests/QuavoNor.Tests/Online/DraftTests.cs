@@ -43,6 +43,16 @@ public class DraftTests(LeagueServerFixture server)
         new BridgePlugin().Load();
         try
         {
+            // As the generation modal opened on each example draft: its bid room is completed and shows each player as the draft does.
+            var trader = new TradingClient(server.Http);
+            var assets = await trader.Call("/api/bid/assets", null, null, default);
+            foreach (var code in new[] { "A1B2C3", "D4E5F6" })
+            {
+                var room = await trader.Call(TradingClient.RoomPath(code), null, null, default);
+                var draft = Assert.Single(await new DraftClient(server.Http).Search(code, default)).Draft!;
+                Assert.Equal("completed", room.Get("room").Str("status"));
+                Assert.Equal(draft.Players.OrderBy(p => p.Owner).Select(p => (p.Name, p.HeroSid, p.GoldDelta)), TradingParticipants.Build(room, assets).Select(p => (p.Name, p.Hero, p.Net)));
+            }
             // As the panel's Import: the template with settings preset 1 and one artifact ban, then NativeGame.Import.
             var download = await new DraftClient(server.Http).Template("a1b2c3", default, true, "Jebus Cross.rmg.json", 1, ["excalibur_artifact"]);
             Assert.Equal(3, TournamentSettings.FromTemplate(download.Json)!.Revision);
