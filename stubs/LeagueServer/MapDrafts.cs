@@ -1,26 +1,85 @@
-// Stands in for the league's map-draft rooms (/api/map-draft/*): JSON room files and generated templates, no draft rules.
+// Stands in for the league's map-draft rooms (/api/map-draft/*): JSON room files, plain draft rules read from the client, generated templates.
 using System.Text.Json.Nodes;
 
 namespace LeagueServer;
 
 /// <summary>
 /// A room file map-draft/rooms/{CODE}.json is {room, host, invite, members:[{id, token, name, account}], actions:[]}. New rooms
-/// start from map-draft/new-room.json. Join, seat, slot, ready and settings fill the room; every action bumps room.revision and
-/// is appended to actions. The reply is room plus the viewer's token, memberId, mySlot, host, invitePath, serverNow and conflict.
+/// start from map-draft/new-room.json with the catalog's cards. Actions fill the room and run it from setup to drafting to
+/// finished; every action bumps room.revision and is appended to actions. Each slot keeps its hand and pending cards, the file
+/// its banned card groups and reveal votes. The reply is room plus the viewer's token, memberId, mySlot, host, invitePath,
+/// serverNow, conflict, configured, hand, pending and revealVoted.
 /// </summary>
 static class MapDrafts {
 	static JsonObject? Load(string code) => Store.IsCode(code.ToUpperInvariant()) ? Store.Read("map-draft", "rooms", code.ToUpperInvariant() + ".json") as JsonObject : null;
 	static void Save(JsonObject file) => Store.Write(file, "map-draft", "rooms", (string)file["room"]!["roomCode"]! + ".json");
-	static JsonArray Members(JsonObject file) => file["members"] as JsonArray ?? (JsonArray)(file["members"] = new JsonArray());
+	static JsonArray List(JsonNode node, string key) => node[key] as JsonArray ?? (JsonArray)(node[key] = new JsonArray());
+	static JsonArray Members(JsonObject file) => List(file, "members");
 	static JsonObject? Member(JsonObject file, Func<JsonNode, bool> match) => Members(file).FirstOrDefault(m => m is not null && match(m)) as JsonObject;
 	static JsonArray Slots(JsonObject file) => file["room"]!["slots"]!.AsArray();
-	static int SlotOf(JsonObject file, JsonObject? member) => member is null ? -1 : Slots(file).Select((s, i) => (string?)s?["memberId"] == (string?)member["id"] ? i : -1).FirstOrDefault(i => i >= 0, -1);
+	static bool Yes(JsonNode? node, string key) => (bool?)node?[key] == true;
+	static bool Done(JsonNode? slot) => Yes(slot, "confirmed") || Yes(slot, "ended");
+	/// <summary>Setup has what it asks for once every slot has a faction.</summary>
+	static bool Configured(JsonObject file) => Slots(file).All(s => !string.IsNullOrEmpty((string?)s?["factionSid"]));
+	/// <summary>The member's own slot, or a solo slot when the member is the host.</summary>
+	static bool Plays(JsonObject file, JsonObject? member, JsonNode? slot) => member is not null && ((string?)slot?["memberId"] == (string?)member["id"] || Yes(slot, "solo") && (string?)member["id"] == (string?)file["host"]);
+	/// <summary>The member's seat; in a draft the host plays both sides of a hotseat room, acting for whichever of its seats is still open.</summary>
+	static int SlotOf(JsonObject file, JsonObject? member) {
+		var own = Slots(file).Select((s, i) => Plays(file, member, s) ? i : -1).Where(i => i >= 0).ToArray();
+		return (string?)file["room"]!["status"] == "drafting" ? own.FirstOrDefault(i => !Done(Slots(file)[i]), own.FirstOrDefault(-1)) : own.FirstOrDefault(i => !Yes(Slots(file)[i], "solo"), -1);
+	}
+	static JsonNode Card(JsonObject file, int? id) => file["room"]!["cards"]!.AsArray().First(c => (int?)c!["id"] == id)!;
+	/// <summary>Two-sided cards share a positive draw_group; any other card is its own group.</summary>
+	static int Group(JsonNode card) => (int?)card["draw_group"] > 0 ? (int)card["draw_group"]! : (int)card["id"]!;
+	/// <summary>Deals the settings' choices count of the deck's card groups that the seat does not own and nobody banned, in catalog order.</summary>
+	static void Deal(JsonObject file, JsonNode slot) {
+		var settings = file["room"]!["settings"]!;
+		var taken = List(slot, "picks").Select(p => Group(Card(file, (int?)p!["cardId"]))).Concat(List(file, "bans").Select(b => (int)b!)).ToHashSet();
+		var groups = file["room"]!["cards"]!.AsArray().Where(c => (string?)c!["group_name"] == (string?)settings["deck"]).GroupBy(c => Group(c!)).Where(g => !taken.Contains(g.Key)).Take((int?)settings["choices"] ?? 3);
+		slot["hand"] = new JsonArray(groups.Select((g, i) => (JsonNode)new JsonObject { ["uid"] = Store.Hex(8), ["order"] = i + 1, ["cardId"] = g.First()!["id"]!.DeepClone(),
+			["sides"] = new JsonArray(g.Select(c => c!["id"]!.DeepClone()).ToArray()) }).ToArray());
+		slot["pending"] = new JsonArray();
+		slot["confirmed"] = false;
+		if (List(slot, "hand").Count == 0 || (int?)slot["dust"] <= 0) End(slot);
+	}
+	/// <summary>Ends a seat's draft; its dust left is sold for 50 gold each, as the Finish button shows.</summary>
+	static void End(JsonNode slot) {
+		slot["ended"] = true;
+		slot["hand"] = new JsonArray();
+		slot["pending"] = new JsonArray();
+		slot["goldDelta"] = ((int?)slot["goldDelta"] ?? 0) + Math.Max(0, (int?)slot["dust"] ?? 0) * 50;
+		slot["dust"] = 0;
+	}
+	/// <summary>Once every seat has confirmed or ended, the next round deals the open seats a hand; once all have ended, the room is finished.</summary>
+	static void Advance(JsonObject file) {
+		var room = file["room"]!;
+		var slots = Slots(file);
+		if (slots.All(Done) && !slots.All(s => Yes(s, "ended"))) {
+			room["round"] = ((int?)room["round"] ?? 0) + 1;
+			room["deadline"] = Yes(room["settings"], "timerEnabled") ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + ((int?)room["settings"]!["timer"] ?? 40) * 1000L : null;
+			foreach (var s in slots.Where(s => !Yes(s, "ended"))) Deal(file, s!);
+		}
+		if (slots.All(s => Yes(s, "ended"))) { room["status"] = "finished"; room["deadline"] = null; }
+	}
 	static JsonObject Snapshot(JsonObject file, JsonObject? member, bool conflict = false) {
 		var view = file["room"]!.DeepClone().AsObject();
+		var mine = SlotOf(file, member);
+		view["configured"] = Configured(file);
+		view["revealVoted"] = member is not null && List(file, "revealVoters").Any(v => (string?)v == (string?)member["id"]);
+		view["hand"] = (mine < 0 ? null : view["slots"]![mine]!["hand"]?.DeepClone()) ?? new JsonArray();
+		view["pending"] = (mine < 0 ? null : view["slots"]![mine]!["pending"]?.DeepClone()) ?? new JsonArray();
+		foreach (var s in view["slots"]!.AsArray()) {
+			s!.AsObject().Remove("hand");
+			s.AsObject().Remove("pending");
+			s["pickCount"] = List(s, "picks").Count;
+			// Hidden results show others only their always-revealed picks until every seated player voted to reveal.
+			if (Yes(view["settings"], "hideResult") && !Yes(view, "allRevealed") && !Plays(file, member, s))
+				s["picks"] = new JsonArray(List(s, "picks").Where(p => Yes(Card(file, (int?)p!["cardId"]), "always_revealed")).Select(p => p!.DeepClone()).ToArray());
+		}
 		view["serverNow"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		view["token"] = member?["token"]?.DeepClone() ?? "";
 		view["memberId"] = member?["id"]?.DeepClone() ?? "";
-		view["mySlot"] = SlotOf(file, member);
+		view["mySlot"] = mine;
 		view["host"] = member is not null && (string?)member["id"] == (string?)file["host"];
 		view["invitePath"] = member is null ? "" : $"/map-draft/{view["roomCode"]}#invite={file["invite"]}";
 		view["conflict"] = conflict;
@@ -74,6 +133,7 @@ static class MapDrafts {
 				var file = new JsonObject { ["room"] = Store.Read("map-draft", "new-room.json") ?? new JsonObject(), ["invite"] = Store.Hex(24), ["members"] = new JsonArray(), ["actions"] = new JsonArray() };
 				var room = file["room"]!.AsObject();
 				room["roomCode"] = Store.NewCode();
+				room["cards"] = Store.Read("map-draft", "catalog.json")?["cards"]?.DeepClone() ?? new JsonArray();
 				room["sourceCode"] = draft?["roomCode"]?.DeepClone();
 				room["revision"] = 0;
 				if (draft is not null)
@@ -124,15 +184,88 @@ static class MapDrafts {
 				// A request made against another revision than the room's changes nothing and comes back marked as a conflict.
 				if ((int?)body["revision"] != ((int?)file["room"]!["revision"] ?? 0)) return Store.J(Snapshot(file, member, true));
 				var action = body["action"] as JsonObject ?? new JsonObject();
+				var room = file["room"]!.AsObject();
 				var slots = Slots(file);
 				var mine = SlotOf(file, member);
 				var index = (int?)action["slotIndex"] ?? -1;
-				switch ((string?)action["type"]) {
+				var type = (string?)action["type"];
+				var seat = mine < 0 ? null : slots[mine]!;
+				JsonArray hand = seat?["hand"] as JsonArray ?? [], pending = seat?["pending"] as JsonArray ?? [], picks = seat?["picks"] as JsonArray ?? [];
+				var card = hand.FirstOrDefault(c => (string?)c!["uid"] == (string?)action["cardUid"]);
+				var sold = picks.FirstOrDefault(p => (int?)p!["order"] == (int?)action["pickOrder"]);
+				// Draft moves need an open seat in a running draft, and the card named; finish and sell stay open after confirming.
+				var refusal = type is not ("cycle" or "flip" or "confirm" or "finish" or "sell") ? null : seat is null ? "choose_seat"
+					: (string?)room["status"] != "drafting" || Yes(seat, "ended") ? "draft_finished" : Yes(seat, "confirmed") && type is not ("finish" or "sell") ? "turn_confirmed"
+					: type is "cycle" or "flip" && card is null ? "card_not_in_hand" : type == "sell" && sold is null ? "card_not_owned" : null;
+				if (refusal is not null) return Store.E(409, refusal);
+				switch (type) {
 					case "settings":
-						var settings = Store.Child(file["room"]!.AsObject(), "settings");
+						var settings = Store.Child(room, "settings");
 						foreach (var (key, value) in action) if (key != "type") settings[key] = value?.DeepClone();
+						// Changed settings ask both seats to be ready again.
+						foreach (var s in slots) s!["ready"] = false;
 						break;
-					case "ready" when mine >= 0: slots[mine]!["ready"] = (bool?)slots[mine]!["ready"] != true; break;
+					case "ready" when mine >= 0:
+						slots[mine]!["ready"] = (bool?)slots[mine]!["ready"] != true;
+						// Every seat ready (a solo seat counts as ready) in a configured room starts the draft, each seat with the settings' dust.
+						if ((string?)room["status"] == "setup" && Configured(file) && slots.All(s => Yes(s, "ready") || Yes(s, "solo"))) {
+							room["status"] = "drafting";
+							foreach (var s in slots) { s!["dust"] = room["settings"]!["dust"]?.DeepClone(); s["confirmed"] = true; }
+							Advance(file);
+						}
+						break;
+					case "solo" when index >= 0 && index < slots.Count:
+						slots[index]!["solo"] = Yes(action, "value");
+						room["hotseat"] = Yes(action, "hotseat");
+						break;
+					case "swap":
+						foreach (var key in new[] { "memberId", "name", "solo", "ready" }) (slots[0]![key], slots[1]![key]) = (slots[1]![key]?.DeepClone(), slots[0]![key]?.DeepClone());
+						break;
+					// The builder sets both seats' picks at once and shows the room as finished.
+					case "builder":
+						room["builder"] = true;
+						room["status"] = "finished";
+						room["allRevealed"] = true;
+						for (var i = 0; i < slots.Count; i++)
+							slots[i]!["picks"] = new JsonArray(((action["picks"] as JsonArray)?[i] as JsonArray ?? []).Select((id, n) => (JsonNode)new JsonObject { ["order"] = n + 1, ["cardId"] = id?.DeepClone() }).ToArray());
+						break;
+					// A hand card goes from no mode to pick, to ban, and back.
+					case "cycle":
+						var entry = pending.FirstOrDefault(p => (string?)p!["uid"] == (string?)card!["uid"]);
+						if (entry is null) pending.Add(new JsonObject { ["uid"] = card!["uid"]!.DeepClone(), ["order"] = card["order"]!.DeepClone(), ["mode"] = "pick" });
+						else if ((string?)entry["mode"] == "pick") entry["mode"] = "ban";
+						else pending.Remove(entry);
+						break;
+					case "flip":
+						card!["cardId"] = List(card, "sides").FirstOrDefault(id => (int?)id != (int?)card["cardId"], card["cardId"])!.DeepClone();
+						break;
+					// Picks are bought for their cost (5 dust when nothing is picked); banned groups are dealt to nobody again.
+					case "confirm":
+						var cost = 0;
+						foreach (var p in pending) {
+							var chosen = Card(file, (int?)hand.First(c => (string?)c!["uid"] == (string?)p!["uid"])!["cardId"]);
+							if ((string?)p!["mode"] == "ban") List(file, "bans").Add(Group(chosen));
+							else { picks.Add(new JsonObject { ["order"] = (picks.Max(o => (int?)o!["order"]) ?? 0) + 1, ["cardId"] = chosen["id"]!.DeepClone() }); cost += (int)chosen["cost"]!; }
+						}
+						seat!["dust"] = (int)seat["dust"]! - (pending.Any(p => (string?)p!["mode"] == "pick") ? cost : 5);
+						seat["confirmed"] = true;
+						Advance(file);
+						break;
+					case "finish":
+						End(seat!);
+						Advance(file);
+						break;
+					// A sold pick refunds half its cost in whole tens (MapDraftCardEconomy.Resale).
+					case "sell":
+						picks.Remove(sold);
+						seat!["dust"] = (int)seat["dust"]! + (int)Card(file, (int?)sold!["cardId"])["cost"]! / 10 * 5;
+						break;
+					case "reveal":
+						var voters = List(file, "revealVoters");
+						if (!voters.Any(v => (string?)v == (string?)member["id"])) voters.Add(member["id"]!.DeepClone());
+						room["revealVotes"] = voters.Count;
+						room["allRevealed"] = slots.Select(s => (string?)s?["memberId"]).Where(id => !string.IsNullOrEmpty(id)).All(id => voters.Any(v => (string?)v == id));
+						break;
 					case "seat" when index >= 0 && index < slots.Count && string.IsNullOrEmpty((string?)slots[index]!["memberId"]):
 						if (mine >= 0) { slots[mine]!["memberId"] = ""; slots[mine]!["name"] = ""; }
 						slots[index]!["memberId"] = member["id"]!.DeepClone();

@@ -43,25 +43,67 @@ public class RoomTests(LeagueServerFixture server)
     public async Task MapDraftRoomIsCreatedJoinedSetUpAndGenerated()
     {
         var api = new MapDraftClient(server.Http);
-        var created = await api.Call("rooms", new { name = "Aster", sourceCode = (string?)null }, null, default);
+        var room = await api.Call("rooms", new { name = "Aster", sourceCode = (string?)null }, null, default);
         Assert.NotEmpty((await api.Call("catalog", null, null, default)).Get("templates").Items());
-        string code = created.Str("roomCode"), host = created.Str("token");
-        var joined = await api.Call($"rooms/{code}/join", new { name = "Borin" }, null, default);
-        Assert.Equal((64, 1), (joined.Str("token").Length, joined.Num("mySlot")));
+        string code = room.Str("roomCode"), host = room.Str("token");
+        // As MapDraftCommand and the fantasy panel's flip: every action goes out at the revision last seen.
+        async Task<JsonElement> Act(string seat, object action, bool neutralFlip = false) => room = await api.Call($"rooms/{code}/action",
+            new { requestId = Guid.NewGuid(), revision = room.Num("revision"), action }, seat, default, neutralFlip: neutralFlip);
+        var joined = room = await api.Call($"rooms/{code}/join", new { name = "Borin" }, null, default);
+        string guest = joined.Str("token");
+        Assert.Equal((64, 1), (guest.Length, joined.Num("mySlot")));
         // The autosave is due 0.6 s after the last edit; the reply to the save clears the edits.
         var autosave = new MapDraftSettingsAutosave();
         autosave.Observe("250|4|40", true, 10);
         Assert.False(autosave.IsDue(10.5));
         Assert.True(autosave.IsDue(10.7));
-        var saved = await api.Call($"rooms/{code}/action", new { requestId = Guid.NewGuid(), revision = joined.Num("revision"),
-            action = new { type = "settings", dust = 250, choices = 4, timer = 40, timerEnabled = true, deck = "Default", hideResult = false, sandbox = false } }, host, default);
+        var saved = await Act(host, new { type = "settings", dust = 250, choices = 4, timer = 40, timerEnabled = true, deck = "Default", hideResult = true, sandbox = false });
         Assert.False(autosave.PreserveOnReply("250|4|40", saved.Yes("conflict")));
         Assert.Equal(250, saved.Get("settings").Num("dust"));
-        var picked = await api.Call($"rooms/{code}/action", new { requestId = Guid.NewGuid(), revision = saved.Num("revision"),
-            action = new { type = "slot", slotIndex = 1, field = "faction", value = "undead" } }, joined.Str("token"), default);
+        var picked = await Act(guest, new { type = "slot", slotIndex = 1, field = "faction", value = "undead" });
         Assert.Equal(saved.Num("revision") + 1, picked.Num("revision"));
+        // Both factions chosen: the room is configured, the panel's stage asks for Ready, and both seats ready start round 1.
+        await Act(host, new { type = "slot", slotIndex = 0, field = "faction", value = "human" });
+        Assert.Equal((MapDraftSetupStage.Ready, true), (MapDraftGuidance.Stage(room), room.Yes("configured")));
+        await Act(guest, new { type = "ready" });
+        await Act(host, new { type = "ready" });
+        Assert.Equal(("drafting", 1, 4, 250, JsonValueKind.Number), (room.Str("status"), room.Num("round"), room.Get("hand").Items().Length,
+            room.Get("slots").Items()[0].Num("dust"), room.Get("deadline").ValueKind));
+        // "View cards" lists the room's cards whose group is the deck.
+        Assert.Contains(room.Get("cards").Items(), c => c.Str("group_name") == room.Get("settings").Str("deck"));
+        var twoSided = room.Get("hand").Items().First(c => c.Get("sides").Items().Length == 2);
+        await Act(host, new { type = "flip", cardUid = twoSided.Str("uid") }, true);
+        Assert.NotEqual(twoSided.Num("cardId"), room.Get("hand").Items().Single(c => c.Str("uid") == twoSided.Str("uid")).Num("cardId"));
+        // Each round every open seat picks its first card and confirms; in round 2 the host sells its pick and finishes, selling
+        // its dust for gold, and the guest goes on until the deck runs out.
+        var gold = 0;
+        for (var rounds = 1; room.Str("status") == "drafting"; rounds++)
+            foreach (var seat in new[] { host, guest })
+            {
+                Assert.True(rounds < 10);
+                room = await api.Call($"rooms/{code}", null, seat, default);
+                var mine = room.Get("slots").Items()[room.Num("mySlot")];
+                if (mine.Yes("ended")) continue;
+                if (seat == host && room.Num("round") == 2)
+                {
+                    var sold = mine.Get("picks").Items()[0];
+                    gold = (mine.Num("dust") + MapDraftCardEconomy.Resale(room.Get("cards").Items().Single(c => c.Num("id") == sold.Num("cardId")).Num("cost"))) * 50;
+                    await Act(host, new { type = "sell", pickOrder = sold.Num("order") });
+                    await Act(host, new { type = "finish" });
+                    continue;
+                }
+                await Act(seat, new { type = "cycle", cardUid = room.Get("hand").Items()[0].Str("uid") });
+                Assert.Equal("pick", room.Get("pending").Items().Single().Str("mode"));
+                await Act(seat, new { type = "confirm" });
+            }
+        // The results stay hidden from the other side until both vote to reveal them.
+        var others = (await api.Call($"rooms/{code}", null, host, default)).Get("slots").Items()[1];
+        Assert.True(others.Num("pickCount") > others.Get("picks").Items().Length);
+        await Act(guest, new { type = "reveal" });
+        await Act(host, new { type = "reveal" });
+        Assert.Equal((true, others.Num("pickCount")), (room.Yes("allRevealed"), room.Get("slots").Items()[1].Get("picks").Items().Length));
         var map = await api.Generate(code, "Jebus Cross.rmg.json", host, default, 1);
-        Assert.Equal(("Aster", "Borin", "undead"), (map.Draft.Players[0].Name, map.Draft.Players[1].Name, map.Draft.Players[1].FactionSid));
+        Assert.Equal(("Aster", "Borin", "undead", gold), (map.Draft.Players[0].Name, map.Draft.Players[1].Name, map.Draft.Players[1].FactionSid, map.Draft.Players[0].GoldDelta));
         Assert.Equal(code + "-MapDraft-Jebus Cross", TemplateDocument.ReadInfo(map.Json)!.Name);
         Assert.Equal(1, TournamentSettings.FromTemplate(map.Json)!.PresetId);
     }
