@@ -73,7 +73,9 @@ public class RoomTests(LeagueServerFixture server)
         // As MapDraftCommand and the fantasy panel's flip: every action goes out at the revision last seen.
         async Task<JsonElement> Act(string seat, object action, bool neutralFlip = false) => room = await api.Call($"rooms/{code}/action",
             new { requestId = Guid.NewGuid(), revision = room.Num("revision"), action }, seat, default, neutralFlip: neutralFlip);
-        var joined = room = await api.Call($"rooms/{code}/join", new { name = "Borin" }, null, default);
+        // The guest pastes the invite link the host copied (the endpoint followed by invitePath) and joins with its invite.
+        var invitation = MapDraftClient.ParseInvitation(PluginEndpoint.Current + room.Str("invitePath"));
+        var joined = room = await api.Call($"rooms/{invitation.Code}/join", new { name = "Borin", invite = invitation.Invite }, null, default);
         string guest = joined.Str("token");
         Assert.Equal((64, 1), (guest.Length, joined.Num("mySlot")));
         // The autosave is due 0.6 s after the last edit; the reply to the save clears the edits.
