@@ -24,13 +24,13 @@ static class BidRooms {
 		var room = file["room"]!.AsObject();
 		room["revision"] = ((int?)room["revision"] ?? 0) + 1;
 		room["updated_at"] = Store.Now;
-		(file["actions"] as JsonArray ?? (JsonArray)(file["actions"] = new JsonArray())).Add(new JsonObject { ["revision"] = room["revision"]!.DeepClone(), ["role"] = role, ["at"] = Store.Now, ["action"] = action.DeepClone() });
+		Store.List(file, "actions").Add(new JsonObject { ["revision"] = room["revision"]!.DeepClone(), ["role"] = role, ["at"] = Store.Now, ["action"] = action.DeepClone() });
 	}
 	/// <summary>The ids of count random assets of a kind (factions or heroes) that keep accepts.</summary>
 	static JsonArray Deal(string kind, Func<JsonNode, bool> keep, int count) =>
 		new(Store.Read("bid", "assets.json")![kind]!.AsArray().Where(a => keep(a!)).OrderBy(_ => Random.Shared.Next()).Take(count).Select(a => a!["id"]!.DeepClone()).ToArray());
 	/// <summary>A random-hero pool: three heroes of the player's faction, or of any faction before the player has one.</summary>
-	static JsonArray Pool(JsonNode state, string role) => Won(state).GetValueOrDefault(role + "faction") is { } faction ? Deal("heroes", h => (string?)h["factionId"] == faction, 3) : Deal("heroes", _ => true, 3);
+	static JsonArray Pool(Dictionary<string, string> won, string role) => won.GetValueOrDefault(role + "faction") is { } faction ? Deal("heroes", h => (string?)h["factionId"] == faction, 3) : Deal("heroes", _ => true, 3);
 	/// <summary>
 	/// What each player has won (keys role + color, faction or hero), read as TradingParticipants reads it: each slot's winner and value, then
 	/// the log's choose_pool and pick entries. The other player takes the other colour, or the other faction of a factions slot's pair, and a
@@ -74,7 +74,7 @@ static class BidRooms {
 				slot["status"] = "banning";
 				slot["heroesDraft"] = new JsonObject { ["player1Faction"] = won.GetValueOrDefault("player1faction"), ["player2Faction"] = won.GetValueOrDefault("player2faction"), ["player1Bans"] = new JsonArray(), ["player2Bans"] = new JsonArray() };
 				break;
-			case "random_hero": slot["status"] = "assigning"; slot["randomState"] = new JsonObject { ["player1Pool"] = Pool(state, "player1"), ["player2Pool"] = Pool(state, "player2") }; break;
+			case "random_hero": slot["status"] = "assigning"; slot["randomState"] = new JsonObject { ["player1Pool"] = Pool(won, "player1"), ["player2Pool"] = Pool(won, "player2") }; break;
 		}
 	}
 	/// <summary>
@@ -122,7 +122,7 @@ static class BidRooms {
 			case "refresh_free":
 				var random = slot["randomState"]!; var settings = room["settings"]!; var used = (int?)random[role + "RefreshesUsed"] ?? 0; var paid = (int?)random[role + "PaidUsed"] ?? 0;
 				if (used >= ((int?)settings["freeRefreshHeroCount"] ?? 1)) { random[role + "PaidUsed"] = paid + 1; totals[role] = (int)totals[role]! + ((int?)settings["refreshHeroCost"] ?? 500) * ((bool?)settings["refreshHeroIncrease"] == true ? paid + 1 : 1); }
-				random[role + "RefreshesUsed"] = used + 1; random[role + "Pool"] = Pool(state, role); Log();
+				random[role + "RefreshesUsed"] = used + 1; random[role + "Pool"] = Pool(Won(state), role); Log();
 				break;
 			default:
 				// ban, pick and choose_pool: each player once; when both are done the bans turn to picks, or the slot is completed.

@@ -13,8 +13,7 @@ namespace LeagueServer;
 static class MapDrafts {
 	static JsonObject? Load(string code) => Store.IsCode(code.ToUpperInvariant()) ? Store.Read("map-draft", "rooms", code.ToUpperInvariant() + ".json") as JsonObject : null;
 	static void Save(JsonObject file) => Store.Write(file, "map-draft", "rooms", (string)file["room"]!["roomCode"]! + ".json");
-	static JsonArray List(JsonNode node, string key) => node[key] as JsonArray ?? (JsonArray)(node[key] = new JsonArray());
-	static JsonArray Members(JsonObject file) => List(file, "members");
+	static JsonArray Members(JsonObject file) => Store.List(file, "members");
 	static JsonObject? Member(JsonObject file, Func<JsonNode, bool> match) => Members(file).FirstOrDefault(m => m is not null && match(m)) as JsonObject;
 	static JsonArray Slots(JsonObject file) => file["room"]!["slots"]!.AsArray();
 	static bool Yes(JsonNode? node, string key) => (bool?)node?[key] == true;
@@ -34,13 +33,13 @@ static class MapDrafts {
 	/// <summary>Deals the settings' choices count of the deck's card groups that the seat does not own and nobody banned, in catalog order.</summary>
 	static void Deal(JsonObject file, JsonNode slot) {
 		var settings = file["room"]!["settings"]!;
-		var taken = List(slot, "picks").Select(p => Group(Card(file, (int?)p!["cardId"]))).Concat(List(file, "bans").Select(b => (int)b!)).ToHashSet();
+		var taken = Store.List(slot, "picks").Select(p => Group(Card(file, (int?)p!["cardId"]))).Concat(Store.List(file, "bans").Select(b => (int)b!)).ToHashSet();
 		var groups = file["room"]!["cards"]!.AsArray().Where(c => (string?)c!["group_name"] == (string?)settings["deck"]).GroupBy(c => Group(c!)).Where(g => !taken.Contains(g.Key)).Take((int?)settings["choices"] ?? 3);
 		slot["hand"] = new JsonArray(groups.Select((g, i) => (JsonNode)new JsonObject { ["uid"] = Store.Hex(8), ["order"] = i + 1, ["cardId"] = g.First()!["id"]!.DeepClone(),
 			["sides"] = new JsonArray(g.Select(c => c!["id"]!.DeepClone()).ToArray()) }).ToArray());
 		slot["pending"] = new JsonArray();
 		slot["confirmed"] = false;
-		if (List(slot, "hand").Count == 0 || (int?)slot["dust"] <= 0) End(slot);
+		if (Store.List(slot, "hand").Count == 0 || (int?)slot["dust"] <= 0) End(slot);
 	}
 	/// <summary>Ends a seat's draft; its dust left is sold for 50 gold each, as the Finish button shows.</summary>
 	static void End(JsonNode slot) {
@@ -65,16 +64,16 @@ static class MapDrafts {
 		var view = file["room"]!.DeepClone().AsObject();
 		var mine = SlotOf(file, member);
 		view["configured"] = Configured(file);
-		view["revealVoted"] = member is not null && List(file, "revealVoters").Any(v => (string?)v == (string?)member["id"]);
+		view["revealVoted"] = member is not null && Store.List(file, "revealVoters").Any(v => (string?)v == (string?)member["id"]);
 		view["hand"] = (mine < 0 ? null : view["slots"]![mine]!["hand"]?.DeepClone()) ?? new JsonArray();
 		view["pending"] = (mine < 0 ? null : view["slots"]![mine]!["pending"]?.DeepClone()) ?? new JsonArray();
 		foreach (var s in view["slots"]!.AsArray()) {
 			s!.AsObject().Remove("hand");
 			s.AsObject().Remove("pending");
-			s["pickCount"] = List(s, "picks").Count;
+			s["pickCount"] = Store.List(s, "picks").Count;
 			// Hidden results show others only their always-revealed picks until every seated player voted to reveal.
 			if (Yes(view["settings"], "hideResult") && !Yes(view, "allRevealed") && !Plays(file, member, s))
-				s["picks"] = new JsonArray(List(s, "picks").Where(p => Yes(Card(file, (int?)p!["cardId"]), "always_revealed")).Select(p => p!.DeepClone()).ToArray());
+				s["picks"] = new JsonArray(Store.List(s, "picks").Where(p => Yes(Card(file, (int?)p!["cardId"]), "always_revealed")).Select(p => p!.DeepClone()).ToArray());
 		}
 		view["serverNow"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		view["token"] = member?["token"]?.DeepClone() ?? "";
@@ -91,7 +90,7 @@ static class MapDrafts {
 		var room = file["room"]!.AsObject();
 		room["revision"] = ((int?)room["revision"] ?? 0) + 1;
 		room["updatedAt"] = Store.Now;
-		(file["actions"] as JsonArray ?? (JsonArray)(file["actions"] = new JsonArray())).Add(new JsonObject { ["revision"] = room["revision"]!.DeepClone(), ["memberId"] = member?["id"]?.DeepClone(), ["requestId"] = requestId?.DeepClone(), ["at"] = Store.Now, ["action"] = action.DeepClone() });
+		Store.List(file, "actions").Add(new JsonObject { ["revision"] = room["revision"]!.DeepClone(), ["memberId"] = member?["id"]?.DeepClone(), ["requestId"] = requestId?.DeepClone(), ["at"] = Store.Now, ["action"] = action.DeepClone() });
 	}
 	static JsonObject AddMember(JsonObject file, string name, int? account, int slot) {
 		var member = new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["token"] = Store.Hex(32), ["name"] = name, ["account"] = account };
@@ -237,14 +236,14 @@ static class MapDrafts {
 						else pending.Remove(entry);
 						break;
 					case "flip":
-						card!["cardId"] = List(card, "sides").FirstOrDefault(id => (int?)id != (int?)card["cardId"], card["cardId"])!.DeepClone();
+						card!["cardId"] = Store.List(card, "sides").FirstOrDefault(id => (int?)id != (int?)card["cardId"], card["cardId"])!.DeepClone();
 						break;
 					// Picks are bought for their cost (5 dust when nothing is picked); banned groups are dealt to nobody again.
 					case "confirm":
 						var cost = 0;
 						foreach (var p in pending) {
 							var chosen = Card(file, (int?)hand.First(c => (string?)c!["uid"] == (string?)p!["uid"])!["cardId"]);
-							if ((string?)p!["mode"] == "ban") List(file, "bans").Add(Group(chosen));
+							if ((string?)p!["mode"] == "ban") Store.List(file, "bans").Add(Group(chosen));
 							else { picks.Add(new JsonObject { ["order"] = (picks.Max(o => (int?)o!["order"]) ?? 0) + 1, ["cardId"] = chosen["id"]!.DeepClone() }); cost += (int)chosen["cost"]!; }
 						}
 						seat!["dust"] = (int)seat["dust"]! - (pending.Any(p => (string?)p!["mode"] == "pick") ? cost : 5);
@@ -261,7 +260,7 @@ static class MapDrafts {
 						seat!["dust"] = (int)seat["dust"]! + (int)Card(file, (int?)sold!["cardId"])["cost"]! / 10 * 5;
 						break;
 					case "reveal":
-						var voters = List(file, "revealVoters");
+						var voters = Store.List(file, "revealVoters");
 						if (!voters.Any(v => (string?)v == (string?)member["id"])) voters.Add(member["id"]!.DeepClone());
 						room["revealVotes"] = voters.Count;
 						room["allRevealed"] = slots.Select(s => (string?)s?["memberId"]).Where(id => !string.IsNullOrEmpty(id)).All(id => voters.Any(v => (string?)v == id));

@@ -37,6 +37,7 @@ static class Store {
 	public static string Hex(int bytes) => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(bytes));
 	public static string Now => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
 	public static JsonObject Child(JsonObject parent, string name) => parent[name] as JsonObject ?? (JsonObject)(parent[name] = new JsonObject());
+	public static JsonArray List(JsonNode parent, string name) => parent[name] as JsonArray ?? (JsonArray)(parent[name] = new JsonArray());
 	public static IResult J(JsonNode? node, int status = 200) => Results.Text(node?.ToJsonString() ?? "null", "application/json", Encoding.UTF8, status);
 	public static IResult E(int status, string code) => J(new JsonObject { ["error"] = code }, status);
 	public static IResult Serve(params string[] parts) { lock (Gate) return Read(parts) is { } node ? J(node) : E(404, "not_found"); }
