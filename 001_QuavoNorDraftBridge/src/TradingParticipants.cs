@@ -4,7 +4,8 @@
  * minus their own); Net is the gold the player ends with relative to the opponent. Winnings come
  * from completed slots (winner and value), random assignments (randomState.<role>Value) and the
  * log's choose and pick entries; a value is a colour (red or blue), a faction (one character) or
- * a hero, and a hero without a faction takes its faction from the assets.
+ * a hero, and a hero without a faction takes its faction from the assets. Player is the owner the
+ * won colour gives (red 1, blue 2), as a draft numbers its players, and the seat number until then.
  */
 using System.Text.Json;
 namespace QuavoNor.DraftBridge;
@@ -23,7 +24,8 @@ public static class TradingParticipants
   foreach(var entry in TradeJson.Items(TradeJson.Get(state,"log")))if(TradeJson.Str(entry,"action")is"choose"or"choose_pool"or"pick"or"draft_pick"or"draftfh_pick")Win(TradeJson.Str(entry,"player"),TradeJson.Str(entry,"value") is{Length:>0}v?v:TradeJson.Str(entry,"heroId"));
   TradingParticipant Seat(int player){var role="player"+player;var opp=player==1?"player2":"player1";var net=TradeJson.Num(totals,opp)-TradeJson.Num(totals,role);var hero=won.GetValueOrDefault(role+"hero","");
    var faction=won.GetValueOrDefault(role+"faction")??TradeJson.Str(TradeJson.Items(TradeJson.Get(assets,"heroes")).FirstOrDefault(h=>TradeJson.Str(h,"id")==hero.Split('|')[0].Split(':')[0]),"factionId");
-   return new(role,player,TradeJson.Str(room,role+"_name"),TradeJson.Num(TradeJson.Get(room,"settings"),"totalLimit")+net,net,won.GetValueOrDefault(role+"color",""),faction,hero,TradeJson.Yes(room,role+"_ready"));}
+   var color=won.GetValueOrDefault(role+"color","");
+   return new(role,color switch{"red"=>1,"blue"=>2,_=>player},TradeJson.Str(room,role+"_name"),TradeJson.Num(TradeJson.Get(room,"settings"),"totalLimit")+net,net,color,faction,hero,TradeJson.Yes(room,role+"_ready"));}
   return [Seat(1),Seat(2)];
  }
 }

@@ -16,8 +16,8 @@ public class TradingParticipantsTests
             """);
         var assets = FantasyJson.Parse("""{"heroes":[{"id":"necro_hero_1","factionId":"2"}]}""");
         Assert.Equal([
-            new TradingParticipant("player1", 1, "Aster", 4500, -500, "blue", "1", "human_hero_2", true),
-            new TradingParticipant("player2", 2, "Borin", 5500, 500, "red", "2", "necro_hero_1", false)], TradingParticipants.Build(data, assets));
+            new TradingParticipant("player1", 2, "Aster", 4500, -500, "blue", "1", "human_hero_2", true),
+            new TradingParticipant("player2", 1, "Borin", 5500, 500, "red", "2", "necro_hero_1", false)], TradingParticipants.Build(data, assets));
         Assert.Empty(TradingParticipants.Build(FantasyJson.Parse("{}"), assets));
     }
 }
