@@ -112,7 +112,7 @@ static class BidRooms {
 				slot["currentBid"] = (int)slot["currentBid"]! + ((int?)body["amount"] ?? 0); slot["lastRaiser"] = role; slot["currentBidder"] = Opp(role);
 				Log()["amount"] = slot["currentBid"]!.DeepClone();
 				break;
-			case "pass": slot["status"] = "choosing"; slot["winner"] = (string?)slot["lastRaiser"] ?? Opp(role); Log(); break;
+			case "pass": slot["status"] = "choosing"; slot["winner"] = (string?)slot["lastRaiser"] ?? Opp(role); slot["currentBidder"] = (string?)slot["winner"]; Log(); break;
 			case "choose":
 				slot["status"] = "completed"; slot["value"] = body["value"]?.DeepClone();
 				totals[role] = (int)totals[role]! + (int)slot["currentBid"]!;

@@ -69,6 +69,9 @@ public class RoomTests(LeagueServerFixture server)
         var api = new MapDraftClient(server.Http);
         var room = await api.Call("rooms", new { name = "Aster", sourceCode = (string?)null }, null, default);
         Assert.NotEmpty((await api.Call("catalog", null, null, default)).Get("templates").Items());
+        // A room made from a trade carries the trade's hero bans, which the hero picker hides.
+        Assert.Equal(["necro_hero_1", "necro_hero_2", "necro_hero_3", "human_hero_1", "human_hero_2", "human_hero_4"],
+            (await api.Call("rooms", new { name = "Aster", sourceCode = "A1B2C3" }, null, default)).Get("heroBans").Items().Select(b => b.GetString()));
         string code = room.Str("roomCode"), host = room.Str("token");
         // As MapDraftCommand and the fantasy panel's flip: every action goes out at the revision last seen.
         async Task<JsonElement> Act(string seat, object action, bool neutralFlip = false) => room = await api.Call($"rooms/{code}/action",
