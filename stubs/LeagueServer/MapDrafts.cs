@@ -134,7 +134,7 @@ static class MapDrafts {
 				room["roomCode"] = Store.NewCode();
 				room["cards"] = Store.Read("map-draft", "catalog.json")?["cards"]?.DeepClone() ?? new JsonArray();
 				room["sourceCode"] = draft?["roomCode"]?.DeepClone();
-				room["heroBans"] = draft?["heroBans"]?.DeepClone() ?? new JsonArray();
+				if (draft?["heroBans"] is JsonArray bans) room["heroBans"] = bans.DeepClone();
 				room["revision"] = 0;
 				if (draft is not null)
 					foreach (var p in draft["players"]!.AsArray())
