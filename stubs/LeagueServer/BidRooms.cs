@@ -49,8 +49,9 @@ static class BidRooms {
 			if (winner is not null && value is not null) Win(Opp(winner), value is "red" ? "blue" : value is "blue" ? "red" : (string?)(slot["factions"] as JsonArray)?.FirstOrDefault(f => (string?)f != value), true);
 		}
 		foreach (var entry in state["log"]!.AsArray()) if ((string?)entry!["action"] is "choose_pool" or "pick") Win((string?)entry["player"], (string?)entry["value"] ?? (string?)entry["heroId"]);
+		var heroes = Store.Read("bid", "assets.json")!["heroes"]!.AsArray();
 		foreach (var role in Roles)
-			if (won.GetValueOrDefault(role + "hero") is { } hero && Store.Read("bid", "assets.json")!["heroes"]!.AsArray().FirstOrDefault(h => (string?)h!["id"] == hero)?["factionId"] is { } faction) won.TryAdd(role + "faction", (string)faction!);
+			if (won.GetValueOrDefault(role + "hero") is { } hero && heroes.FirstOrDefault(h => (string?)h!["id"] == hero)?["factionId"] is { } faction) won.TryAdd(role + "faction", (string)faction!);
 		return won;
 	}
 	/// <summary>
