@@ -26,17 +26,17 @@ static class BidRooms {
 		room["updated_at"] = Store.Now;
 		Store.List(file, "actions").Add(new JsonObject { ["revision"] = room["revision"]!.DeepClone(), ["role"] = role, ["at"] = Store.Now, ["action"] = action.DeepClone() });
 	}
-	/// <summary>The ids of count random assets of a kind (factions or heroes) that keep accepts.</summary>
-	static JsonArray Deal(string kind, Func<JsonNode, bool> keep, int count) =>
-		new(Store.Read("bid", "assets.json")![kind]!.AsArray().Where(a => keep(a!)).OrderBy(_ => Random.Shared.Next()).Take(count).Select(a => a!["id"]!.DeepClone()).ToArray());
+	/// <summary>The ids of count random assets (bid/assets.json) of a kind (factions or heroes) that keep accepts.</summary>
+	static JsonArray Deal(JsonNode assets, string kind, Func<JsonNode, bool> keep, int count) =>
+		new(assets[kind]!.AsArray().Where(a => keep(a!)).OrderBy(_ => Random.Shared.Next()).Take(count).Select(a => a!["id"]!.DeepClone()).ToArray());
 	/// <summary>A random-hero pool: three heroes of the player's faction, or of any faction before the player has one.</summary>
-	static JsonArray Pool(Dictionary<string, string> won, string role) => won.GetValueOrDefault(role + "faction") is { } faction ? Deal("heroes", h => (string?)h["factionId"] == faction, 3) : Deal("heroes", _ => true, 3);
+	static JsonArray Pool(JsonNode assets, Dictionary<string, string> won, string role) => won.GetValueOrDefault(role + "faction") is { } faction ? Deal(assets, "heroes", h => (string?)h["factionId"] == faction, 3) : Deal(assets, "heroes", _ => true, 3);
 	/// <summary>
 	/// What each player has won (keys role + color, faction or hero), read as TradingParticipants reads it: each slot's winner and value, then
 	/// the log's choose_pool and pick entries. The other player takes the other colour, or the other faction of a factions slot's pair, and a
 	/// player without a faction takes their hero's.
 	/// </summary>
-	static Dictionary<string, string> Won(JsonNode state) {
+	static Dictionary<string, string> Won(JsonNode state, JsonNode assets) {
 		var won = new Dictionary<string, string>();
 		void Win(string? role, string? value, bool other = false) {
 			if (role is not ("player1" or "player2") || string.IsNullOrEmpty(value)) return;
@@ -49,7 +49,7 @@ static class BidRooms {
 			if (winner is not null && value is not null) Win(Opp(winner), value is "red" ? "blue" : value is "blue" ? "red" : (string?)(slot["factions"] as JsonArray)?.FirstOrDefault(f => (string?)f != value), true);
 		}
 		foreach (var entry in state["log"]!.AsArray()) if ((string?)entry!["action"] is "choose_pool" or "pick") Win((string?)entry["player"], (string?)entry["value"] ?? (string?)entry["heroId"]);
-		var heroes = Store.Read("bid", "assets.json")!["heroes"]!.AsArray();
+		var heroes = assets["heroes"]!.AsArray();
 		foreach (var role in Roles)
 			if (won.GetValueOrDefault(role + "hero") is { } hero && heroes.FirstOrDefault(h => (string?)h!["id"] == hero)?["factionId"] is { } faction) won.TryAdd(role + "faction", (string)faction!);
 		return won;
@@ -64,18 +64,19 @@ static class BidRooms {
 		state["currentSlotIndex"] = index;
 		if (index >= state["slots"]!.AsArray().Count) { room["status"] = "completed"; WriteDraft(room); return; }
 		var slot = state["slots"]![index]!.AsObject();
-		var won = Won(state);
+		var assets = Store.Read("bid", "assets.json")!;
+		var won = Won(state, assets);
 		slot["skipVotes"] = new JsonArray();
 		switch ((string?)slot["type"]) {
 			case "color" or "factions":
 				slot["status"] = "bidding"; slot["currentBid"] = 0; slot["currentBidder"] = Roles[index % 2];
-				if ((string?)slot["type"] == "factions") slot["factions"] = Deal("factions", _ => true, 2);
+				if ((string?)slot["type"] == "factions") slot["factions"] = Deal(assets, "factions", _ => true, 2);
 				break;
 			case "heroes":
 				slot["status"] = "banning";
 				slot["heroesDraft"] = new JsonObject { ["player1Faction"] = won.GetValueOrDefault("player1faction"), ["player2Faction"] = won.GetValueOrDefault("player2faction"), ["player1Bans"] = new JsonArray(), ["player2Bans"] = new JsonArray() };
 				break;
-			case "random_hero": slot["status"] = "assigning"; slot["randomState"] = new JsonObject { ["player1Pool"] = Pool(won, "player1"), ["player2Pool"] = Pool(won, "player2") }; break;
+			case "random_hero": slot["status"] = "assigning"; slot["randomState"] = new JsonObject { ["player1Pool"] = Pool(assets, won, "player1"), ["player2Pool"] = Pool(assets, won, "player2") }; break;
 		}
 	}
 	/// <summary>
@@ -123,7 +124,7 @@ static class BidRooms {
 			case "refresh_free":
 				var random = slot["randomState"]!; var settings = room["settings"]!; var used = (int?)random[role + "RefreshesUsed"] ?? 0; var paid = (int?)random[role + "PaidUsed"] ?? 0;
 				if (used >= ((int?)settings["freeRefreshHeroCount"] ?? 1)) { random[role + "PaidUsed"] = paid + 1; totals[role] = (int)totals[role]! + ((int?)settings["refreshHeroCost"] ?? 500) * ((bool?)settings["refreshHeroIncrease"] == true ? paid + 1 : 1); }
-				random[role + "RefreshesUsed"] = used + 1; random[role + "Pool"] = Pool(Won(state), role); Log();
+				random[role + "RefreshesUsed"] = used + 1; var assets = Store.Read("bid", "assets.json")!; random[role + "Pool"] = Pool(assets, Won(state, assets), role); Log();
 				break;
 			default:
 				// ban, pick and choose_pool: each player once; when both are done the bans turn to picks, or the slot is completed.
@@ -145,7 +146,7 @@ static class BidRooms {
 	/// </summary>
 	static void WriteDraft(JsonObject room) {
 		var state = room["bid_state"]!;
-		var won = Won(state);
+		var won = Won(state, Store.Read("bid", "assets.json")!);
 		JsonNode Player(string role) => new JsonObject {
 			["owner"] = won.GetValueOrDefault(role + "color", role == "player1" ? "red" : "blue") == "red" ? 1 : 2, ["name"] = room[role + "_name"]?.DeepClone(),
 			["factionSid"] = int.TryParse(won.GetValueOrDefault(role + "faction"), out var faction) ? Sids.ElementAtOrDefault(faction - 1) : null,
