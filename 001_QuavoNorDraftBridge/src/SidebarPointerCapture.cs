@@ -16,15 +16,17 @@ public readonly record struct SidebarBounds(double X, double Width, double Heigh
 }
 
 public sealed class SidebarPointerCapture {
-	bool captured;
+	bool captured, held;
 	int releaseFrame = -1;
-	public void Reset() { captured = false; releaseFrame = -1; }
+	public void Reset() { captured = held = false; releaseFrame = -1; }
 	/// <summary>
 	/// A press that starts inside captures the pointer, so a drag held outside stays blocked. The
-	/// frame of release is blocked too, so that release never reaches what lies beneath.
+	/// frame of release is blocked too, so that release never reaches what lies beneath. A drag
+	/// that began outside is not captured when it passes over the panel.
 	/// </summary>
 	public bool Blocks(bool inside, bool pressed, int frame) {
-		if (inside && pressed) captured = true;
+		if (inside && pressed && !held) captured = true;
+		held = pressed;
 		if (captured && !pressed) { captured = false; releaseFrame = frame; }
 		return inside || captured || releaseFrame == frame;
 	}

@@ -573,7 +573,7 @@ internal sealed partial class ImportWindowState
         float s = rect.height / 32f;
         var color = Hover(rect) ? FantasyTheme.Text : FantasyTheme.Heading;
         for (int i = 0; i < 9; i++)
-            PanelTheme.Fill(new Rect(rect.center.x + (left ? -1 : 1) * (Math.Abs(i - 4) - 2) * s,
+            PanelTheme.Fill(new Rect(rect.center.x + (left ? 1 : -1) * (Math.Abs(i - 4) - 2) * s,
                 rect.center.y + (i - 4) * s, 2 * s, 2 * s), color);
         return hit;
     }

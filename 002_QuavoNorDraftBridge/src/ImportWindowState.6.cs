@@ -23,7 +23,7 @@ internal sealed partial class ImportWindowState
     {
         Rect PageRect(PanelRect region) => new(bounds.x + (float)region.X * d, bounds.y + (float)region.Y * d, (float)region.Width * d, (float)region.Height * d);
         Rect popup = PageRect(layout.DetailsPopup);
-        Rect detailsButton = new(bounds.x + (float)layout.Result.Right - 98f * d, (float)layout.Result.Y, 98f * d, 26f * d);
+        Rect detailsButton = new(bounds.x + (float)layout.Result.Right * d - 98f * d, bounds.y + (float)layout.Result.Y * d, 98f * d, 26f * d);
         // A mouse press outside both the popup and its toggle closes the details popup. The toggle
         // is excluded so that its own click flips the flag instead of closing and then reopening
         // the popup.

@@ -187,21 +187,30 @@ internal sealed partial class ImportWindowState
         var ct = lifetime.Token;
         importSummaryTask = Task.Run(async () =>
         {
-            using HttpResponseMessage response = await http.GetAsync(
-                PluginEndpoint.Current + "/api/draft/rooms/" + DraftFormat.RoomCode(code), HttpCompletionOption.ResponseHeadersRead, ct);
-            byte[] body = await NetworkBytes.Read(response.Content, 2097152, ct);
-            // A non-success status returns a default element whose ValueKind is Undefined, which
-            // UpdateImportSummary records as a failure.
-            if (!response.IsSuccessStatusCode)
+            try
+            {
+                using HttpResponseMessage response = await http.GetAsync(
+                    PluginEndpoint.Current + "/api/draft/rooms/" + DraftFormat.RoomCode(code), HttpCompletionOption.ResponseHeadersRead, ct);
+                byte[] body = await NetworkBytes.Read(response.Content, 2097152, ct);
+                // A non-success status returns a default element whose ValueKind is Undefined, which
+                // UpdateImportSummary records as a failure.
+                if (!response.IsSuccessStatusCode)
+                    return (key, code, default(JsonElement), default(JsonElement));
+                // The root and assets are cloned because the document is disposed when the task ends
+                // and its elements would otherwise become unusable.
+                using var document = JsonDocument.Parse(body);
+                JsonElement successfulAssets = default;
+                if (document.RootElement.TryGetProperty("assets", out JsonElement advertised) &&
+                    advertised.ValueKind == JsonValueKind.Object)
+                    successfulAssets = advertised.Clone();
+                return (key, code, new JsonDocument[] { document }[0].RootElement.Clone(), successfulAssets);
+            }
+            // A network error or a malformed body is returned as a failure too, so it gets the same
+            // backoff; only the panel's own cancellation ends the task.
+            catch (Exception) when (!ct.IsCancellationRequested)
+            {
                 return (key, code, default(JsonElement), default(JsonElement));
-            // The root and assets are cloned because the document is disposed when the task ends
-            // and its elements would otherwise become unusable.
-            using var document = JsonDocument.Parse(body);
-            JsonElement successfulAssets = default;
-            if (document.RootElement.TryGetProperty("assets", out JsonElement advertised) &&
-                advertised.ValueKind == JsonValueKind.Object)
-                successfulAssets = advertised.Clone();
-            return (key, code, new JsonDocument[] { document }[0].RootElement.Clone(), successfulAssets);
+            }
         }, ct);
     }
 

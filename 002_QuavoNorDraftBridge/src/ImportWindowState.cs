@@ -217,8 +217,9 @@ internal sealed partial class ImportWindowState {
   DateTime sharedAssetsRetry;
   /// <summary>
   /// Built on first use. Images come from Trader.Image, are decoded by DecodeSharedImage and are
-  /// destroyed when evicted, all tied to the lifetime token. The limits are four images and 1024
-  /// bytes. isValid uses Unity's object-to-bool conversion, which is false for a destroyed texture.
+  /// destroyed when evicted, all tied to the lifetime token. At most four fetches run at once and
+  /// 1024 images are kept. isAlive uses Unity's object-to-bool conversion, which is false for a
+  /// destroyed texture.
   /// </summary>
   SessionImageCache<Texture2D> SharedImages {
     get=>sharedImages

@@ -94,8 +94,9 @@ public static class UpdateInstaller
   if(!Regex.IsMatch(j.Backup,"^backup-[a-f0-9]{32}$")||j.Existed.Length!=UpdateRelease.Names.Length)throw new InvalidDataException("invalid_update_journal");
   if(!j.Committed)for(int i=0;i<UpdateRelease.Names.Length;i++){var name=UpdateRelease.Names[i];var path=Path.Combine(target,name);if(j.Existed[i])Replace(Path.Combine(storage,j.Backup,name),path);else if(File.Exists(path))File.Delete(path);}
   else if(Directory.Exists(pending))Directory.Delete(pending,true);
-  // The journal is deleted last, so if recovery itself is interrupted it runs again next time.
-  File.Delete(journalPath);
+  // The journal is deleted before the backup, so if recovery itself is interrupted it runs again
+  // next time with its backup still there.
+  File.Delete(journalPath);var backupPath=Path.Combine(storage,j.Backup);if(Directory.Exists(backupPath))Directory.Delete(backupPath,true);
  }
  sealed record Journal(string Backup,bool[] Existed,bool Committed);
 }

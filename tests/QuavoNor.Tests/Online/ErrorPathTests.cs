@@ -37,6 +37,24 @@ public class ErrorPathTests(LeagueServerFixture server)
     }
 
     [Fact]
+    public async Task WaitsBeforeAskingAgainForARoomSummaryThatCameBackMalformed()
+    {
+        // The panel's summary of a search result comes back as a string, not a room: it counts as failed and is not fetched again at once.
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic;
+        var panel = new ImportWindowState();
+        typeof(ImportWindowState).GetField("http", Any)!.SetValue(panel, new HttpClient(new Rewrite((path, reply) => JsonValue.Create("maintenance"))));
+        var item = Assert.Single(await new DraftClient(server.Http).Search("A1B2C3", default));
+        var task = typeof(ImportWindowState).GetField("importSummaryTask", Any)!;
+        void Ensure() => typeof(ImportWindowState).GetMethod("EnsureImportSummary", Any)!.Invoke(panel, [item]);
+        Ensure();
+        Assert.True(SpinWait.SpinUntil(() => ((Task)task.GetValue(panel)!).IsCompleted, 12000));
+        typeof(ImportWindowState).GetMethod("UpdateImportSummary", Any)!.Invoke(panel, null);
+        Assert.Contains(item.RoomCode + ":" + item.UpdatedAt, (Dictionary<string, DateTime>)typeof(ImportWindowState).GetField("importSummaryErrors", Any)!.GetValue(panel)!);
+        Ensure();
+        Assert.Null(task.GetValue(panel));
+    }
+
+    [Fact]
     public async Task RefusesASearchCursorThatDoesNotDecrease()
     {
         var http = new HttpClient(new Rewrite((path, reply) => { reply["nextCursor"] = 2; return reply; }));

@@ -78,6 +78,8 @@ sealed class PanelHost : IDisposable
         return typeof(ImportWindowState).GetField(name, Any)!.GetValue(ui);
     }
 
+    public void Set(string name, object? value) => typeof(ImportWindowState).GetField(name, Any)!.SetValue(typeof(ImportWindowState).GetField("current", Any)!.GetValue(null), value);
+
     public void Dispose()
     {
         Runner.Stop();

@@ -58,6 +58,27 @@ public class PanelTests
         Assert.Contains("ABC123", host.Texts);
     }
 
+    [Fact]
+    public void TheDetailsToggleOpensAndClosesTheResultsPopup()
+    {
+        // On a larger screen the panel is drawn at another density, and the toggle scales with it.
+        (UnityEngine.Screen.width, UnityEngine.Screen.height) = (2560, 1440);
+        try
+        {
+            using var host = new PanelHost();
+            Assert.True(host.Opened());
+            var draft = new Draft(1, "ABC123", "2025-01-10T18:00:00Z", [new(1, "Aster", "human", "human_hero_2", 250), new(2, "Borin", "undead", "necro_hero_1", -250)], []);
+            host.Set("results", new SearchItem[] { new("ABC123", "Aster", "Borin", draft.UpdatedAt, draft, null) });
+            host.Frames();
+            host.Click("Aster vs Borin");
+            host.Click(S("en", "fantasy_details"));
+            Assert.Equal(true, host.Field("fantasyDetailsOpen"));
+            host.Click(S("en", "fantasy_details"));
+            Assert.Equal(false, host.Field("fantasyDetailsOpen"));
+        }
+        finally { (UnityEngine.Screen.width, UnityEngine.Screen.height) = (1920, 1080); }
+    }
+
     [Theory, InlineData(true), InlineData(false)]
     public void Closes(bool fantasy)
     {

@@ -45,6 +45,16 @@ public class BlockGameActionTests
     }
 
     [Fact]
+    public void ADragBegunOutsideIsNotCapturedWhenItCrossesThePanel()
+    {
+        var capture = new SidebarPointerCapture();
+        Assert.False(capture.Blocks(false, true, 1));
+        Assert.True(capture.Blocks(true, true, 2));
+        Assert.False(capture.Blocks(false, true, 3));
+        Assert.False(capture.Blocks(false, false, 4));
+    }
+
+    [Fact]
     public void HiddenPanelBlocksNothing() => WithPanel(false, true, true, () => Assert.All(Listed, code => Assert.False(Blocks(code))));
 
     [Fact]
