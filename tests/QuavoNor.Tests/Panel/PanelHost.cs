@@ -72,13 +72,10 @@ sealed class PanelHost : IDisposable
         ClickAt(version.xMax - fromRight * density, version.y + fromVersionTop * density);
     }
 
-    public object? Field(string name)
-    {
-        var ui = typeof(ImportWindowState).GetField("current", Any)!.GetValue(null)!;
-        return typeof(ImportWindowState).GetField(name, Any)!.GetValue(ui);
-    }
-
-    public void Set(string name, object? value) => typeof(ImportWindowState).GetField(name, Any)!.SetValue(typeof(ImportWindowState).GetField("current", Any)!.GetValue(null), value);
+    /// <summary>The live panel.</summary>
+    static object Ui => typeof(ImportWindowState).GetField("current", Any)!.GetValue(null)!;
+    public object? Field(string name) => typeof(ImportWindowState).GetField(name, Any)!.GetValue(Ui);
+    public void Set(string name, object? value) => typeof(ImportWindowState).GetField(name, Any)!.SetValue(Ui, value);
 
     public void Dispose()
     {

@@ -62,6 +62,7 @@ public class PanelTests
     public void TheDetailsToggleOpensAndClosesTheResultsPopup()
     {
         // On a larger screen the panel is drawn at another density, and the toggle scales with it.
+        var screen = (UnityEngine.Screen.width, UnityEngine.Screen.height);
         (UnityEngine.Screen.width, UnityEngine.Screen.height) = (2560, 1440);
         try
         {
@@ -76,7 +77,7 @@ public class PanelTests
             host.Click(S("en", "fantasy_details"));
             Assert.Equal(false, host.Field("fantasyDetailsOpen"));
         }
-        finally { (UnityEngine.Screen.width, UnityEngine.Screen.height) = (1920, 1080); }
+        finally { (UnityEngine.Screen.width, UnityEngine.Screen.height) = screen; }
     }
 
     [Theory, InlineData(true), InlineData(false)]
