@@ -5,9 +5,9 @@
 set -e
 game=$(realpath -m "${1:?usage: start-plugin.sh <game folder> [--frames N] [--print]}"); shift
 cd "$(dirname "$0")/../.."
-for p in 002_QuavoNorDraftBridge/QuavoNor.csproj 002_QuavoNorDraftBridge/Updater/QuavoNor.Updater.csproj stubs/BepInEx.Host/BepInEx.Host.csproj; do dotnet build "$p" -nologo -v q; done
+for p in QuavoNor/QuavoNor.csproj QuavoNor/Updater/QuavoNor.Updater.csproj stubs/BepInEx.Host/BepInEx.Host.csproj; do dotnet build "$p" -nologo -v q; done
 dotnet run --no-build --project stubs/BepInEx.Host -- layout "$game"
 mkdir -p "$game/BepInEx/plugins/QuavoNor" "$game/BepInEx/patchers/QuavoNorUpdater"
-cp 002_QuavoNorDraftBridge/bin/Debug/net6.0/QuavoNor*.dll "$game/BepInEx/plugins/QuavoNor/"
-cp 002_QuavoNorDraftBridge/Updater/bin/Debug/net6.0/QuavoNor.Updater.dll "$game/BepInEx/patchers/QuavoNorUpdater/"
+cp QuavoNor/bin/Debug/net6.0/QuavoNor*.dll "$game/BepInEx/plugins/QuavoNor/"
+cp QuavoNor/Updater/bin/Debug/net6.0/QuavoNor.Updater.dll "$game/BepInEx/patchers/QuavoNorUpdater/"
 dotnet run --no-build --project stubs/BepInEx.Host -- "$game" "$@"

@@ -11,13 +11,13 @@ public class UpdatePatcherTests
     const string Installed = "BepInEx/plugins/QuavoNor", Pending = "BepInEx/QuavoNorUpdates/pending";
     static string Built(string name) => Path.Combine(AppContext.BaseDirectory, name);
 
-    /// <summary>The updater built beside the tests: the same configuration's output of 002_QuavoNorDraftBridge/Updater.</summary>
+    /// <summary>The updater built beside the tests: the same configuration's output of QuavoNor/Updater.</summary>
     static string Updater()
     {
         var output = new DirectoryInfo(AppContext.BaseDirectory);
         var repo = output;
         while (!File.Exists(Path.Combine(repo.FullName, "QuavoNor.sln"))) repo = repo.Parent!;
-        return Path.Combine(repo.FullName, "002_QuavoNorDraftBridge", "Updater", "bin", output.Parent!.Name, "net6.0", "QuavoNor.Updater.dll");
+        return Path.Combine(repo.FullName, "QuavoNor", "Updater", "bin", output.Parent!.Name, "net6.0", "QuavoNor.Updater.dll");
     }
 
     /// <summary>A game folder with the patcher, an installed QuavoNor.Core.dll and an old QuavoNor.dll, and the built pair staged
