@@ -70,7 +70,7 @@ public sealed class InstallTests : InstallerTestFiles
     public void TheBuiltPackageInstallsTheAssembliesTheCoreLoads()
     {
         string game = NewGame();
-        string exe = Path.Combine(QuavoNor.Tests.Online.LeagueServerFixture.Repo, "003_QuavoNorInstaller", "bin", "Debug", "net48", "QuavoNor.Installer.exe");
+        string exe = Path.Combine(QuavoNor.Tests.Online.LeagueServerFixture.Repo, "QuavoNor.Installer", "bin", "Debug", "net48", "QuavoNor.Installer.exe");
         using (var plugin = Assembly.LoadFile(exe).GetManifestResourceStream("Plugin.zip")) InstallerEngine.Install(game, Runtime(), plugin, p => { });
         // Every assembly the installed core references that the runtime lacks stands beside it.
         string folder = Path.Combine(game, "BepInEx", "plugins", "QuavoNor"), runtime = Path.GetDirectoryName(typeof(object).Assembly.Location);
