@@ -18,7 +18,7 @@ namespace QuavoNor.Installer
         public const string GameExe = "HeroesOldenEra.exe";
         static readonly string[] PluginFiles = { "BepInEx/plugins/QuavoNor/QuavoNor.dll", "BepInEx/plugins/QuavoNor/QuavoNor.Core.dll", "BepInEx/plugins/QuavoNor/QuavoNor.DataProtection.dll", "BepInEx/plugins/QuavoNor/System.Security.Cryptography.ProtectedData.dll", "BepInEx/patchers/QuavoNorUpdater/QuavoNor.Updater.dll" };
         public static string RuntimeResource(bool windows64) { return windows64 ? "BepInEx.x64.zip" : "BepInEx.x86.zip"; }
-        public static string Hex(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
+        public static string Sha256Hex(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
         public static bool IsGameDirectory(string path)
         {
             return !string.IsNullOrWhiteSpace(path) && File.Exists(Path.Combine(path, GameExe)) && File.Exists(Path.Combine(path, "GameAssembly.dll"));
@@ -215,7 +215,7 @@ namespace QuavoNor.Installer
                         input.CopyTo(memory);
                         var bytes = memory.ToArray();
                         string expected;
-                        if (plugin && entry.FullName != "SHA256.json" && (!manifest.TryGetValue(entry.FullName, out expected) || Hex(bytes) != expected)) throw new InvalidDataException("Plugin checksum mismatch");
+                        if (plugin && entry.FullName != "SHA256.json" && (!manifest.TryGetValue(entry.FullName, out expected) || Sha256Hex(bytes) != expected)) throw new InvalidDataException("Plugin checksum mismatch");
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
                         File.WriteAllBytes(target, bytes);
                     }

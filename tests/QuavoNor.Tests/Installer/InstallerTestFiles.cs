@@ -31,7 +31,7 @@ public abstract class InstallerTestFiles : IDisposable
     protected static MemoryStream Plugin(IEnumerable<string> entries = null, Func<Dictionary<string, string>, Dictionary<string, string>> hashes = null)
     {
         entries ??= PluginEntries;
-        var manifest = entries.ToDictionary(e => e, e => InstallerEngine.Hex(Encoding.UTF8.GetBytes(e)));
+        var manifest = entries.ToDictionary(e => e, e => InstallerEngine.Sha256Hex(Encoding.UTF8.GetBytes(e)));
         if (hashes != null) manifest = hashes(manifest);
         var json = "{" + string.Join(",", manifest.Select(p => $"\"{p.Key}\":\"{p.Value}\"")) + "}";
         return Zip(entries.Select(e => (e, e)).Append(("SHA256.json", json)));
