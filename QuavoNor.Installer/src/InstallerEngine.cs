@@ -71,7 +71,7 @@ namespace QuavoNor.Installer
                 }
                 if (key == "{" || index >= tokens.Count) throw new InvalidDataException("Invalid Steam VDF");
                 string value = tokens[index++];
-                map[key] = value == "{" ? (object)ParseObject(tokens, ref index, true, depth + 1) : value;
+                map[key] = value == "{" ? ParseObject(tokens, ref index, true, depth + 1) : value;
             }
             if (nested) throw new InvalidDataException("Invalid Steam VDF");
             return map;
