@@ -53,7 +53,7 @@ namespace QuavoNor.Installer
                             var value = key.GetValue(name) as string;
                             if (!string.IsNullOrWhiteSpace(value)) roots.Add(value);
                         }
-                        using (var game = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 3105440"))
+                        using (var game = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\Steam App " + InstallerEngine.SteamAppId))
                         if (game != null)
                         {
                             var value = game.GetValue("InstallLocation") as string;
