@@ -1,4 +1,4 @@
-// Tests of InstallerEngine (003): the checked extraction of the payload and the install with its backups and rollback.
+// Tests of InstallerEngine: the checked extraction of the payload and the install with its backups and rollback.
 using System;
 using System.Collections.Generic;
 using System.IO;

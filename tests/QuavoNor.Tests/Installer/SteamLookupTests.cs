@@ -1,4 +1,4 @@
-// Tests of InstallerEngine (003): Steam's VDF files, the game lookup across libraries, BepInEx.cfg and archive paths.
+// Tests of InstallerEngine: Steam's VDF files, the game lookup across libraries, BepInEx.cfg and archive paths.
 using System;
 using System.IO;
 using QuavoNor.Installer;
