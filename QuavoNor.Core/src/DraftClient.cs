@@ -29,7 +29,7 @@ public sealed class DraftClient(HttpClient http) {
 		if (draft.RoomCode != code) throw new ImportException("wrong_room");
 		return draft;
 	}
-	public async Task<DownloadedTemplate> Template(string input, CancellationToken cancellationToken, bool useTournamentSettings = false, string baseId = "Jebus Cross.rmg.json", int settingsPresetId = 1, IReadOnlyCollection<string>? artifactBans = null) {
+	public async Task<DownloadedTemplate> Template(string input, CancellationToken cancellationToken, bool useTournamentSettings = false, string baseId = DraftFormat.DefaultBaseId, int settingsPresetId = 1, IReadOnlyCollection<string>? artifactBans = null) {
 		var code = DraftFormat.RoomCode(input);
 		// Bans are validated once here and reused, so the query and the check on the returned
 		// template use the same list.

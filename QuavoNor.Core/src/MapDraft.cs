@@ -524,7 +524,7 @@ public sealed class MapDraftCardLayout
     /// SelectionSpace-sized room for hand or sale selection. A hand with cardHeight 150 gives 210.
     /// </summary>
     public static double RowHeight(double cardHeight, bool hand, bool sale = false)
-        => cardHeight + 8 + (hand ? 24 : 0) + (hand || sale ? 28 : 0);
+        => cardHeight + 8 + (hand ? 24 : 0) + (hand || sale ? MapDraftPlayLayout.SelectionSpace : 0);
 
     public MapDraftCardLayout(double width, int count, int index, double cardHeight, bool hand,
         bool sale = false, int columns = 6, bool fantasy = false, bool browse = false)

@@ -28,7 +28,7 @@ public static class TemplateDocument {
 		var mapDraft = marker.GetProperty("marker").GetString() == "quavonor.mapdraft";
 		// Since && binds tighter than ||, this throws when the marker is neither known value or
 		// when schemaVersion is not 1.
-		if (!mapDraft && marker.GetProperty("marker").GetString() != "quavonor.draftbridge" || marker.GetProperty("schemaVersion").GetInt32() != 1) throw new FormatException("invalid_template_marker");
+		if (!mapDraft && marker.GetProperty("marker").GetString() != DraftFormat.Marker || marker.GetProperty("schemaVersion").GetInt32() != 1) throw new FormatException("invalid_template_marker");
 		var draft = JsonSerializer.Deserialize<Draft>(marker.GetProperty("draft"), DraftFormat.Json) ?? throw new FormatException("invalid_result");
 		DraftFormat.Validate(draft, mapDraft);
 		var baseName = marker.GetProperty("baseName").GetString() ?? throw new FormatException("invalid_base_name");
