@@ -22,7 +22,7 @@ public static class ArtifactSelection
         {
             using var document = System.Text.Json.JsonDocument.Parse(json);
             var root = document.RootElement;
-            if (requested.Length == 0 && (!root.TryGetProperty("templateGenerator", out var tempObj) || !tempObj.TryGetProperty("conditions", out var condObj) || !condObj.TryGetProperty("artifactBans", out _))) return;
+            if (requested.Length == 0 && (!root.TryGetProperty("templateGenerator", out var generator) || !generator.TryGetProperty("conditions", out var conditions) || !conditions.TryGetProperty("artifactBans", out _))) return;
             var element = root.GetProperty("templateGenerator").GetProperty("conditions").GetProperty("artifactBans");
             if (element.ValueKind != System.Text.Json.JsonValueKind.Array) throw new ImportException("artifact_bans_mismatch");
             var actual = element.EnumerateArray().Select(s => s.GetString()!).ToArray();

@@ -533,9 +533,9 @@ public sealed class MapDraftCardLayout
         // hand outside browse mode; the eighth is true only for a hand outside browse mode.
         if (fantasy)
         {
-            var fantastic = new FantasyCardTileLayout(width, count, index, cardHeight, hand,
+            var tile = new FantasyCardTileLayout(width, count, index, cardHeight, hand,
                 sale || (hand && !browse), columns, hand && !browse);
-            Card = fantastic.Card; Selection = fantastic.Selection; Caption = fantastic.Caption; Flip = fantastic.Flip;
+            Card = tile.Card; Selection = tile.Selection; Caption = tile.Caption; Flip = tile.Flip;
             return;
         }
         var slot = width / columns;

@@ -140,7 +140,7 @@ public sealed class SessionImageCache<T> : IDisposable where T : class {
 			if (images.ContainsKey(path) || tasks.ContainsKey(path) || (retryAt.TryGetValue(path, out var retry) && now < retry)) continue;
 			// Stored bytes become an already-completed task, so the next Pump decodes them without
 			// fetching.
-			try { tasks[path] = encoded.TryGetValue(path, out var image) ? Task.FromResult(image) : fetch(path, lifetime.Token); }
+			try { tasks[path] = encoded.TryGetValue(path, out var bytes) ? Task.FromResult(bytes) : fetch(path, lifetime.Token); }
 			catch { retryAt[path] = now.AddSeconds(30); }
 		}
 	}
