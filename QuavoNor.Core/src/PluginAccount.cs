@@ -268,8 +268,7 @@ public sealed class PluginAccount
                 // The Russian text is shown when lang is "ru".
                 var message = valid ? (lang == "ru" ? "Подтверждение получено. Можно вернуться в игру." : "Confirmation received. You can return to the game.") : "Invalid callback.";
                 var body = Encoding.UTF8.GetBytes("<!doctype html><meta charset=utf-8><title>QuavoNor</title><p>" + message + "</p>");
-                var rs = Encoding.ASCII;
-                var head = rs.GetBytes($"HTTP/1.1 {(valid ? "200 OK" : "400 Bad Request")}\r\nContent-Type: text/html; charset=utf-8\r\nCache-Control: no-store\r\nContent-Security-Policy: default-src 'none'\r\nConnection: close\r\nContent-Length: {body.Length}\r\n\r\n");
+                var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {(valid ? "200 OK" : "400 Bad Request")}\r\nContent-Type: text/html; charset=utf-8\r\nCache-Control: no-store\r\nContent-Security-Policy: default-src 'none'\r\nConnection: close\r\nContent-Length: {body.Length}\r\n\r\n");
                 await stream.WriteAsync(head, readTimeout.Token);
                 await stream.WriteAsync(body, readTimeout.Token);
             }
