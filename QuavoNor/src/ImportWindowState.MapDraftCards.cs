@@ -89,7 +89,7 @@ internal sealed partial class ImportWindowState
             // Cards already chosen in the builder show as picks.
             if(browse&&new System.Collections.Generic.HashSet<int>(mapDraftBuilderSelected.Values).Contains(TradeJson.Num(entry,"cardId")))mode="pick";
             var targetCell=WorkspaceCardLayout(viewWidth,entries.Length,index,cardHeight,hand||browse,sale,displayColumns,browse);
-            Rect localRect=jm(targetCell.Card);
+            Rect localRect=ToRect(targetCell.Card);
             // An empty builder slot draws only a "+" button, which opens the browser for that
             // slot.
             if(builderSlot>=0&&TradeJson.Num(entry,"cardId")==0)
@@ -101,7 +101,7 @@ internal sealed partial class ImportWindowState
             // flip button is hovered.
             bool crown=(hand||browse)&&TradeJson.Items(TradeJson.Get(entry,"sides")).Length==2;
             Rect selectionRect=(hand||sale||(browse&&mapDraftBuilderSlot>=0))
-                ?jm(targetCell.Selection):localRect;
+                ?ToRect(targetCell.Selection):localRect;
             if(hand||sale||(browse&&mapDraftBuilderSlot>=0))
             {
                 if(mode.Length>0)
@@ -119,7 +119,7 @@ internal sealed partial class ImportWindowState
                         if(FantasyWorkspace)
                             mapDraftSelection.normal.textColor=mode=="pick"
                                 ?FantasyTheme.Success:FantasyTheme.Error;
-                        DrawSingleLine(jm(targetCell.Caption),
+                        DrawSingleLine(ToRect(targetCell.Caption),
                             T(mode=="pick"?"map_draft_buy":"map_draft_discard"),mapDraftSelection);
                         mapDraftSelection.normal.textColor=selectionText;
                     }
@@ -209,7 +209,7 @@ internal sealed partial class ImportWindowState
                 string indicator=hand&&TradeJson.Yes(entry,"buyBlocked")?T("fantasy_card_unavailable")
                     :sale&&mode.Length>0?T("fantasy_card_sale")
                     :sale?T("fantasy_card_owned"):"";
-                if(indicator.Length>0)DrawSingleLine(jm(targetCell.Caption),indicator,mapDraftSelection!);
+                if(indicator.Length>0)DrawSingleLine(ToRect(targetCell.Caption),indicator,mapDraftSelection!);
             }
             if(TradeJson.Yes(card,"always_revealed"))
             {
@@ -236,7 +236,7 @@ internal sealed partial class ImportWindowState
             if((hand||browse)&&TradeJson.Items(TradeJson.Get(entry,"sides")).Length==2)
             {
                 // Hovering the flip button swaps the card tooltip for the flip hint.
-                if(FantasyWorkspace&&Hover(jm(targetCell.Flip),false))
+                if(FantasyWorkspace&&Hover(ToRect(targetCell.Flip),false))
                 {
                     mapDraftHoverCard=default;mapDraftHover=T("map_draft_flip");
                 }
@@ -246,8 +246,8 @@ internal sealed partial class ImportWindowState
                 GUI.enabled=enabled&&!presentation.Active&&
                     (browse||(!TradeJson.Yes(mySlot,"confirmed")&&!TradeJson.Yes(mySlot,"ended")));
                 bool pressed=FantasyWorkspace
-                    ?fantasyTheme.FlipButton(jm(targetCell.Flip),button,"card-flip:"+flipKey)
-                    :Click(jm(targetCell.Flip),T("map_draft_flip"),button);
+                    ?fantasyTheme.FlipButton(ToRect(targetCell.Flip),button,"card-flip:"+flipKey)
+                    :Click(ToRect(targetCell.Flip),T("map_draft_flip"),button);
                 if(pressed)
                 {
                     // Browse flips are handled locally. Hand flips are sent as a command with the
@@ -263,7 +263,7 @@ internal sealed partial class ImportWindowState
                 // The cycle hit is active only when nothing is animating and the seat is still
                 // open. Also, the card must either hold a mode already or fewer than two choices
                 // may be pending; with two pending, only those two cards can be cycled.
-                GUI.enabled=enabled&&!(crown&&Hover(jm(targetCell.Flip),false))&&
+                GUI.enabled=enabled&&!(crown&&Hover(ToRect(targetCell.Flip),false))&&
                     !presentation.Active&&
                     !TradeJson.Yes(mySlot,"confirmed")&&!TradeJson.Yes(mySlot,"ended")&&
                     (mode.Length>0||myPending.Length<2);
@@ -276,7 +276,7 @@ internal sealed partial class ImportWindowState
             {
                 bool enabled=GUI.enabled;
                 // Picking is off for groups that BuilderOwnsGroup reports.
-                GUI.enabled=enabled&&!(crown&&Hover(jm(targetCell.Flip),false))
+                GUI.enabled=enabled&&!(crown&&Hover(ToRect(targetCell.Flip),false))
                     &&!presentation.Active
                     &&!BuilderOwnsGroup(TradeJson.Num(entry,"group"));
                 bool pressed=UiHit(localRect,GUIContent.none,linkHit!,
@@ -305,7 +305,7 @@ internal sealed partial class ImportWindowState
                 if(pressed)mapDraftSellOrder=mapDraftSellOrder==TradeJson.Num(entry,"order")
                     ?0:TradeJson.Num(entry,"order");
                 if(TradeJson.Num(entry,"order")==mapDraftSellOrder
-                    &&Click(jm(targetCell.Caption),T("map_draft_builder_remove"),button))
+                    &&Click(ToRect(targetCell.Caption),T("map_draft_builder_remove"),button))
                 {
                     SaveMapDraftBuilder(builderSlot,
                         TradeJson.Items(TradeJson.Get(slots[builderSlot],"picks"))
@@ -327,7 +327,7 @@ internal sealed partial class ImportWindowState
                     ?0:TradeJson.Num(entry,"order");
                 // The sell button shows MapDraftCardEconomy.Resale of the cost and sends the
                 // chosen pick order.
-                if(TradeJson.Num(entry,"order")==mapDraftSellOrder&&MapDraftMoneyButton(jm(targetCell.Caption),
+                if(TradeJson.Num(entry,"order")==mapDraftSellOrder&&MapDraftMoneyButton(ToRect(targetCell.Caption),
                     T("map_draft_sell",MapDraftCardEconomy.Resale(TradeJson.Num(card,"cost"))),"",false))
                     MapDraftCommand(new{type="sell",pickOrder=mapDraftSellOrder});
                 GUI.enabled=enabled;

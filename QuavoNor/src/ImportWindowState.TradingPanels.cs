@@ -293,7 +293,7 @@ internal sealed partial class ImportWindowState {
     /// Only the X coordinate is shifted by a.x; Y and the size are copied unchanged.
     /// </summary>
     private static Rect OffsetRect(PanelRect r, ref Rect a) => new(a.x + (float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
-    internal static Rect jm(PanelRect r) => new((float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
+    internal static Rect ToRect(PanelRect r) => new((float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
     /// <summary>
     /// Measures pixel width with the card title style, for text-fitting helpers that take a width
     /// function.
