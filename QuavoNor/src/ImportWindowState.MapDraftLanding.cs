@@ -36,7 +36,7 @@ internal sealed partial class ImportWindowState
         DrawSingleLine(Y(L.JoinCaption), T("map_draft_join_title"), tradeCaptionStyle);
         // Enter is read before the text field is drawn and counts only while the room query field
         // has focus.
-        bool enter = tradeTyping == "map_room_query" && Event.current.type == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || (int)Event.current.keyCode == 271);
+        bool enter = tradeTyping == "map_room_query" && Event.current.type == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter);
         string oldQuery = mapDraftRoomQuery;
         mapDraftRoomQuery = TradeLobbyInput(Y(L.RoomQuery), "map_room_query", mapDraftRoomQuery, 500, T("hint"));
         // Any edit to the query resets the scroll, so the newly filtered list starts at its first
@@ -61,7 +61,7 @@ internal sealed partial class ImportWindowState
         DrawSingleLine(Y(L.NickLabel), T("trade_nick"), label);
         tradeNick = TradeLobbyInput(Y(L.Nick), "map_nick", tradeNick, 50, "");
         DrawSingleLine(Y(L.BidCaption), T("map_draft_bid_results"), tradeCaptionStyle);
-        bool enterBid = tradeTyping == "map_bid_query" && Event.current.type == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || (int)Event.current.keyCode == 271);
+        bool enterBid = tradeTyping == "map_bid_query" && Event.current.type == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter);
         mapDraftBidQuery = TradeLobbyInput(Y(L.BidQuery), "map_bid_query", mapDraftBidQuery, 200, T("hint"));
         // enabled now holds the state set above; bid search is further disabled while a search is
         // running or the query is blank.
