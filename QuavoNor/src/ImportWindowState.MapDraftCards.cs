@@ -160,7 +160,7 @@ internal sealed partial class ImportWindowState
                     // title is taller than its box. Words are then cut to the lines that fit; a
                     // box 40 high at size 14 allows 40/18 = 2 lines.
                     while(mapDraftCardTitle.fontSize>Math.Max(12,titleSize-2)&&
-                        WorkspaceParagraph(titleText,title.width,mapDraftCardTitle).Item2>title.height)
+                        WorkspaceParagraph(titleText,title.width,mapDraftCardTitle).Height>title.height)
                         mapDraftCardTitle.fontSize--;
                     int titleLines=Math.Max(1,(int)(title.height/(mapDraftCardTitle.fontSize+4)));
                     titleText=TextFit.Words(titleText,title.width,titleLines,

@@ -182,11 +182,11 @@ internal sealed partial class ImportWindowState
             tradeMoney[key] = (target, target, Now);
             return target;
         }
-        var progress = Math.Clamp((Now - state.Item3) / 0.22d, 0d, 1d);
-        var eased = state.Item1 + (state.Item2 - state.Item1) * (1d - Math.Pow(1d - progress, 3));
+        var progress = Math.Clamp((Now - state.StartedAt) / 0.22d, 0d, 1d);
+        var eased = state.From + (state.Target - state.From) * (1d - Math.Pow(1d - progress, 3));
         // The restart is stored only when the target changes, and it begins from the current eased
         // value, so a change mid-animation continues smoothly instead of jumping.
-        if (state.Item2 != target) tradeMoney[key] = (eased, target, Now);
+        if (state.Target != target) tradeMoney[key] = (eased, target, Now);
         return eased;
     }
 
@@ -212,7 +212,7 @@ internal sealed partial class ImportWindowState
         // Colors in order of precedence: disabled is muted, a signed negative is the error color,
         // a signed positive is green, and everything else, including a signed zero, is gold.
         label.normal.textColor = !GUI.enabled ? PanelTheme.Muted : signed && amount < 0 ? (FantasyWorkspace ? FantasyTheme.Error : new Color(0.85f, 0.30f, 0.30f)) :
-            signed && amount > 0 ? PanelTheme.CurrentGreen : FantasyWorkspace ? FantasyTheme.Gold : (Color)PanelTheme.Gold;
+            signed && amount > 0 ? PanelTheme.CurrentGreen : FantasyWorkspace ? FantasyTheme.Gold : PanelTheme.Gold;
         // A nonzero feedbackNumericDelta, read after FeedbackNumber has run, tints keyed fantasy
         // amounts as success or error in place of gold.
         if (FantasyWorkspace && !signed && key.Length > 0 && feedbackNumericDelta != 0d)
@@ -486,7 +486,7 @@ internal sealed partial class ImportWindowState
                     // With a refresh command, refresh takes the left half and confirm the right
                     // half; without one, confirm fills the whole actions area.
                     if (refresh != null && RoomButton(Uc(actions, false), T(refresh.Key)))
-                        TradeMutation("/action", (Dictionary<string, object?>)refresh.Body);
+                        TradeMutation("/action", refresh.Body);
                     ConfirmTradeChoice(refresh == null ? actions : Uc(actions, true), phase);
                 }
                 else
@@ -500,7 +500,7 @@ internal sealed partial class ImportWindowState
                         var command = commands[n];
                         var at = commands.Length == 1 ? actions : Uc(actions, n > 0);
                         var primary = command.Key is "trade_confirm" or "trade_accept" or "trade_done";
-                        if (RoomButton(at, T(command.Key), true, primary)) TradeMutation("/action", (Dictionary<string, object?>)command.Body);
+                        if (RoomButton(at, T(command.Key), true, primary)) TradeMutation("/action", command.Body);
                     }
                 }
             }
