@@ -246,8 +246,7 @@ internal sealed class NativeGame
             .Where(m => m.ReturnType == typeof(void) && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.FullName == "Hex.InputSys.InputAction")
             .ToArray();
         if (GameInputDispatchers.Length == 0) throw new MissingMethodException("game_input_dispatcher");
-        var gameModules = Find("cbe");
-        GameInputContexts = NativeInputHooks.Contexts(gameModules, typeof(Hex.InputSys.InputAction), "qqc");
+        GameInputContexts = NativeInputHooks.Contexts(Find("cbe"), typeof(Hex.InputSys.InputAction), "qqc");
         if (GameInputContexts.Length == 0) throw new MissingMethodException("game_input_context");
         // Pre-checks each file manager method called later, by name and argument count. A missing
         // one then fails here, not halfway through writing a template.
@@ -277,9 +276,8 @@ internal sealed class NativeGame
             // touched.
             var info = TemplateDocument.ReadInfo(json) ?? throw new InvalidOperationException("invalid_template_marker");
             var draft = info.Draft;
-            var managerValue = filesystem.GetProperty("bvyg", BindingFlags.Public | BindingFlags.Static)?.GetValue(null)
+            var manager = filesystem.GetProperty("bvyg", BindingFlags.Public | BindingFlags.Static)?.GetValue(null)
                 ?? throw new InvalidOperationException("filesystem_not_ready");
-            var manager = managerValue;
             // The same UTF-8 bytes go to jui and jtd. The JSON is encoded again later to compare
             // with what the manager returns.
             var bytes = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(Encoding.UTF8.GetBytes(json));
@@ -292,9 +290,9 @@ internal sealed class NativeGame
             // Stops before writing when the patched metadata has no usable hashSum. Empty,
             // whitespace-only and all-'0' strings all count as missing.
             if (string.IsNullOrWhiteSpace(hash) || hash.All(c => c == '0')) throw new InvalidOperationException("template_hash_missing");
-            var userTemplatesType = Call(manager, "jsm", Enum.Parse(rootFolder, "MapTemplates"))
+            var templatesRoot = Call(manager, "jsm", Enum.Parse(rootFolder, "MapTemplates"))
                 ?? throw new InvalidOperationException("filesystem_not_ready");
-            var officialFolder = Call(manager, "jsq", userTemplatesType)
+            var officialFolder = Call(manager, "jsq", templatesRoot)
                 ?? throw new InvalidOperationException("filesystem_not_ready");
             var officialPath = MetadataPatcher.Read(officialFolder, "virtualPath") as string ?? throw new InvalidOperationException("filesystem_not_ready");
             // The user folder path is derived from the path jsq reports, looked up, then read
@@ -417,8 +415,7 @@ internal sealed class NativeGame
         if (MetadataPatcher.Read(state, "GameStartInfo") is not Hex.SharedLibrary.Models.Lobby.GameStartInfo original) return;
         var startInfo = original.Clone();
         if (!ApplyRoomSettings(file, startInfo)) return;
-        var settingsCommand = new Hex.SharedLibrary.Commands.Lobby.CmdLobbySetStartInfoSettings(startInfo);
-        commands.Add(settingsCommand.Cast<Hex.SharedLibrary.Commands.ICommand>());
+        commands.Add(new Hex.SharedLibrary.Commands.Lobby.CmdLobbySetStartInfoSettings(startInfo).Cast<Hex.SharedLibrary.Commands.ICommand>());
         Plugin.Instance.Log.LogInfo("Tournament settings appended to the host template-change command batch.");
     }
 
