@@ -30,8 +30,8 @@ sealed partial class ImportWindowState
 		{
 			// Results stay hidden while the settings ask for hideResult and not everyone has
 			// revealed; 34 px are then reserved for the reveal button.
-			var hideReward = TradeJson.Yes(TradeJson.Get(mapDraftData, "settings"), "hideResult") && !TradeJson.Yes(mapDraftData, "allRevealed");
-			var revealHeight = hideReward ? 34 : 0;
+			var hideResults = TradeJson.Yes(TradeJson.Get(mapDraftData, "settings"), "hideResult") && !TradeJson.Yes(mapDraftData, "allRevealed");
+			var revealHeight = hideResults ? 34 : 0;
 			// Example: body height 500 with hidden results gives (500 - 108 - 34) / 2 = 179 per
 			// side row, and a card height of min(150, max(22, 147)) = 147.
 			var rowHeight = (body.height - 108 - revealHeight) / 2;
@@ -42,7 +42,7 @@ sealed partial class ImportWindowState
 				// Cards not yet shown are the slot's pickCount minus the picks present, so this
 				// number only appears in the label while something is still hidden.
 				var remaining = TradeJson.Num(slots[s], "pickCount") - TradeJson.Items(TradeJson.Get(slots[s], "picks")).Length;
-				if (hideReward && remaining > 0)
+				if (hideResults && remaining > 0)
 				{
 					label += " · " + T("map_draft_hidden_cards", remaining);
 				}
@@ -51,8 +51,8 @@ sealed partial class ImportWindowState
 				var cards = TradeJson.Items(TradeJson.Get(slots[s], "picks")).OrderByDescending(v => TradeJson.Num(v, "order")).ToArray();
 				// For the host in builder mode a placeholder entry with cardId 0 is put in front,
 				// cards shrink by 34 px, and the slot index is passed; otherwise -1 is passed.
-				var contribution = TradeJson.Yes(mapDraftData, "builder") && TradeJson.Yes(mapDraftData, "host");
-				if (contribution)
+				var builderHost = TradeJson.Yes(mapDraftData, "builder") && TradeJson.Yes(mapDraftData, "host");
+				if (builderHost)
 				{
 					cards = new[] { JsonSerializer.SerializeToElement(new { cardId = 0 }) }.Concat(cards).ToArray();
 				}
@@ -60,14 +60,14 @@ sealed partial class ImportWindowState
 				// Each side keeps its own scroll position, so the two rows scroll independently.
 				if (s == 0)
 				{
-					DrawMapDraftCards(rect, cards, ref mapDraftPicksScroll, false, Math.Max(20, cardHeight - (contribution ? 34 : 0)), contribution, false, contribution ? s : -1);
+					DrawMapDraftCards(rect, cards, ref mapDraftPicksScroll, false, Math.Max(20, cardHeight - (builderHost ? 34 : 0)), builderHost, false, builderHost ? s : -1);
 				}
 				else
 				{
-					DrawMapDraftCards(rect, cards, ref mapDraftOpponentScroll, false, Math.Max(20, cardHeight - (contribution ? 34 : 0)), contribution, false, contribution ? s : -1);
+					DrawMapDraftCards(rect, cards, ref mapDraftOpponentScroll, false, Math.Max(20, cardHeight - (builderHost ? 34 : 0)), builderHost, false, builderHost ? s : -1);
 				}
 			}
-			if (hideReward)
+			if (hideResults)
 			{
 				var enabled = GUI.enabled;
 				// Only seated players (side >= 0) who have not voted can press reveal; GUI.enabled
@@ -97,12 +97,12 @@ sealed partial class ImportWindowState
 			// preset 0 or a preset id present in the loaded settings choices.
 			var enabledGenerate = previousEnabled && (side >= 0 || TradeJson.Yes(mapDraftData, "builder") && TradeJson.Yes(mapDraftData, "host")) && Plugin.Game != null && (mapDraftGenerationPreset == 0 || settingsLoaded && settingsChoices.Any(v => v.Id == mapDraftGenerationPreset));
 			GUI.enabled = enabledGenerate;
-			string? peerTempoCaption = T("map_draft_tempo_compensation");
+			string? tempoCaption = T("map_draft_tempo_compensation");
 			// Toggle width is at least 240 px or the caption width plus 42, capped at 40% of the
 			// body; a body 800 px wide caps it at 320.
 			var compensationWidth = Math.Min(
 				body.width * .4f,
-				Math.Max(240, button.CalcSize(new GUIContent(peerTempoCaption)).x + 42));
+				Math.Max(240, button.CalcSize(new GUIContent(tempoCaption)).x + 42));
 			var compensationRect = new Rect(
 				body.xMax - compensationWidth,
 				body.yMax - 40,
@@ -110,7 +110,7 @@ sealed partial class ImportWindowState
 				34);
 			if (Click(
 				compensationRect,
-				(mapDraftTempoCompensation ? "☑ " : "☐ ") + peerTempoCaption,
+				(mapDraftTempoCompensation ? "☑ " : "☐ ") + tempoCaption,
 				button))
 			{
 				mapDraftTempoCompensation = !mapDraftTempoCompensation;
@@ -119,13 +119,13 @@ sealed partial class ImportWindowState
 			{
 				// Tooltip shows tempoCompensationPercent from the draft data, or 0 when that value
 				// is not a number.
-				var peerTempoMaximum = TradeJson.Get(
+				var tempoPercent = TradeJson.Get(
 					mapDraftData,
 					"tempoCompensationPercent");
 				mapDraftHover = T(
 					"map_draft_tempo_tooltip",
-					peerTempoMaximum.ValueKind == JsonValueKind.Number
-						? peerTempoMaximum.GetInt64()
+					tempoPercent.ValueKind == JsonValueKind.Number
+						? tempoPercent.GetInt64()
 						: 0L);
 			}
 			// The generate button fills the width left of the toggle, minus a 10 px gap.
