@@ -102,8 +102,8 @@ public sealed class Plugin : BasePlugin
         // A separate config file at this path, when present, supplies the default for
         // PreferredLanguage. Save-on-set is turned off there so binding the entry does not write
         // to that file.
-        var load = Path.Combine(Paths.BepInExRootPath, "config", "ru.quavonor.draftbridge.cfg");
-        ConfigFile? preservedLanguage = File.Exists(load) ? new(load, false) : null;
+        var languageConfigPath = Path.Combine(Paths.BepInExRootPath, "config", "ru.quavonor.draftbridge.cfg");
+        ConfigFile? preservedLanguage = File.Exists(languageConfigPath) ? new(languageConfigPath, false) : null;
         if (preservedLanguage != null) preservedLanguage.SaveOnConfigSet = false;
         showAtStartup = Config.Bind("Interface", "ShowAtStartup", true,
             "Open the panel when the main menu has appeared");
