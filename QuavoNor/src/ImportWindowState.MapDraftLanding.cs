@@ -269,10 +269,10 @@ internal sealed partial class ImportWindowState
         }
         if (FantasyWorkspace) fantasyTheme.FantasyModal(R(layout.ContentWindow)); else UiPanel(R(layout.ContentWindow), PanelTheme.Background, PanelTheme.Gold);
         DrawSingleLine(R(layout.Title), T(mapDraftBrowseOpen ? "map_draft_catalog_title" : TradeJson.Yes(mapDraftData, "builder") ? "map_draft_builder" : "map_draft_tab"), heading);
-        Rect close = R(layout.Minimize);
+        Rect minimize = R(layout.Minimize);
         // Minimize hides the whole panel but leaves the draft state alone, and marks startup as
         // handled.
-        if (Click(close, "—", button))
+        if (Click(minimize, "—", button))
         {
             startupHandled = true;
             ClosePanel();
@@ -286,12 +286,12 @@ internal sealed partial class ImportWindowState
             if (mapDraftBrowseOpen) { mapDraftBrowseOpen = false; mapDraftPopup = ""; return; }
             CloseMapDraftModal(); return;
         }
-        mapDraftHeaderHint = close.Contains(UiPointer) ? T("map_draft_minimize") : "";
+        mapDraftHeaderHint = minimize.Contains(UiPointer) ? T("map_draft_minimize") : "";
         DrawMapDraftModalContent(layout);
         // Content drawing may change the theme density, so the value from before it is put back
         // here.
         fantasyTheme.Density = modalDensity;
-        if (!FantasyWorkspace && close.Contains(UiPointer)) UiText(new(close.x - 155, close.yMax + 4, 185, 24), new(T("map_draft_minimize")), mapDraftSmall ?? label);
+        if (!FantasyWorkspace && minimize.Contains(UiPointer)) UiText(new(minimize.x - 155, minimize.yMax + 4, 185, 24), new(T("map_draft_minimize")), mapDraftSmall ?? label);
         // Escape closes the modal only when no popup is open, so a popup gets the key first.
         if (mapDraftPopup.Length == 0 && Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape) { CloseMapDraftModal(); Event.current.Use(); }
         }

@@ -301,20 +301,20 @@ internal sealed partial class ImportWindowState
         GUI.enabled = enabled && mapDraftWork == null;
         // Both branches place the button 36 pixels above the bottom; only the height differs, 34
         // against 30. Each button takes half the width less an 8-pixel gap.
-        Rect browseRule = new(rect.x, FantasyWorkspace ? rect.yMax - 36f : rect.yMax - 36f, (fullWidth - 8f) / 2f, FantasyWorkspace ? 34 : 30);
-        if (Click(browseRule, T("map_draft_view_cards"), button, source: "DrawMapDraftSettings", line: 133))
+        Rect browseRect = new(rect.x, FantasyWorkspace ? rect.yMax - 36f : rect.yMax - 36f, (fullWidth - 8f) / 2f, FantasyWorkspace ? 34 : 30);
+        if (Click(browseRect, T("map_draft_view_cards"), button, source: "DrawMapDraftSettings", line: 133))
         {
             OpenMapDraftBrowser(-1);
         }
-        Rect builderRule = new(browseRule.xMax + 8f, browseRule.y, browseRule.width, browseRule.height);
+        Rect builderRect = new(browseRect.xMax + 8f, browseRect.y, browseRect.width, browseRect.height);
         bool configured = TradeJson.Yes(mapDraftData, "configured");
         // While the room is not configured, hovering over the builder button shows an explanation.
-        if (!configured && Hover(builderRule, true))
+        if (!configured && Hover(builderRect, true))
         {
             mapDraftHover = T("map_draft_builder_factions");
         }
         GUI.enabled = enabled && mapDraftWork == null && configured && TradeJson.Yes(mapDraftData, "host");
-        if (Click(builderRule, T("map_draft_builder"), button, source: "DrawMapDraftSettings", line: 139))
+        if (Click(builderRect, T("map_draft_builder"), button, source: "DrawMapDraftSettings", line: 139))
         {
             // The builder command carries two empty pick lists, one per slot.
             MapDraftCommand(new { type = "builder", picks = new[] { Array.Empty<int>(), Array.Empty<int>() } });
