@@ -349,7 +349,7 @@ internal sealed partial class ImportWindowState
         work.height = Math.Min(rect.height, fantasyRuleHeight);
         fantasyTheme.WorkPanel(work, FantasyTheme.Metadata);
         DrawSingleLine(new Rect(work.x + 18, work.y + 12, work.width - 260, 30), paragraphs[0], mapDraftRuleHeading);
-        if (Click(new Rect(work.xMax - 222, work.y + 12, 204, 32), T(fantasyRulesExpanded ? "polish_rule_slides" :
+        if (Click(new Rect(work.xMax - 222, work.y + 12, 204, 32), T(fantasyRulesExpanded ? "fantasy_rules_slides" :
             "fantasy_rules_expand"), button, false, false))
         {
             fantasyRulesExpanded = !fantasyRulesExpanded;
@@ -468,9 +468,9 @@ internal sealed partial class ImportWindowState
         // Dims the whole screen behind the modal box.
         PanelTheme.Fill(new Rect(0, 0, Screen.width, Screen.height), new Color(0, 0, 0, 0.7f));
         fantasyTheme.FantasyModal(box);
-        DrawLabel(new Rect(box.x + 34 * s, box.y + 40 * s, w - 68 * s, 66 * s), T("polish_logout_confirm"), fantasyText);
+        DrawLabel(new Rect(box.x + 34 * s, box.y + 40 * s, w - 68 * s, 66 * s), T("logout_question"), fantasyText);
         float buttonW = (w - 78 * s) / 2;
-        if (fantasyTheme.FantasyButton(new Rect(box.x + 34 * s, box.y + 132 * s, buttonW, 38 * s), T("polish_confirm"),
+        if (fantasyTheme.FantasyButton(new Rect(box.x + 34 * s, box.y + 132 * s, buttonW, 38 * s), T("logout_confirm"),
             fantasyButton, "logout-confirm", true))
         {
             logoutConfirmOpen = false;
@@ -480,7 +480,7 @@ internal sealed partial class ImportWindowState
             logoutTask = Task.Run(() => account.Logout(ct), ct);
         }
         if (fantasyTheme.FantasyButton(new Rect(box.x + 44 * s + buttonW, box.y + 132 * s, buttonW, 38 * s),
-            T("polish_cancel"), fantasyButton, "logout-cancel"))
+            T("logout_cancel"), fantasyButton, "logout-cancel"))
             logoutConfirmOpen = false;
         GUI.enabled = oldEnabled;
         // Leftover mouse, key and scroll events are consumed so controls under the modal do not
@@ -499,7 +499,7 @@ internal sealed partial class ImportWindowState
         {
             var oldColor = fantasySmall.normal.textColor;
             fantasySmall.normal.textColor = FantasyTheme.Success;
-            FantasyCenteredLine(rect, T("polish_invite_copied"), fantasySmall);
+            FantasyCenteredLine(rect, T("trade_invite_copied"), fantasySmall);
             fantasySmall.normal.textColor = oldColor;
             return;
         }

@@ -195,7 +195,7 @@ sealed partial class ImportWindowState
 			GUI.DrawTexture(new(dustLeft, body.y + 4, 24, 24), mapDraftDust, ScaleMode.ScaleToFit, true);
 		}
 		DrawSingleLine(new(dustLeft + 30, body.y, dustWidth, 30), dustText, clock);
-		DrawLabel(new(body.x + 8, body.y + 32, body.width - 16, 28), FantasyWorkspace ? T("polish_selection_step",
+		DrawLabel(new(body.x + 8, body.y + 32, body.width - 16, 28), FantasyWorkspace ? T("map_draft_selection_step",
 			T(side == 0 ? "trade_red" : "trade_blue"), TradeJson.Num(mapDraftData, "round")) : T("map_draft_setup_help"), mapDraftRoundHelp);
 		// Spectators get a message and nothing below it, since the rest needs their own slot.
 		if (side < 0)

@@ -398,7 +398,7 @@ internal sealed partial class ImportWindowState
         mapDraftIconCaption.fontSize = mapDraftSmall!.fontSize;
         DrawSingleLine(new(rect.x, rect.yMax - 17, rect.width, 17), caption, mapDraftIconCaption);
         // Hovering a faction always shows the faction-required hint rather than its name.
-        if (Hover(rect, true)) mapDraftHover = kind == "faction" ? T("polish_faction_required") : caption;
+        if (Hover(rect, true)) mapDraftHover = kind == "faction" ? T("map_draft_faction_required") : caption;
         // The anchor is refreshed every event, so an open popup follows its slot.
         if (mapDraftPopup == kind && mapDraftPopupSlot == index) mapDraftPopupAnchor = rect;
         // Pickers open only in setup, never for colour or a kind that is locked, and a hero only

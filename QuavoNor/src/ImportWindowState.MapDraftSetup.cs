@@ -282,11 +282,11 @@ internal sealed partial class ImportWindowState
         if (FantasyWorkspace)
         {
             DrawResetArrow(resetRow);
-            CenterSettingCaption(dustRow, T("map_draft_start_dust"), "polish_dust_help");
-            CenterSettingCaption(choiceRow, T("map_draft_choices"), "polish_choices_help");
-            CenterSettingCaption(timerRow, T("map_draft_timer_enabled"), "polish_timer_help");
-            CenterSettingCaption(deckRow, T("map_draft_deck"), "polish_deck_help");
-            CenterSettingCaption(R(layout.HideResult), T("polish_hidden_draft"), "polish_hidden_help");
+            CenterSettingCaption(dustRow, T("map_draft_start_dust"), "map_draft_dust_help");
+            CenterSettingCaption(choiceRow, T("map_draft_choices"), "map_draft_choices_help");
+            CenterSettingCaption(timerRow, T("map_draft_timer_enabled"), "map_draft_timer_help");
+            CenterSettingCaption(deckRow, T("map_draft_deck"), "map_draft_deck_help");
+            CenterSettingCaption(R(layout.HideResult), T("map_draft_hidden_draft"), "map_draft_hidden_help");
         }
         if (resetRow.Contains(UiPointer))
         {
