@@ -23,7 +23,7 @@ using Hex.InputSys;
 using Hex.SharedLibrary.Commands;
 using UnityEngine;
 using GameLobbyPage = global::fs;
-using MapDetails = global::qo;
+using GameFile = global::qo;
 
 namespace QuavoNor.DraftBridge;
 
@@ -300,7 +300,7 @@ public sealed class Plugin : BasePlugin
     /// __2 is the native command list; host template settings are appended to it only when it
     /// exists.
     /// </summary>
-    private static void MapChangePostfix(GameLobbyPage __instance, MapDetails __0, Il2CppSystem.Collections.Generic.List<ICommand> __2)
+    private static void MapChangePostfix(GameLobbyPage __instance, GameFile __0, Il2CppSystem.Collections.Generic.List<ICommand> __2)
     {
         try { if (__2 is not null) Game?.AppendMapSettings(__instance, __0, __2); }
         catch (Exception ex) { Instance!.Log.LogError("Host template settings rejected: " + ex.GetBaseException().Message); }
@@ -360,12 +360,12 @@ public sealed class Plugin : BasePlugin
     /// game's default. Other modes, no applied template or an exception fall back to the native
     /// choice.
     /// </summary>
-    private static bool DefaultTemplatePrefix(EGameMode __0, ref MapDetails __result)
+    private static bool DefaultTemplatePrefix(EGameMode __0, ref GameFile __result)
     {
         if (Game == null || __0 != EGameMode.AdventureMap) return true;
         try
         {
-            var applied = Game.AppliedFile() as MapDetails;
+            var applied = Game.AppliedFile() as GameFile;
             if (applied is null) return true;
             __result = applied;
             return false;
