@@ -57,17 +57,17 @@ internal sealed partial class ImportWindowState
         // Layout rects are panel-relative only horizontally: Place adds panelX to X, while Y,
         // width and height pass through unchanged.
         Rect Place(PanelRect rect) => new(panelX + (float)rect.X, (float)rect.Y, (float)rect.Width, (float)rect.Height);
-        var panel = (float)bounds.Width;
+        var panelWidth = (float)bounds.Width;
         var panelHeight = (float)bounds.Height;
         // Scrollbar space is at least 12 px, even when the skin reports a narrower or zero fixed
         // width.
-        var layoutDensity = new ImporterPanelLayout(panel, panelHeight, Math.Max(12f, GUI.skin.verticalScrollbar.fixedWidth));
-        var density = (float)layoutDensity.Density;
-        var scrollbarSpace = (float)layoutDensity.ScrollbarSpace;
+        var layout = new ImporterPanelLayout(panelWidth, panelHeight, Math.Max(12f, GUI.skin.verticalScrollbar.fixedWidth));
+        var density = (float)layout.Density;
+        var scrollbarSpace = (float)layout.ScrollbarSpace;
         // Panel width over 38 is clamped to 12–17, scaled by density and floored at 9. Example:
         // panel 570, density 1 gives 15. Panel 300 clamps to 12, and density .7 gives 8.4, so 8 is
         // raised to 9.
-        var baseSize = Math.Max(9, (int)(Math.Clamp(panel / 38f, 12f, 17f) * density));
+        var baseSize = Math.Max(9, (int)(Math.Clamp(panelWidth / 38f, 12f, 17f) * density));
         // Styles are created once, but their font sizes are reassigned every frame because density
         // follows the current screen size.
         label ??= PanelTheme.Style(15);
@@ -85,12 +85,12 @@ internal sealed partial class ImportWindowState
         field.fontSize = baseSize + 1;
         // The heading is capped both by baseSize + 2 and by 80% of the title row, with a floor of
         // 7. Example: baseSize 15 and title height 20 give min(17, 16) = 16.
-        heading.fontSize = Math.Max(7, Math.Min(baseSize + 2, (int)(layoutDensity.Title.Height * .8)));
-        searchHeading.fontSize = Math.Max(7, Math.Min(baseSize - 2, (int)(layoutDensity.SearchCaption.Height * .8)));
+        heading.fontSize = Math.Max(7, Math.Min(baseSize + 2, (int)(layout.Title.Height * .8)));
+        searchHeading.fontSize = Math.Max(7, Math.Min(baseSize - 2, (int)(layout.SearchCaption.Height * .8)));
         updateLabel.fontSize = baseSize;
         contactHeading.fontSize = baseSize + 2;
-        accountHeading.fontSize = Math.Min(baseSize + 4, Math.Max(7, (int)(layoutDensity.Account.Height * .55)));
-        tabHeading.fontSize = Math.Min(baseSize + 3, Math.Max(7, (int)(layoutDensity.Tab.Height * .65)));
+        accountHeading.fontSize = Math.Min(baseSize + 4, Math.Max(7, (int)(layout.Account.Height * .55)));
+        tabHeading.fontSize = Math.Min(baseSize + 3, Math.Max(7, (int)(layout.Tab.Height * .65)));
         // The fantasy path tags its context with the active tab. It disables the sidebar while a
         // feedback-settings or logout overlay is open, restores GUI.enabled, then draws those
         // overlays afterwards so they stay on top and clickable.
@@ -99,7 +99,7 @@ internal sealed partial class ImportWindowState
             fantasyTheme.Context = "sidebar:" + (mapDraftTab ? "draft" : tradingTab ? "trade" : "generator");
             var enabled = GUI.enabled;
             GUI.enabled = enabled && !feedbackSettingsOpen && !logoutConfirmOpen;
-            DrawFantasySidebar(new Rect(panelX, 0, panel, panelHeight));
+            DrawFantasySidebar(new Rect(panelX, 0, panelWidth, panelHeight));
             GUI.enabled = enabled;
             // The open animation starts only after a Repaint has actually drawn the fantasy
             // sidebar, pairing with the closed reset done above.
@@ -116,36 +116,36 @@ internal sealed partial class ImportWindowState
         // Every classic control goes inert once visible is false, while the panel still animates
         // out.
         GUI.enabled = previousEnabled && visible;
-        UiPanel(new Rect(panelX, 0, panel, panelHeight), PanelTheme.Background, PanelTheme.Border);
+        UiPanel(new Rect(panelX, 0, panelWidth, panelHeight), PanelTheme.Background, PanelTheme.Border);
         PanelTheme.Fill(new Rect(panelX, 0, 3, panelHeight), PanelTheme.Gold);
-        DrawLogo(Place(layoutDensity.Logo));
-        DrawLabel(Place(layoutDensity.Title), T("title", "0.5.20"), heading);
+        DrawLogo(Place(layout.Logo));
+        DrawLabel(Place(layout.Title), T("title", "0.5.20"), heading);
         // The toggle's caption is the language it switches to. The button is fixed at 30 px wide
         // and its height scales with density.
-        if (Click(new Rect(panelX + panel - 78, 8 * density, 30, 26 * density), Plugin.Language == "ru" ? "EN" : "RU", button))
+        if (Click(new Rect(panelX + panelWidth - 78, 8 * density, 30, 26 * density), Plugin.Language == "ru" ? "EN" : "RU", button))
             Plugin.SetLanguage(Plugin.Language == "ru" ? "en" : "ru");
-        if (Click(new Rect(panelX + panel - 42, 8 * density, 30, 26 * density), "×", button))
+        if (Click(new Rect(panelX + panelWidth - 42, 8 * density, 30, 26 * density), "×", button))
             ClosePanel();
         // Message precedence: an active download first, then an offer that lacks the bootstrap,
         // else the stored status key. The offered version, or an empty string, is passed as the
         // format argument.
         string updateText = updateDownload is not null ? "update_downloading" : updateOffer is not null && !BootstrapPresent ? "update_bootstrap_missing" : updateStatus;
         var updateOfferVersion = updateOffer?.Release.Version;
-        var updateRect = Place(layoutDensity.Update);
+        var updateRect = Place(layout.Update);
         // Red when a restart is required or any offer exists, green for the "update_latest"
         // status, muted otherwise.
         updateLabel.normal.textColor = restartRequired || updateOffer is not null ? PanelTheme.UpdateRed : updateStatus == "update_latest" ? PanelTheme.CurrentGreen : PanelTheme.Muted;
         DrawSingleLine(updateRect, T(updateText, updateOfferVersion ?? ""), updateLabel);
         GUI.enabled = previousEnabled && visible;
-        var startup = Place(layoutDensity.Startup);
+        var startup = Place(layout.Startup);
         // The check glyph takes the first 28 px, so the label wraps within the remaining width.
-        var startupLabel = (Plugin.ShowAtStartup ? "☑ " : "☐ ") + WrapText(T("show_startup"), (float)layoutDensity.Startup.Width - 28f, baseSize, 10);
+        var startupLabel = (Plugin.ShowAtStartup ? "☑ " : "☐ ") + WrapText(T("show_startup"), (float)layout.Startup.Width - 28f, baseSize, 10);
         if (Click(startup, startupLabel, label))
         {
             Plugin.SetShowAtStartup(!Plugin.ShowAtStartup);
             status = T("startup_saved");
         }
-        var account = Place(layoutDensity.Account);
+        var account = Place(layout.Account);
         if (profile is not null)
         {
             // The avatar square is 4 px shorter than the account row. Without a texture, the first
@@ -169,8 +169,8 @@ internal sealed partial class ImportWindowState
                 avatarTask = null;
                 // The lifetime token governs whether the task starts and cancels the logout
                 // request itself.
-                var accountCts = lifetime.Token;
-                logoutTask = Task.Run(async () => await this.account.Logout(accountCts), accountCts);
+                var accountToken = lifetime.Token;
+                logoutTask = Task.Run(async () => await this.account.Logout(accountToken), accountToken);
             }
         }
         else
@@ -200,7 +200,7 @@ internal sealed partial class ImportWindowState
             }
         }
         GUI.enabled = previousEnabled && visible;
-        var tab = Place(layoutDensity.Tab);
+        var tab = Place(layout.Tab);
         // Tab widths are 46%, 25% and 29% of the row. Returning to the generator clears both tab
         // flags and the typing state, then starts its on-open search.
         if (DrawToolTab(new Rect(tab.x, tab.y, tab.width * .46f, tab.height), T("import_tab"), !tradingTab && !mapDraftTab))
@@ -219,29 +219,29 @@ internal sealed partial class ImportWindowState
         // for them.
         if (mapDraftTab)
         {
-            DrawMapDraftLanding(new Rect(panelX + 12, tab.yMax + 6, panel - 24, (float)layoutDensity.Advertisement.Y - tab.yMax - 12));
+            DrawMapDraftLanding(new Rect(panelX + 12, tab.yMax + 6, panelWidth - 24, (float)layout.Advertisement.Y - tab.yMax - 12));
             GUI.enabled = previousEnabled && visible;
-            DrawContacts(layoutDensity, panelX, contactHeading, label);
+            DrawContacts(layout, panelX, contactHeading, label);
             GUI.enabled = previousEnabled;
             return;
         }
         if (tradingTab)
         {
-            DrawTrading(new Rect(panelX + 12, tab.yMax + 6, panel - 24, (float)layoutDensity.Advertisement.Y - tab.yMax - 12));
+            DrawTrading(new Rect(panelX + 12, tab.yMax + 6, panelWidth - 24, (float)layout.Advertisement.Y - tab.yMax - 12));
             GUI.enabled = previousEnabled && visible;
-            DrawContacts(layoutDensity, panelX, contactHeading, label);
+            DrawContacts(layout, panelX, contactHeading, label);
             GUI.enabled = previousEnabled;
             return;
         }
-        DrawLabel(Place(layoutDensity.BaseCaption), T("base_template"), label);
-        DrawLabel(Place(layoutDensity.SettingsCaption), T("settings_selector"), label);
+        DrawLabel(Place(layout.BaseCaption), T("base_template"), label);
+        DrawLabel(Place(layout.SettingsCaption), T("settings_selector"), label);
         // The pickers are blocked only while an import runs, not during a search request.
         GUI.enabled = previousEnabled && visible && importing is null;
-        var baseRect = Place(layoutDensity.BaseButton);
+        var baseRect = Place(layout.BaseButton);
         var currentBase = bases.FirstOrDefault(b => b.Id == baseId);
         // An unknown or not-yet-loaded baseId shows "…" on the button.
         var baseAction = currentBase?.Name ?? "…";
-        if (Click(baseRect, WrapText(baseAction + " ▾", (float)layoutDensity.BaseButton.Width - 14f, baseSize, 10), button))
+        if (Click(baseRect, WrapText(baseAction + " ▾", (float)layout.BaseButton.Width - 14f, baseSize, 10), button))
         {
             // Each picker toggles its own list and closes the other. Both share baseScroll, which
             // is reset to the top.
@@ -249,9 +249,9 @@ internal sealed partial class ImportWindowState
             settingsListOpen = false;
             baseScroll = default;
         }
-        var settingsRect = Place(layoutDensity.SettingsButton);
+        var settingsRect = Place(layout.SettingsButton);
         var currentSettings = SettingsName(settingsId);
-        if (Click(settingsRect, WrapText(currentSettings + " ▾", (float)layoutDensity.SettingsButton.Width - 14f, baseSize, 10), button))
+        if (Click(settingsRect, WrapText(currentSettings + " ▾", (float)layout.SettingsButton.Width - 14f, baseSize, 10), button))
         {
             settingsListOpen = !settingsListOpen;
             baseListOpen = false;
@@ -261,7 +261,7 @@ internal sealed partial class ImportWindowState
         var asyncLocked = request is not null || importing is not null;
         // The settings list has one extra row: index 0 means no settings.
         var options = baseListOpen ? bases.Length : settingsChoices.Length + 1;
-        var list = Place(layoutDensity.Dropdown(settingsListOpen, options));
+        var list = Place(layout.Dropdown(settingsListOpen, options));
         var click = Event.current;
         var uiPointer = UiPointer;
         // The list is painted last, so its clicks must be taken here first. Row index = (pointer y
@@ -300,8 +300,8 @@ internal sealed partial class ImportWindowState
         }
         // Search controls are disabled during a request or import and while a dropdown is open.
         GUI.enabled = previousEnabled && visible && !asyncLocked && !dropdownOpen;
-        DrawLabel(Place(layoutDensity.SearchCaption), T("search_section"), searchHeading);
-        var input = Place(layoutDensity.SearchField);
+        DrawLabel(Place(layout.SearchCaption), T("search_section"), searchHeading);
+        var input = Place(layout.SearchField);
         // A true result moves keyboard entry to this field and clears any trade input, so only one
         // input collects keys.
         if (DrawPluginInput(input, "import_query", query, typing && tradeTyping.Length == 0, T("hint")))
@@ -310,30 +310,30 @@ internal sealed partial class ImportWindowState
             tradeTyping = "";
         }
         ReadKeyboard(asyncLocked || dropdownOpen || !visible || generationCode is not null);
-        var searchButton = Place(layoutDensity.SearchButton);
+        var searchButton = Place(layout.SearchButton);
         // Search also needs a loaded game. The button has no caption; the magnifier is drawn over
         // it in gold or muted to match its enabled state.
         if (Click(searchButton, "", button) && Plugin.Game is not null)
             BeginSearch();
         PanelTheme.Magnifier(searchButton, GUI.enabled ? PanelTheme.Gold : PanelTheme.Muted);
         GUI.enabled = previousEnabled && visible && !dropdownOpen;
-        var headerRect = Place(layoutDensity.TableHeader);
+        var headerRect = Place(layout.TableHeader);
         // Columns gives the room and date widths. The name column takes whatever remains of the
         // table content width, and dividers are drawn at both offsets.
-        var columns = layoutDensity.Columns;
+        var columns = layout.Columns;
         var roomColumn = (float)columns.Item1;
         var dateColumn = (float)columns.Item2;
         var dateOffset = roomColumn;
         var nameOffset = dateOffset + dateColumn;
-        var tableContentWidth = (float)layoutDensity.TableContentWidth;
+        var tableContentWidth = (float)layout.TableContentWidth;
         UiPanel(headerRect, PanelTheme.Panel, PanelTheme.Border);
         DrawLabel(new Rect(headerRect.x + 5, headerRect.y + 3, roomColumn - 8, headerRect.height - 3), T("room_id"), label);
         DrawLabel(new Rect(headerRect.x + dateOffset + 4, headerRect.y + 3, dateColumn - 8, headerRect.height - 3), T("room_date"), label);
         DrawLabel(new Rect(headerRect.x + nameOffset + 4, headerRect.y + 3, tableContentWidth - nameOffset - 8, headerRect.height - 3), T("room_name"), label);
         PanelTheme.Fill(new Rect(headerRect.x + dateOffset, headerRect.y, 1, headerRect.height), PanelTheme.Border);
         PanelTheme.Fill(new Rect(headerRect.x + nameOffset, headerRect.y, 1, headerRect.height), PanelTheme.Border);
-        var results = Place(layoutDensity.Results);
-        var rowHeight = (float)layoutDensity.RowHeight;
+        var results = Place(layout.Results);
+        var rowHeight = (float)layout.RowHeight;
         // A right-click on a row, outside the scrollbar strip, selects it and opens the map-draft
         // context menu for its room. It is handled before the scroll view begins, so the row index
         // adds scroll.y by hand.
@@ -389,7 +389,7 @@ internal sealed partial class ImportWindowState
         // The selection can outlive a new result list, so an out-of-range index yields no item.
         var selectedItem = selected >= 0 && selected < this.results.Length ? this.results[selected] : null;
         var descriptionText = Description(selectedItem);
-        var descriptionRect = Place(layoutDensity.Description);
+        var descriptionRect = Place(layout.Description);
         var descriptionWidth = descriptionRect.width - scrollbarSpace;
         EnsureImportSummary(selectedItem);
         // The participant summary block (82 × density + 8) is reserved only when the selected room
@@ -418,14 +418,14 @@ internal sealed partial class ImportWindowState
         }
         DrawLabel(new Rect(6, 6 + summaryHeight, descriptionWidth - 12, textHeight), descriptionText, label);
         UiEndScroll(!dropdownOpen && generationCode is null && mapDraftContextCode is null && !mapDraftModalOpen);
-        var apply = Place(layoutDensity.Apply);
+        var apply = Place(layout.Apply);
         // Apply needs an idle panel, a closed dropdown, a selected room with a Draft, a game, a
         // base that exists in the list, and either no settings or loaded settings containing the
         // chosen id.
         GUI.enabled = previousEnabled && visible && !asyncLocked && !dropdownOpen && selectedItem?.Draft is not null && Plugin.Game is not null && bases.Any(b => b.Id == baseId) && (settingsId == 0 || settingsLoaded && settingsChoices.Any(c => c.Id == settingsId));
         DrawApplyRoomButton(apply, selectedItem?.RoomCode);
         GUI.enabled = previousEnabled && visible && !dropdownOpen;
-        var statusRect = Place(layoutDensity.Status);
+        var statusRect = Place(layout.Status);
         // Without a game the status line always shows the disabled message instead of the last
         // status.
         var statusText = Plugin.Game is null ? T("disabled") : status;
@@ -442,7 +442,7 @@ internal sealed partial class ImportWindowState
         var statusTextRect = new Rect(statusRect.x + 5, statusRect.y + 2 * density, statusRect.width - 10, statusRect.height - 4 * density);
         UiText(statusTextRect, new GUIContent(FitTwo(statusText, statusTextRect.width, label)), label);
         GUI.enabled = previousEnabled && visible;
-        DrawContacts(layoutDensity, panelX, contactHeading, label);
+        DrawContacts(layout, panelX, contactHeading, label);
         GUI.enabled = previousEnabled && visible;
         // The open list is painted after everything else so it overlays the table and contacts. It
         // uses the same Dropdown rect as the hit-test above, and rows sit at i × 36 × density + 2,
@@ -451,7 +451,7 @@ internal sealed partial class ImportWindowState
         {
             var templates = baseListOpen;
             var count = templates ? bases.Length : settingsChoices.Length + 1;
-            var dropdown = Place(layoutDensity.Dropdown(!templates, count));
+            var dropdown = Place(layout.Dropdown(!templates, count));
             UiPanel(dropdown, PanelTheme.Panel, PanelTheme.Gold);
             var content = dropdown.width - scrollbarSpace;
             baseScroll = UiScroll(dropdown, baseScroll, new Rect(0, 0, content, Math.Max(dropdown.height, count * 36 * density + 4)), false, true,
