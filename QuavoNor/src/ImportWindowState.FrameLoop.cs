@@ -133,8 +133,8 @@ internal sealed partial class ImportWindowState
         var e = Event.current;
         // Key and scroll events are included too: all of these are swallowed during close
         // animations.
-        bool mouseEvent = e.type is EventType.MouseDown or EventType.MouseUp or EventType.MouseDrag or EventType.KeyDown or EventType.KeyUp or EventType.ScrollWheel;
-        if ((panelClosing || mapDraftModalClosing) && mouseEvent) e.Use();
+        bool inputEvent = e.type is EventType.MouseDown or EventType.MouseUp or EventType.MouseDrag or EventType.KeyDown or EventType.KeyUp or EventType.ScrollWheel;
+        if ((panelClosing || mapDraftModalClosing) && inputEvent) e.Use();
         using var _ = PanelTheme.UseFont("Regular");
         try
         {
@@ -149,6 +149,6 @@ internal sealed partial class ImportWindowState
         DrawMapDraftModal();
         // Input left unused by an open modal is consumed so that it does not fall through to the
         // game.
-        if ((visible && (generationOpen || mapContextOpen || mapDraftModalOpen || mapDraftContextCode != null)) && mouseEvent && e.type != EventType.Used) e.Use();
+        if ((visible && (generationOpen || mapContextOpen || mapDraftModalOpen || mapDraftContextCode != null)) && inputEvent && e.type != EventType.Used) e.Use();
     }
 }
