@@ -118,7 +118,7 @@ internal sealed partial class ImportWindowState
         // "no results".
         FantasyRoomList(PageRect(layout.RoomList), layout, rooms, ref scroll, "generator:rooms", selected >= 0 && selected < loaded.Length ? loaded[selected].RoomCode : "", row => Select(row, false), query.Value.Length == 0 ? T("hint") : status.Length > 0 ? status : T("no_results"), request != null, null, (row, point) => OpenMapDraftContext(loaded[row].RoomCode, point), FantasyError(status) ? FantasyRoomTone.Error : FantasyRoomTone.Normal);
 
-        float buttonHeight = 18f * d;
+        float scrollbarWidth = 18f * d;
         // An out-of-range index, such as -1 or a shrunk result set, yields no selected room.
         SearchItem selectedRoom = selected >= 0 && selected < results.Length ? results[selected] : null;
         EnsureImportSummary(selectedRoom);
@@ -165,7 +165,7 @@ internal sealed partial class ImportWindowState
             Rect rect = new(active.x, active.yMax, active.width, Math.Min(216f * d, count * 36f * d + 4f * d));
             fantasyTheme.DropdownPanel(rect);
             // Subtracts an 18*d strip for the scrollbar, which the click hit test also skips.
-            float popupWidth = rect.width - buttonHeight;
+            float popupWidth = rect.width - scrollbarWidth;
             baseScroll = fantasyTheme.BeginScroll(rect, baseScroll, new(0, 0, popupWidth, Math.Max(rect.height, count * 36f * d + 4f * d)), "settings-popup", enabled);
             for (int row = 0; row < count; row++)
             {
@@ -198,7 +198,6 @@ internal sealed partial class ImportWindowState
             // object. Otherwise the list is empty and each balance shows "—".
             TradingParticipant[] trading = importSummaryCode == item.RoomCode && importSummaryData.ValueKind == JsonValueKind.Object
                 ? TradingParticipants.Build(importSummaryData, tradeAssets) : [];
-            float horizontalWidth = (result.width - 6f * d) / 2f;
             // If any player is gold-only, both cards use the gold-only frames and inner layout.
             bool goldOnly = rows.Any(p => p.IsGoldOnly);
             PanelRect[] cardFrames = layout.PlayerCards(goldOnly);
@@ -224,22 +223,22 @@ internal sealed partial class ImportWindowState
                 string amount = participant?.Balance.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) ?? "—";
                 // The format gives 250 as "+250", -40 as "-40" and 0 as "0".
                 string delta = p.GoldDelta.ToString("+#;-#;0", System.Globalization.CultureInfo.CurrentCulture);
-                var mockup = new FantasyPlayerCardLayout(card.width, card.height, d, goldOnly);
-                fantasyTheme.Typography.Draw(Rect(mockup.Nick), FantasyFitTwo(p.Name, (float)mockup.Nick.Width, fantasyNick), fantasyNick);
-                fantasyTheme.Rule(Rect(mockup.TopRule));
-                fantasyTheme.Rule(Rect(mockup.BottomRule));
-                if (p.FactionSid != null) DrawTradeImages(Rect(mockup.FactionIcon), factionParts, "faction");
-                if (heroParts.Length > 0) DrawTradeImages(Rect(mockup.HeroIcon), heroParts, "hero");
+                var cardLayout = new FantasyPlayerCardLayout(card.width, card.height, d, goldOnly);
+                fantasyTheme.Typography.Draw(Rect(cardLayout.Nick), FantasyFitTwo(p.Name, (float)cardLayout.Nick.Width, fantasyNick), fantasyNick);
+                fantasyTheme.Rule(Rect(cardLayout.TopRule));
+                fantasyTheme.Rule(Rect(cardLayout.BottomRule));
+                if (p.FactionSid != null) DrawTradeImages(Rect(cardLayout.FactionIcon), factionParts, "faction");
+                if (heroParts.Length > 0) DrawTradeImages(Rect(cardLayout.HeroIcon), heroParts, "hero");
                 // The font size is changed only for the faction and hero names and restored after
                 // them.
-                int imported = fantasySmall.fontSize;
+                int smallSize = fantasySmall.fontSize;
                 fantasySmall.fontSize = FantasyTheme.Type.Size(14, d);
-                FantasyLine(Rect(mockup.FactionName), DisplayName(p.FactionSid, false), fantasySmall);
-                if (goldOnly) FantasyLine(Rect(mockup.HeroName), DisplayName(p.HeroSid, true), fantasySmall);
-                else fantasyTheme.Typography.Draw(Rect(mockup.HeroName), FantasyFitTwo(DisplayName(p.HeroSid, true), (float)mockup.HeroName.Width, fantasySmall), fantasySmall);
-                fantasySmall.fontSize = imported;
-                FantasyLine(Rect(mockup.Caption), T("fantasy_gold_balance"), fantasyPlayerCaption);
-                Rect balanceCell = Rect(mockup.Balance);
+                FantasyLine(Rect(cardLayout.FactionName), DisplayName(p.FactionSid, false), fantasySmall);
+                if (goldOnly) FantasyLine(Rect(cardLayout.HeroName), DisplayName(p.HeroSid, true), fantasySmall);
+                else fantasyTheme.Typography.Draw(Rect(cardLayout.HeroName), FantasyFitTwo(DisplayName(p.HeroSid, true), (float)cardLayout.HeroName.Width, fantasySmall), fantasySmall);
+                fantasySmall.fontSize = smallSize;
+                FantasyLine(Rect(cardLayout.Caption), T("fantasy_gold_balance"), fantasyPlayerCaption);
+                Rect balanceCell = Rect(cardLayout.Balance);
                 int balanceSize = fantasyNumber.fontSize;
                 using (fantasyTheme.Typography.Use(fantasyNumber))
                 {
@@ -253,7 +252,7 @@ internal sealed partial class ImportWindowState
                 }
                 fantasyNumber.fontSize = balanceSize;
                 fantasyDelta.normal.textColor = p.GoldDelta > 0 ? FantasyTheme.Success : p.GoldDelta < 0 ? FantasyTheme.Error : FantasyTheme.Muted;
-                FantasyLine(Rect(mockup.Delta), delta, fantasyDelta);
+                FantasyLine(Rect(cardLayout.Delta), delta, fantasyDelta);
                 if (Hover(card)) fantasyHint = p.Name + "\n" + DisplayName(p.FactionSid, false) + " · " + DisplayName(p.HeroSid, true) + "\n" + T("trade_available") + ": " + amount + " · " + T("detail_gold", delta);
             }
         }
