@@ -33,7 +33,6 @@ namespace QuavoNor.DraftBridge
                 (float)area.Width, (float)area.Height);
 
             var layout = new FantasyDraftSidebarLayout(sidebar);
-            _ = sidebar.Density;
             // Every later GUI.enabled assignment is ANDed with this saved value, and it is written
             // back at the end.
             bool enabled = GUI.enabled;
@@ -42,8 +41,7 @@ namespace QuavoNor.DraftBridge
             GUI.enabled = enabled && !busy;
             FantasySectionHeader(Place(layout.JoinTitle), T("fantasy_draft_join_title"));
             string oldQuery = mapDraftRoomQuery;
-            var joinQuery = FantasySearchRow(Place(layout.Search), "map_room_query", mapDraftRoomQuery, 500, busy, false, out bool joinSearch);
-            mapDraftRoomQuery = joinQuery;
+            mapDraftRoomQuery = FantasySearchRow(Place(layout.Search), "map_room_query", mapDraftRoomQuery, 500, busy, false, out bool joinSearch);
             // A changed query resets the room scroll, so the newly filtered list starts at its
             // top.
             if (oldQuery != mapDraftRoomQuery) mapDraftAllScroll = default;
@@ -107,9 +105,8 @@ namespace QuavoNor.DraftBridge
                 // The bid search row shows as busy while mapDraftBidSearch is pending. The results
                 // are captured in a local first, so the selection callback indexes the same array
                 // that was drawn.
-                var bidQuery = FantasySearchRow(Place(layout.BidSearch), "map_bid_query",
+                mapDraftBidQuery = FantasySearchRow(Place(layout.BidSearch), "map_bid_query",
                     mapDraftBidQuery, 200, mapDraftBidSearch != null, true, out bool bidSearch);
-                mapDraftBidQuery = bidQuery;
                 if (bidSearch) SearchMapDraftBids();
                 var results = mapDraftBidResults;
                 FantasyRoomList(Place(layout.BidRooms), sidebar, results.Select(r => new FantasyRoomEntry(
@@ -243,18 +240,18 @@ namespace QuavoNor.DraftBridge
             // The popup rect is computed before any drawing so the outside-click test below can
             // use it.
             Rect choices = Place(layout.Popup(presets.Length, scale));
-            var presetBounds = Place(sidebar.WorkArea);
+            var workArea = Place(sidebar.WorkArea);
             // The menu width is the larger of 200×scale and the clone label width plus 24×scale,
             // capped at the work area width. At scale 1 with a 150-wide label, this gives
             // max(200,174)=200.
-            float ctxWidth = Math.Min(presetBounds.width, Math.Max(200 * scale,
+            float ctxWidth = Math.Min(workArea.width, Math.Max(200 * scale,
                 fantasySmall.CalcSize(new GUIContent(T("trade_clone"))).x + 24 * scale));
             // Clamping keeps the menu inside the work area. Math.Max keeps the clamp maximum from
             // falling below the minimum, which Math.Clamp rejects, when the area is smaller than
             // the menu.
             var ctx = new Rect(
-                Math.Clamp(tradeContextPoint.x, presetBounds.x, Math.Max(presetBounds.x, presetBounds.xMax - ctxWidth)),
-                Math.Clamp(tradeContextPoint.y, presetBounds.y, Math.Max(presetBounds.y, presetBounds.yMax - 38 * scale)),
+                Math.Clamp(tradeContextPoint.x, workArea.x, Math.Max(workArea.x, workArea.xMax - ctxWidth)),
+                Math.Clamp(tradeContextPoint.y, workArea.y, Math.Max(workArea.y, workArea.yMax - 38 * scale)),
                 ctxWidth, 38 * scale);
             bool contextOpen = tradeContextRoom.ValueKind == JsonValueKind.Object;
             Event evOutside = Event.current;
@@ -272,8 +269,8 @@ namespace QuavoNor.DraftBridge
             }
             // True only when nothing is busy and no overlay is open, so the controls under an open
             // popup or menu stay disabled.
-            bool freeze = enabled && !busy && !tradePresetsOpen && !contextOpen;
-            GUI.enabled = freeze;
+            bool controlsEnabled = enabled && !busy && !tradePresetsOpen && !contextOpen;
+            GUI.enabled = controlsEnabled;
 
             FantasyNickRow(Place(layout.Nick), "trade_nick");
             FantasySectionHeader(Place(layout.MineTitle), T("trade_my_rooms"));
@@ -312,7 +309,7 @@ namespace QuavoNor.DraftBridge
             tradeKey = FantasyTradeInput(new Rect(cr.x, cr.y, cr.width - actionWidth - 8 * scale, cr.height),
                 "trade_room_number", tradeKey, 200, T("ui_room_code_or_link"));
             // Connect stays disabled until the code has non-whitespace text.
-            GUI.enabled = freeze && tradeKey.Trim().Length > 0;
+            GUI.enabled = controlsEnabled && tradeKey.Trim().Length > 0;
             if (fantasyTheme.FantasyButton(new Rect(cr.xMax - actionWidth, cr.y, actionWidth, cr.height),
                     T("trade_connect"), fantasyButton, "trade:connect", asset: "button_secondary"))
             {
@@ -320,11 +317,11 @@ namespace QuavoNor.DraftBridge
                 typing = false;
                 ConnectTrade();
             }
-            GUI.enabled = freeze;
+            GUI.enabled = controlsEnabled;
 
             FantasySectionHeader(Place(layout.CreateTitle), T("trade_create"));
             FantasyLine(Place(layout.PresetTitle), T("trade_selected_preset"), fantasySmall);
-            // This ignores tradePresetsOpen, unlike freeze, so the dropdown stays clickable and
+            // This ignores tradePresetsOpen, unlike controlsEnabled, so the dropdown stays clickable and
             // can close the popup it opened.
             GUI.enabled = enabled && !busy && !contextOpen && presets.Length > 0;
             // An index outside the loaded presets, such as -1, falls back to the generic presets
@@ -343,7 +340,7 @@ namespace QuavoNor.DraftBridge
 
             // Creating requires a non-blank nickname and at least one preset. createHint below
             // explains whichever is missing.
-            GUI.enabled = freeze && tradeNick.Trim().Length > 0 && presets.Length > 0;
+            GUI.enabled = controlsEnabled && tradeNick.Trim().Length > 0 && presets.Length > 0;
             if (fantasyTheme.FantasyButton(Place(layout.Create), T("trade_create"), fantasyPrimary,
                     "trade:create", true))
             {
