@@ -50,7 +50,7 @@ internal sealed partial class ImportWindowState
         text.fontSize = Math.Max(8, (int)(13f * d));
         GUIStyle actionStyle = generationActionStyle ?? (generationActionStyle = PanelTheme.Style(15, true, true));
         actionStyle.fontSize = Math.Max(9, (int)(15f * d));
-        using IDisposable lock_ = FantasyWorkspace && fantasyTheme.Typography.NeedsWorkspaceDiagnostic("generation")
+        using IDisposable diagnosticScope = FantasyWorkspace && fantasyTheme.Typography.NeedsWorkspaceDiagnostic("generation")
             ? fantasyTheme.Typography.WorkspaceDiagnostic("generation", ("title", title), ("body", text), ("button", actionStyle))
             : null;
         DrawSingleLine(R(layout.Title), T("generation_title", generationCode), title);
@@ -203,7 +203,7 @@ internal sealed partial class ImportWindowState
                 if (document.RootElement.TryGetProperty("assets", out JsonElement advertised) &&
                     advertised.ValueKind == JsonValueKind.Object)
                     successfulAssets = advertised.Clone();
-                return (key, code, new JsonDocument[] { document }[0].RootElement.Clone(), successfulAssets);
+                return (key, code, document.RootElement.Clone(), successfulAssets);
             }
             // A network error or a malformed body is returned as a failure too, so it gets the same
             // backoff; only the panel's own cancellation ends the task.
@@ -311,9 +311,8 @@ internal sealed partial class ImportWindowState
         int Index()
         {
             float x = e.mousePosition.x - inner.x + offset;
-            int index = Enumerable.Range(0, input.Value.Length + 1)
+            return Enumerable.Range(0, input.Value.Length + 1)
                 .OrderBy(i => Math.Abs(Width(input.Value[..i]) - x)).First();
-            return index;
         }
         // A left press inside an active field places the caret, extends the selection with Shift,
         // and starts a drag for this id.
