@@ -59,18 +59,18 @@ internal sealed partial class ImportWindowState
         // A false result skips drawing for this frame while the tracker keeps timing the same
         // signature.
         if (!workspaceTooltip.Observe(signature, Now, true)) return;
-        // The variable height holds the panel's horizontal size. It starts at 100 * density, grows
+        // tooltipWidth holds the panel's horizontal size. It starts at 100 * density, grows
         // to the widest line plus both pads, and is capped at width. For example, at density 1 a
         // widest line of 300 gives 336, which leaves a content width of 300.
-        float pad = 18 * workspaceDensity, width = Math.Min(420 * workspaceDensity, bounds.width - 24), height = 100 * workspaceDensity;
+        float pad = 18 * workspaceDensity, width = Math.Min(420 * workspaceDensity, bounds.width - 24), tooltipWidth = 100 * workspaceDensity;
         using (fantasyTheme.Typography.Use(style))
-            foreach (string line in (title + "\n" + text + "\n" + detail).Split('\n')) height = Math.Max(height, style.CalcSize(new GUIContent(line)).x + 2 * pad);
-        height = Math.Min(width, height);
-        float contentWidth = Math.Max(1, height - 2 * pad);
+            foreach (string line in (title + "\n" + text + "\n" + detail).Split('\n')) tooltipWidth = Math.Max(tooltipWidth, style.CalcSize(new GUIContent(line)).x + 2 * pad);
+        tooltipWidth = Math.Min(width, tooltipWidth);
+        float contentWidth = Math.Max(1, tooltipWidth - 2 * pad);
         float textHeight = WorkspaceParagraph(text, contentWidth, style).Height;
         float titleHeight = title.Length > 0 ? WorkspaceParagraph(title, contentWidth, style).Height + 6 * workspaceDensity : 0;
         float detailHeight = detail.Length > 0 ? WorkspaceParagraph(detail, contentWidth, style).Height + 6 * workspaceDensity : 0;
-        PanelRect tooltip = FantasyOverlayLayout.Tooltip(bounds.x, bounds.y, bounds.width, bounds.height, x, y, height, textHeight + titleHeight + detailHeight + 36 * workspaceDensity);
+        PanelRect tooltip = FantasyOverlayLayout.Tooltip(bounds.x, bounds.y, bounds.width, bounds.height, x, y, tooltipWidth, textHeight + titleHeight + detailHeight + 36 * workspaceDensity);
         Rect panel = new((float)tooltip.X, (float)tooltip.Y, (float)tooltip.Width, (float)tooltip.Height);
         var before = GUI.color;
         float fontBefore = fantasyTheme.Typography.Opacity;
@@ -122,7 +122,7 @@ internal sealed partial class ImportWindowState
             var key = (rect.width, rect.height, role, d);
             // Layouts are cached by rect size, role and density. Once the cache holds more than 32
             // entries it is emptied, which limits its growth when windows are resized.
-            if (!workspacePlayers.TryGetValue(key, out var layout)) { if (workspacePlayers.Count > 32) workspacePlayers.Clear(); workspacePlayers[key] = layout = new((double)rect.width, (double)rect.height, role, d); }
+            if (!workspacePlayers.TryGetValue(key, out var layout)) { if (workspacePlayers.Count > 32) workspacePlayers.Clear(); workspacePlayers[key] = layout = new(rect.width, rect.height, role, d); }
             fantasyTheme.FantasyPlayerCard(R(layout.Card), role == 0);
             JsonElement slots = TradeJson.Get(TradeJson.Get(tradeData, "room"), "bid_state");
             JsonElement[] cells = TradeJson.Items(TradeJson.Get(slots, "slots"));
