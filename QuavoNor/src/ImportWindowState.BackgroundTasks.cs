@@ -530,10 +530,10 @@ internal sealed partial class ImportWindowState
 
     private void DrawQuestion(Rect rect)
     {
-        polishQuestion ??= PanelTheme.Style(28, true, true);
+        questionStyle ??= PanelTheme.Style(28, true, true);
         // The font size follows 42% of the rect height, with a minimum of 14.
-        polishQuestion.fontSize = (int)Math.Max(14, rect.height * 0.42f);
-        UiText(rect, new GUIContent("?"), polishQuestion);
+        questionStyle.fontSize = (int)Math.Max(14, rect.height * 0.42f);
+        UiText(rect, new GUIContent("?"), questionStyle);
     }
 
     /// <summary>

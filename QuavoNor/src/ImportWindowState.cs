@@ -180,7 +180,7 @@ internal sealed partial class ImportWindowState {
   bool logoutConfirmOpen,panelClosing,fantasyPainted,mapDraftModalClosing,draftVisualOpen;
   readonly SidebarMotion draftVisualMotion=new();
   double tradeInviteCopiedUntil;
-  GUIStyle polishQuestion;
+  GUIStyle questionStyle;
 
   bool tradingTab,tradeOpened,tradePresetsOpen;
   string tradeCode,tradeNick,tradeKey,tradeNotice,tradePassword;
