@@ -273,7 +273,7 @@ internal sealed class FantasyTheme : System.IDisposable
                             var selection=LoadFeedbackTexture("ui-selection_mask_"+item.Key+".png");
                             if(selection!=null)selectionMasks[item.Key]=selection;
                         }
-                        catch(System.Exception duplicate)
+                        catch(System.Exception error)
                         {
                             // The half-built texture is destroyed; a sprite without Fallback
                             // rethrows into the outer handler and fails the theme, while one with
@@ -281,7 +281,7 @@ internal sealed class FantasyTheme : System.IDisposable
                             if(texture!=null&&texture)Object.Destroy(texture);
                             if(item.Value.Fallback.Length==0)throw;
                             optionalFailures.Add(item.Key);
-                            Plugin.Instance.Log.LogWarning("Atlas4 "+item.Key+" unavailable: "+duplicate.GetType().Name+"; fallback="+item.Value.Fallback);
+                            Plugin.Instance.Log.LogWarning("Atlas4 "+item.Key+" unavailable: "+error.GetType().Name+"; fallback="+item.Value.Fallback);
                         }
                     }
             // The glow texture and the info log happen only on the first successful pass.
@@ -437,8 +437,8 @@ internal sealed class FantasyTheme : System.IDisposable
                     if(!sprite.Name.StartsWith("atlas6_",System.StringComparison.Ordinal)||
                         sprite.Fallback!="procedural"||!sprite.FixedX.SequenceEqual(new[]{false})||
                         !sprite.FixedY.SequenceEqual(new[]{false})||!sprite.PreserveAspect||sprite.Width<=0||
-                        sprite.Height<=0||!sprite.X.SequenceEqual(new[]{0.0,(double)sprite.Width})||
-                        !sprite.Y.SequenceEqual(new[]{0.0,(double)sprite.Height}))
+                        sprite.Height<=0||!sprite.X.SequenceEqual(new[]{0.0,sprite.Width})||
+                        !sprite.Y.SequenceEqual(new[]{0.0,sprite.Height}))
                         throw new System.IO.InvalidDataException("atlas6_grid_invalid");
                     using var resource=typeof(FantasyTheme).Assembly.GetManifestResourceStream
                         ("ui-"+sprite.Name+".png")??throw new System.IO.InvalidDataException("atlas6_texture_missing");
@@ -793,8 +793,7 @@ internal sealed class FantasyTheme : System.IDisposable
     }
     internal void InputSurface(Rect rect)
     {
-        var asset="input_field";
-        Surface(asset,rect,Density,1,1,GUI.enabled&&PointerVisible(rect)?1:0);
+        Surface("input_field",rect,Density,1,1,GUI.enabled&&PointerVisible(rect)?1:0);
     }
     /// <summary>
     /// The icon sits 4 units (times Density) inside the field and dims to 88% while hovered.
@@ -1017,10 +1016,10 @@ internal sealed class FantasyTheme : System.IDisposable
         style.normal.textColor=GUI.enabled?caption??(primary?PanelTheme.Rgb(0x100C07):
             selected?Heading:Text):Muted;
         // Tabs use fixed padding; other assets get their caption box from FantasyPolishLayout.
-        var flipTab=resolved is "tab_active" or "tab_inactive";
+        var isTab=resolved is "tab_active" or "tab_inactive";
         var captionArea=FantasyPolishLayout.ButtonCaption(face.width,face.height,Density,
             resolved=="button_primary"||resolved=="button_secondary");
-        var textRect=flipTab?new Rect(face.x+12*Density,face.y+10*Density,
+        var textRect=isTab?new Rect(face.x+12*Density,face.y+10*Density,
             face.width-24*Density,face.height-12*Density):new Rect(face.x+(float)captionArea.X,
             face.y+(float)captionArea.Y,(float)captionArea.Width,(float)captionArea.Height);
         if(text.Length>0)
