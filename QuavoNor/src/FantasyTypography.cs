@@ -34,14 +34,14 @@ internal sealed class FantasyTypography : IDisposable
 	/// and never the resolved or original ones.
 	/// </summary>
 	private Font? ownedHeading;
-	private (string L, GUIStyle S)[] diagnosticStyles = Array.Empty<(string, GUIStyle)>();
+	private (string Label, GUIStyle Style)[] diagnosticStyles = Array.Empty<(string, GUIStyle)>();
 	private readonly Dictionary<string, string> observed = new();
 	/// <summary>
 	/// A scope is added here as its diagnostic starts, so each scope is logged at most once per
 	/// instance.
 	/// </summary>
 	private readonly HashSet<string> workspaceLogged = new();
-	private (string L, GUIStyle S)[] workspaceStyles = Array.Empty<(string, GUIStyle)>();
+	private (string Label, GUIStyle Style)[] workspaceStyles = Array.Empty<(string, GUIStyle)>();
 	private readonly Dictionary<string, string> workspaceObserved = new();
 	/// <summary>
 	/// Used as the alpha of GUI.color during Draw; the RGB channels there are always white.
@@ -178,14 +178,14 @@ internal sealed class FantasyTypography : IDisposable
 		return PanelTheme.UseResolvedFont(body);
 	}
 
-	internal void LogOnce(Color inheritedColor, Color inheritedContent, Color inheritedBackground, params (string L, GUIStyle S)[] styles)
+	internal void LogOnce(Color inheritedColor, Color inheritedContent, Color inheritedBackground, params (string Label, GUIStyle Style)[] styles)
 	{
 		// This does not set logged, so each call before FlushDiagnostic replaces the style list
 		// and adds to headingStyles.
 		if (logged || Event.current.type != EventType.Repaint) return;
 		diagnosticStyles = styles.ToArray();
 		foreach (var item in diagnosticStyles)
-			if (item.L is "title" or "section" or "brand") headingStyles.Add(item.S);
+			if (item.Label is "title" or "section" or "brand") headingStyles.Add(item.Style);
 		setup = "inherited GUI.color=" + inheritedColor + ", contentColor=" + inheritedContent
 			+ ", backgroundColor=" + inheritedBackground + ", enabled=" + GUI.enabled;
 	}
@@ -197,7 +197,7 @@ internal sealed class FantasyTypography : IDisposable
 		if (logged || Event.current.type != EventType.Repaint || observed.Count == 0) return;
 		logged = true;
 		var drawn = string.Join("; ", diagnosticStyles.Select(p =>
-			p.L + "=" + (observed.TryGetValue(p.L, out var r) ? r : "not drawn in first visible frame")));
+			p.Label + "=" + (observed.TryGetValue(p.Label, out var r) ? r : "not drawn in first visible frame")));
 		Plugin.Instance.Log.LogInfo("Fantasy UI 2.1 typography: " + description + "; " + setup
 			+ "; actual Draw snapshots: " + drawn
 			+ "; passive text uses normal state for normal/hover/pressed/focused/disabled; explicit semantic caption palette; RGB/alpha multipliers normalized only inside text draw, then restored. "
@@ -225,14 +225,14 @@ internal sealed class FantasyTypography : IDisposable
 				// Only the first draw of each label is recorded, capturing the overridden state
 				// next to the caller's previous values.
 				if (!logged) foreach (var item in diagnosticStyles)
-					if (ReferenceEquals(item.S, style) && !observed.ContainsKey(item.L))
-						observed[item.L] = Describe(style.font ?? GUI.skin.font) + "; skinFont=" + Describe(GUI.skin.font)
+					if (ReferenceEquals(item.Style, style) && !observed.ContainsKey(item.Label))
+						observed[item.Label] = Describe(style.font ?? GUI.skin.font) + "; skinFont=" + Describe(GUI.skin.font)
 							+ "/" + style.fontSize + "px/" + style.fontStyle + "; text=" + style.normal.textColor
 							+ "; GUI.color=" + GUI.color + "; content=" + GUI.contentColor + "; background=" + GUI.backgroundColor
 							+ "; enabled=" + GUI.enabled + " (caller enabled=" + enabled + ", color=" + prevColor
 							+ ", content=" + prevContent + ")";
-				foreach (var item in workspaceStyles) if (ReferenceEquals(item.S, style) && !workspaceObserved.ContainsKey(item.L))
-					workspaceObserved[item.L] = Describe(style.font ?? GUI.skin.font) + "; skinFont=" + Describe(GUI.skin.font)
+				foreach (var item in workspaceStyles) if (ReferenceEquals(item.Style, style) && !workspaceObserved.ContainsKey(item.Label))
+					workspaceObserved[item.Label] = Describe(style.font ?? GUI.skin.font) + "; skinFont=" + Describe(GUI.skin.font)
 						+ "/" + style.fontSize + "px/" + style.fontStyle + "; normal=" + style.normal.textColor
 						+ "; GUI.color=" + GUI.color + "; contentColor=" + GUI.contentColor + "; backgroundColor=" + GUI.backgroundColor
 						+ "; enabled=" + GUI.enabled + " (caller enabled=" + enabled + ")";
@@ -268,7 +268,7 @@ internal sealed class FantasyTypography : IDisposable
 			// Labels with no recorded draw are reported as not drawn. Both lists are then cleared,
 			// so Draw stops recording for this scope.
 			Plugin.Instance.Log.LogInfo("Fantasy UI 3.0-5.0 typography [" + scope + "]: " + string.Join("; ", owner.workspaceStyles.Select(s =>
-				s.L + "=" + (owner.workspaceObserved.TryGetValue(s.L, out var r) ? r : "not drawn in first frame"))));
+				s.Label + "=" + (owner.workspaceObserved.TryGetValue(s.Label, out var r) ? r : "not drawn in first frame"))));
 			owner.workspaceStyles = Array.Empty<(string, GUIStyle)>();
 			owner.workspaceObserved.Clear();
 		}
