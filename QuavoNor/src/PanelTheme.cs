@@ -149,11 +149,11 @@ internal static class PanelTheme
             // vertically.
             var size = Math.Min(14f, rect.height - 4f);
             var y = rect.y + (rect.height - size) / 2f;
-            var enabled = text.StartsWith("☑", StringComparison.Ordinal);
+            var isChecked = text.StartsWith("☑", StringComparison.Ordinal);
             var color = GUI.enabled ? Gold : Muted;
             var square = new Rect(rect.x + 3, y, size, size);
-            Box(square, enabled ? color : Panel, color);
-            if (enabled) Checkmark(square, Background);
+            Box(square, isChecked ? color : Panel, color);
+            if (isChecked) Checkmark(square, Background);
             // The label starts 25 pixels in, clearing the 3-pixel margin and the square.
             GUI.Label(new Rect(rect.x + 25, rect.y + 3, rect.width - 28, rect.height - 4),
                 new GUIContent(text[2..]), style);
