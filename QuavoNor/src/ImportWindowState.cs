@@ -226,7 +226,7 @@ internal sealed partial class ImportWindowState {
       ??=new(
         (path,ct)=>Trader.Image(path,ct),
         DecodeSharedImage,
-        texture=>{UnityEngine.Object.Destroy(texture);return;},
+        texture=>UnityEngine.Object.Destroy(texture),
         lifetime.Token,
         concurrency:4,
         capacity:1024,
