@@ -286,7 +286,7 @@ internal sealed class FantasyTheme : System.IDisposable
                     }
             // The glow texture and the info log happen only on the first successful pass.
             if(!loaded)guidanceGlow=LoadFeedbackTexture("ui-feedback_glow.png");
-            if(!loaded)Plugin.Instance.Log.LogInfo("Fantasy UI stages 6.0-6.1: base21 + optional Atlas4 resources loaded; IMGUI workspace renderer, no additional IL2CPP injection.");
+            if(!loaded)Plugin.Instance.Log.LogInfo("Fantasy UI: base21 + optional Atlas4 resources loaded; IMGUI workspace renderer, no additional IL2CPP injection.");
             loaded=true;
         }
         catch(System.Exception failure)

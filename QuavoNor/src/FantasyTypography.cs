@@ -198,7 +198,7 @@ internal sealed class FantasyTypography : IDisposable
 		logged = true;
 		var drawn = string.Join("; ", diagnosticStyles.Select(p =>
 			p.Label + "=" + (observed.TryGetValue(p.Label, out var r) ? r : "not drawn in first visible frame")));
-		Plugin.Instance.Log.LogInfo("Fantasy UI 2.1 typography: " + description + "; " + setup
+		Plugin.Instance.Log.LogInfo("Fantasy UI typography: " + description + "; " + setup
 			+ "; actual Draw snapshots: " + drawn
 			+ "; passive text uses normal state for normal/hover/pressed/focused/disabled; explicit semantic caption palette; RGB/alpha multipliers normalized only inside text draw, then restored. "
 			+ "Font.name/glyph probe confirms Unity object, not visual glyph provenance; verify appearance in game.");
@@ -267,7 +267,7 @@ internal sealed class FantasyTypography : IDisposable
 		{
 			// Labels with no recorded draw are reported as not drawn. Both lists are then cleared,
 			// so Draw stops recording for this scope.
-			Plugin.Instance.Log.LogInfo("Fantasy UI 3.0-5.0 typography [" + scope + "]: " + string.Join("; ", owner.workspaceStyles.Select(s =>
+			Plugin.Instance.Log.LogInfo("Fantasy UI workspace typography [" + scope + "]: " + string.Join("; ", owner.workspaceStyles.Select(s =>
 				s.Label + "=" + (owner.workspaceObserved.TryGetValue(s.Label, out var r) ? r : "not drawn in first frame"))));
 			owner.workspaceStyles = Array.Empty<(string, GUIStyle)>();
 			owner.workspaceObserved.Clear();
