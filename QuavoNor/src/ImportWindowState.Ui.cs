@@ -124,9 +124,9 @@ internal sealed partial class ImportWindowState
             // entries it is emptied, which limits its growth when windows are resized.
             if (!workspacePlayers.TryGetValue(key, out var layout)) { if (workspacePlayers.Count > 32) workspacePlayers.Clear(); workspacePlayers[key] = layout = new(rect.width, rect.height, role, d); }
             fantasyTheme.FantasyPlayerCard(R(layout.Card), role == 0);
-            JsonElement slots = TradeJson.Get(TradeJson.Get(tradeData, "room"), "bid_state");
-            JsonElement[] cells = TradeJson.Items(TradeJson.Get(slots, "slots"));
-            int cursor = TradeJson.Num(slots, "currentSlotIndex");
+            JsonElement bidState = TradeJson.Get(TradeJson.Get(tradeData, "room"), "bid_state");
+            JsonElement[] cells = TradeJson.Items(TradeJson.Get(bidState, "slots"));
+            int cursor = TradeJson.Num(bidState, "currentSlotIndex");
             // A player is marked active only while a room-scope card is bidding, the cursor lies
             // inside the slots array, and that slot's currentBidder equals the player's role.
             bool active = scope == "room:" && TradeJson.Str(TradeJson.Get(tradeData, "room"), "status") == "bidding"
