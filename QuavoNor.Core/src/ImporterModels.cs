@@ -46,7 +46,7 @@ public sealed class ImporterPanelLayout {
     /// <summary>
     /// The three fractions sum to 1 and split the table width left after the scrollbar allowance.
     /// </summary>
-    public (double Name, double Hero, double Town) Columns =>
+    public (double RoomIdWidth, double DateWidth, double NameWidth) Columns =>
         (TableContentWidth * .17, TableContentWidth * .35, TableContentWidth * .48);
 
     public ImporterPanelLayout(double width, double height, double scrollbarWidth = 16) {
