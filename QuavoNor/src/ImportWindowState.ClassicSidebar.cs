@@ -321,8 +321,8 @@ internal sealed partial class ImportWindowState
         // Columns gives the room and date widths. The name column takes whatever remains of the
         // table content width, and dividers are drawn at both offsets.
         var columns = layout.Columns;
-        var roomColumn = (float)columns.Item1;
-        var dateColumn = (float)columns.Item2;
+        var roomColumn = (float)columns.RoomIdWidth;
+        var dateColumn = (float)columns.DateWidth;
         var dateOffset = roomColumn;
         var nameOffset = dateOffset + dateColumn;
         var tableContentWidth = (float)layout.TableContentWidth;

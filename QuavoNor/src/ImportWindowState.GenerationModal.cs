@@ -226,9 +226,9 @@ internal sealed partial class ImportWindowState
         try
         {
             var result = task.GetAwaiter().GetResult();
-            if (result.Item3.ValueKind != JsonValueKind.Object) {
+            if (result.Room.ValueKind != JsonValueKind.Object) {
                 // The failure time drives the 30-second retry backoff in EnsureImportSummary.
-                importSummaryErrors[result.Item1] = DateTime.UtcNow;
+                importSummaryErrors[result.Key] = DateTime.UtcNow;
                 return;
             }
             // Browsing an incoming list must not grow an unbounded room cache.
@@ -237,14 +237,14 @@ internal sealed partial class ImportWindowState
                 // enumerates first.
                 importSummaries.Remove(importSummaries.Keys.First());
             }
-            importSummaries[result.Item1] = result.Item3;
+            importSummaries[result.Key] = result.Room;
             // Assets that the server sends with the room replace the shared trade assets that
             // later summaries use.
-            if (result.Item4.ValueKind == JsonValueKind.Object)
-                tradeAssets = result.Item4;
+            if (result.Assets.ValueKind == JsonValueKind.Object)
+                tradeAssets = result.Assets;
             // Only a current request may render below; a completed older room
             // remains cached without replacing the visible incoming-room results.
-            if (importSummaryKey == result.Item1) importSummaryData = result.Item3;
+            if (importSummaryKey == result.Key) importSummaryData = result.Room;
         }
         catch (OperationCanceledException) { }
     }
