@@ -22,7 +22,7 @@ internal sealed partial class ImportWindowState {
         motion=new();pointerCapture=new();contactIcons=new();
         // Every field starts with a non-null value, so draw code can read strings and collections
         // without null checks.
-        baseId="Jebus Cross.rmg.json";bases=[];settingsId=1;settingsChoices=[];
+        baseId=DraftFormat.DefaultBaseId;bases=[];settingsId=1;settingsChoices=[];
         names=new GameDisplayNames(1,[],[]);query=new();status="";results=[];selected=-1;
         lifetime=new();updateStatus="update_latest";lastUpdateCheck=DateTime.MinValue;
         sliderDragId="";fantasyTheme=new();fantasyHint="";
@@ -41,7 +41,7 @@ internal sealed partial class ImportWindowState {
         mapDraftBidQuery="";mapDraftSelectedBid="";mapDraftRoomQuery="";mapDraftBidResults=[];mapDraftHistoryOwner=-1;
         mapDraftSnapshots=new();mapDraftTempoCompensation=true;
         mapDraftRoomCode="";mapDraftNotice="";mapDraftInvitation="";mapDraftTokens=new(StringComparer.Ordinal);
-        mapDraftBase="Jebus Cross.rmg.json";mapDraftAutosave=new();
+        mapDraftBase=DraftFormat.DefaultBaseId;mapDraftAutosave=new();
         mapDraftDustText="100";mapDraftChoicesText="4";mapDraftTimerText=40.ToString();mapDraftTimerEnabled=true;mapDraftDeck="Default";
         fantasyRulesFocus=-1;fantasyRulesLanguage="";fantasyRuleWidth=-1;fantasyRuleFont=-1;
         // This 0.18-second duration matches the fade window that DrawRoomPool applies when the

@@ -109,7 +109,7 @@ public sealed class Plugin : BasePlugin
             "Open the panel when the main menu has appeared");
         fantasyInterface = Config.Bind("Interface", "FantasyUI", true,
             "Use the experimental atlas-based sidebar. False restores the legacy UI. Manual test build only.");
-        savedBase = Config.Bind("Import", "BaseTemplate", "Jebus Cross.rmg.json",
+        savedBase = Config.Bind("Import", "BaseTemplate", DraftFormat.DefaultBaseId,
             "Selected server base template");
         languagePreference = Config.Bind("Interface", "PreferredLanguage",
             preservedLanguage?.Bind("Interface", "PreferredLanguage", "auto").Value ?? "auto",
@@ -213,7 +213,7 @@ public sealed class Plugin : BasePlugin
         {
             Config.Bind("Import", "AppliedTemplate", "",
                 "Legacy value; applied templates are no longer restored between game launches").Value = "";
-            savedBase.Value = "Jebus Cross.rmg.json";
+            savedBase.Value = DraftFormat.DefaultBaseId;
             savedQuery.Value = "";
             savedSettingsPreset.Value = 0;
             Config.Save();
